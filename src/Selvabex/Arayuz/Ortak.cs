@@ -30,7 +30,7 @@ internal static class Cizim
         return b;
     }
 
-    public static TextBlock Y(string s, double boy, string renk, FontWeight? kalin = null) => new()
+    public static TextBlock Y(string s, double boy, string renk = "#E6EAEE", FontWeight? kalin = null) => new()
     {
         Text = s, FontSize = boy, Foreground = F(renk),
         FontWeight = kalin ?? FontWeights.Normal, TextWrapping = TextWrapping.Wrap
