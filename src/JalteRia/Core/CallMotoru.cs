@@ -1005,7 +1005,7 @@ public sealed class CallMotoru : IAsyncDisposable
 		}
 	}
 
-	public async Task<string?> AgCikisAsync(int konuk, bool omt, bool? ac, string? ad)
+	public async Task<string?> AgCikisAsync(int konuk, bool omt, bool? ac = null, string? ad = null)
 	{
 		await _kilit.WaitAsync();
 		try
@@ -1178,12 +1178,12 @@ public sealed class CallMotoru : IAsyncDisposable
 		await KomutAsync($"MIXER {kn}-{KatmanDublaj} VOLUME {(acik ? 1 : 0)} {kare} linear");
 	}
 
-	public async Task CikisSesiAsync(int konuk, bool? ac = null, double? db = null)
+	public async Task CikisSesiAsync(int konuk, bool? ac = null, double? duzeyDb = null)
 	{
 		var k = K(konuk);
 		if (ac is { } a)
 			k.Ayar.CikisSesi = a;
-		if (db is { } d)
+		if (duzeyDb is { } d)
 			k.Ayar.CikisDb = Math.Clamp(d, -60, 12);
 		Ayarlar.Kaydet();
 		await CikisSesiUygulaAsync(k, 2);
@@ -1366,22 +1366,22 @@ public sealed class CallMotoru : IAsyncDisposable
 		Bildir();
 	}
 
-	public void DonusAyarla(int konuk, int? cift = null, double? db = null, bool? diger = null,
-		bool? goruntu = null, string? kalite = null)
+	public void DonusAyarla(int konuk, int? cift = null, double? duzeyDb = null, bool? digerKonuklar = null,
+		bool? donusGoruntu = null, string? donusKalite = null)
 	{
 		var a = K(konuk).Ayar;
-		if (kalite is "oto" or "720" or "540" or "360")
+		if (donusKalite is "oto" or "720" or "540" or "360")
 		{
-			a.DonusKalite = kalite;
-			Web.StudyoyaGonder(konuk, new { t = "donusKalite", deger = kalite });
+			a.DonusKalite = donusKalite;
+			Web.StudyoyaGonder(konuk, new { t = "donusKalite", deger = donusKalite });
 		}
 		if (cift is { } c)
 			a.DonusCifti = Math.Clamp(c, 0, 8);
-		if (db is { } d)
+		if (duzeyDb is { } d)
 			a.DonusDb = Math.Clamp(d, -60, 12);
-		if (diger is { } dk)
+		if (digerKonuklar is { } dk)
 			a.DigerKonuklar = dk;
-		if (goruntu is { } g)
+		if (donusGoruntu is { } g)
 		{
 			a.DonusGoruntu = g;
 			Web.StudyoyaGonder(konuk, new { t = "geriGoruntu", acik = g });
@@ -1507,16 +1507,16 @@ public sealed class CallMotoru : IAsyncDisposable
 		return null;
 	}
 
-	public string? KonukSinir(int konuk, int? enYuk, int? enKbps)
+	public string? KonukSinir(int konuk, int? EnYuk = null, int? EnKbps = null)
 	{
 		var a = K(konuk).Ayar;
-		if (enYuk is { } y)
+		if (EnYuk is { } y)
 		{
 			if (y is not (-1 or 0 or 360 or 480 or 720 or 1080))
 				return Dil.T("hata_gecersiz");
 			a.EnYuk = y;
 		}
-		if (enKbps is { } kbps)
+		if (EnKbps is { } kbps)
 			a.EnKbps = kbps <= 0 ? 0 : Math.Clamp(kbps, 100, 20000);
 		Ayarlar.Kaydet();
 		SinirGonder(konuk);
@@ -1803,14 +1803,14 @@ public sealed class CallMotoru : IAsyncDisposable
 		await KomutAsync("MIXER " + katman + " LUT " + (lut.Length == 0 ? "NONE" : Engine.Amcp.Yol(lut)));
 	}
 
-	public void KadrajAta(int konuk, double? yakinlik, double? x, double? y)
+	public void KadrajAta(int konuk, double? yakinlik = null, double? kayX = null, double? kayY = null)
 	{
 		var a = K(konuk).Ayar;
 		if (yakinlik is { } yk && double.IsFinite(yk))
 			a.Yakinlik = Math.Round(Math.Clamp(yk, 1, 4), 3);
-		if (x is { } kx && double.IsFinite(kx))
+		if (kayX is { } kx && double.IsFinite(kx))
 			a.KaymaX = Math.Round(Math.Clamp(kx, -1, 1), 4);
-		if (y is { } ky && double.IsFinite(ky))
+		if (kayY is { } ky && double.IsFinite(ky))
 			a.KaymaY = Math.Round(Math.Clamp(ky, -1, 1), 4);
 		if (a.Yakinlik <= 1.0001)
 		{

@@ -391,7 +391,7 @@ namespace JalteRia.Core
             await Yonetici.DownloadUpdatesAsync(_bilgi, ilerleme, iptal);
         }
 
-        public static void CikistaUygula(string[] yenidenBaslatArgumanlari)
+        public static void CikistaUygula(params string[] yenidenBaslatArgumanlari)
         {
             if (_bilgi == null) throw new InvalidOperationException("Önce güncelleme denetlenmeli.");
             Yonetici.WaitExitThenApplyUpdates(_bilgi.TargetFullRelease, silent: false, restart: true, restartArgs: yenidenBaslatArgumanlari);

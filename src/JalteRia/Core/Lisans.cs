@@ -80,7 +80,7 @@ public static class Lisans
     public static bool GuncellemeHakkiVar => M.GuncellemeHakkiVar;
 
     public static void Yukle() => M.Yukle();
-    public static Task AcilisAsync(bool herAcilista = false) => M.AcilisAsync(herAcilista);
+    public static Task AcilisAsync(bool zorunluKontrol = false) => M.AcilisAsync(zorunluKontrol);
     public static Task<LisansSonucu> EtkinlestirAsync(string anahtar) => M.EtkinlestirAsync(anahtar);
     public static Task<string> YenileAsync(bool zorla = false) => M.YenileAsync(zorla);
     public static Task DenemeyiEsitleAsync() => M.DenemeyiEsitleAsync();

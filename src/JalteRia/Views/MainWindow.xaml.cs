@@ -602,7 +602,7 @@ public sealed partial class MainWindow : Window
             : _m.Sinyal.BekleyenKapatma > 0 ? Dil.T("bekleyen_kapatma", _m.Sinyal.BekleyenKapatma)
             : Dil.T("hazir");
         _durum.Text = hazir + "  ·  " + Ui.BicimAdi(_m.Motor.VideoBicimi);
-        _sag.Text = (Lisans.Durum == LisansDurum.Lisansli && Lisans.Gecerli is { } ls
+        _sag.Text = (Lisans.Durum == Selvabex.Lisanslama.LisansDurumu.Lisansli && Lisans.Gecerli is { } ls
                 ? Dil.T("ls_ozet_lisansli", ls.Sahip, _m.KonukSayisi)
                 : Dil.T("ls_deneme_kisa", Lisans.DenemeKalanGun))
             + "  ·  " + App.Surum;

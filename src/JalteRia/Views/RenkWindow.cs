@@ -375,7 +375,7 @@ internal sealed class RenkWindow : Window
 
 		void TekerVer()
 		{
-			var k = RenkTekerlegi.Kayma(wheel.Nokta);
+			var k = RenkTekerlegi.Kayma(wheel.Nokta, 1);
 			Ver(r =>
 			{
 				var d = dizi(r);
@@ -390,7 +390,7 @@ internal sealed class RenkWindow : Window
 			// refresh fed back from the engine would fight the pointer. The bar shows the mean of
 			// the three channels.
 			if (!wheel.IsMouseCaptured)
-				wheel.Nokta = RenkTekerlegi.Noktaya(d[0] - notr, d[1] - notr, d[2] - notr);
+				wheel.Nokta = RenkTekerlegi.Noktaya(d[0] - notr, d[1] - notr, d[2] - notr, 1);
 			if (!parlak.IsMouseCaptured && !wheel.IsMouseCaptured) parlak.Deger = (d[0] + d[1] + d[2]) / 3;
 			for (var i = 0; i < 3; i++)
 				if (!kutular[i].IsKeyboardFocused)

@@ -59,10 +59,10 @@ internal static class Ui
     public static void Bagla(FrameworkElement e, DependencyProperty p, string anahtar) =>
         e.SetBinding(p, new System.Windows.Data.Binding("[" + anahtar + "]") { Source = DilKaynagi.Ornek });
 
-    public static Button Dugme(string anahtar, string id, Action tikla, string? ipucu = null, string? simge = null)
+    public static Button Dugme(string anahtar, string id, Action tikla, string? ipucu = null, string? icon = null)
     {
         var b = new Button { Height = 30, Padding = new Thickness(10, 0, 10, 0) };
-        Simge.SetKod(b, simge);
+        Simge.SetKod(b, icon);
         Bagla(b, ContentControl.ContentProperty, anahtar);
         if (ipucu is not null) Bagla(b, FrameworkElement.ToolTipProperty, ipucu);
         b.Click += (_, _) => tikla();
@@ -155,13 +155,13 @@ internal static class Ui
         return m.Success ? m.Groups[1].Value + m.Groups[2].Value + int.Parse(m.Groups[3].Value) + (m.Groups[4].Value == "00" ? "" : "." + m.Groups[4].Value) : b ?? "";
     }
 
-    public static MenuItem MenuOgesi(string anahtar, string id, Action tikla, string? simge = null, bool? isaretli = null, bool etkin = true)
+    public static MenuItem MenuOgesi(string anahtar, string id, Action tikla, string? icon = null, bool? secili = null, bool etkin = true)
     {
-        var o = new MenuItem { Header = Dil.T(anahtar), IsEnabled = etkin, IsChecked = isaretli == true };
+        var o = new MenuItem { Header = Dil.T(anahtar), IsEnabled = etkin, IsChecked = secili == true };
         var mo = Kimlik(o, id);
         // The icon is left out of a checked item so that the check mark shows in its place.
-        if (simge is not null && isaretli != true)
-            mo.Icon = new TextBlock { Text = simge, FontFamily = (FontFamily)Application.Current.FindResource("Simge"), FontSize = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        if (icon is not null && secili != true)
+            mo.Icon = new TextBlock { Text = icon, FontFamily = (FontFamily)Application.Current.FindResource("Simge"), FontSize = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         mo.Click += (_, _) => tikla();
         return mo;
     }
@@ -201,12 +201,12 @@ internal static class Ui
     }
 
     /// <summary>Etiket + denetim satırı.</summary>
-    public static Grid Satir(string anahtar, UIElement e, string? ipucu = null, double etiketGen = 150)
+    public static Grid Satir(string anahtar, UIElement e, string? ipucu = null, double width = 150)
     {
         var ey = Yazi(anahtar, "Text2", 12);
         ey.TextWrapping = TextWrapping.Wrap;
         // The label width goes in as text and is parsed back into a fixed column width.
-        var g = Sutunlar((ey, $"{etiketGen}"), (e, "*"));
+        var g = Sutunlar((ey, $"{width}"), (e, "*"));
         g.Margin = new Thickness(0, 0, 0, 8);
         g.MinHeight = 28;
         if (ipucu is not null) { Bagla(ey, FrameworkElement.ToolTipProperty, ipucu); if (e is FrameworkElement f) Bagla(f, FrameworkElement.ToolTipProperty, ipucu); }
