@@ -15,7 +15,7 @@ public static class Lisans
     public const int DenemeGun = 30;
     public const int DenemeKonuk = 4;
 
-    private static string Adres => VarsayilanAdres;
+    private static string Adres => Environment.GetEnvironmentVariable("JALTERIA_LISANS_URL") is { Length: > 0 } u ? u : VarsayilanAdres;
     private static string AcikAnahtarPem => AcikAnahtar;
     private static DonanimIzleri? TestIzleri => null;
     private static bool TestKopyasi => false;

@@ -14,7 +14,7 @@ public sealed class SinyalServisi : IDisposable
 {
     // Varsayılan çağrı sunucusu.
     private const string VarsayilanSunucu = "https://selvabex.media/call/";
-    public static string Sunucu => VarsayilanSunucu;
+    public static string Sunucu => Environment.GetEnvironmentVariable("JALTERIA_SINYAL_URL") is { Length: > 0 } u ? u : VarsayilanSunucu;
     private static readonly HttpClient Http;
     private static readonly HttpClient Http4;
     private readonly CancellationTokenSource _iptal = new();
