@@ -1,0 +1,84 @@
+using System.Diagnostics;
+
+namespace JalteRia.Tests;
+
+/// <summary>web/studyo.html, Debian'ın başsız chromium'unda programın kendi Studyo sunucusuna karşı.</summary>
+public class StudyoSayfasiTests
+{
+    // A guest's offer (audio, video, data channel) whose only candidate is a closed UDP port on
+    // 127.0.0.1, so the page's ICE starts checking without leaving this machine.
+    private static readonly string Teklif = $"""
+        v=0
+        o=- 1 2 IN IP4 127.0.0.1
+        s=-
+        t=0 0
+        a=group:BUNDLE 0 1 2
+        a=fingerprint:sha-256 {string.Join(':', Enumerable.Repeat("AB", 32))}
+        a=ice-ufrag:konk
+        a=ice-pwd:konukkonukkonukkonukkonuk
+        a=setup:actpass
+        m=audio 9 UDP/TLS/RTP/SAVPF 111
+        c=IN IP4 0.0.0.0
+        a=mid:0
+        a=sendrecv
+        a=rtcp-mux
+        a=rtpmap:111 opus/48000/2
+        a=candidate:1 1 udp 2130706431 127.0.0.1 {MotorOrtami.BosPort()} typ host
+        m=video 9 UDP/TLS/RTP/SAVPF 96
+        c=IN IP4 0.0.0.0
+        a=mid:1
+        a=sendrecv
+        a=rtcp-mux
+        a=rtpmap:96 VP8/90000
+        m=application 9 UDP/DTLS/SCTP webrtc-datachannel
+        c=IN IP4 0.0.0.0
+        a=mid:2
+        a=sctp-port:5000
+
+        """.ReplaceLineEndings("\r\n");
+
+    private static async Task Bekle(Func<bool> kosul, string ne)
+    {
+        for (var sure = Stopwatch.StartNew(); !kosul(); await Task.Delay(100))
+            if (sure.Elapsed > TimeSpan.FromSeconds(40))
+                throw new TimeoutException(ne);
+    }
+
+    [Fact]
+    public async Task SayfaMerhabaDerVeKonugunTeklifiniCevaplar()
+    {
+        await using var m = await MotorOrtami.BaslatAsync();
+        var k = m.K(1);
+        k.Baglanti = "bekliyor";   // SayfaBaglandi empties it when the page says merhaba
+        var profil = Directory.CreateTempSubdirectory("jalteria-chromium-");
+        var bilgi = new ProcessStartInfo("chromium")
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true,
+            ArgumentList =
+            {
+                "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
+                "--disable-background-networking", "--disable-component-update", "--disable-sync",
+                "--mute-audio", "--disable-features=WebRtcHideLocalIpsWithMdns",
+                "--user-data-dir=" + profil.FullName, m.Web.StudyoAdresi(1),
+            },
+        };
+        using var tarayici = Process.Start(bilgi)!;
+        tarayici.OutputDataReceived += (_, _) => { };
+        tarayici.ErrorDataReceived += (_, _) => { };
+        tarayici.BeginOutputReadLine();
+        tarayici.BeginErrorReadLine();
+        try
+        {
+            await Bekle(() => k.Baglanti == "", "merhaba");
+            // What SinyalServisi relays from the guest; the page answers and its ICE starts.
+            m.Web.StudyoyaGonder(1, new { tur = "sinyal", islem = "teklif", veri = new { sdp = Teklif, ad = "Konuk" } });
+            await Bekle(() => k.Baglanti is "connecting" or "failed", "durum");
+        }
+        finally
+        {
+            tarayici.Kill(true);
+            await tarayici.WaitForExitAsync();
+            profil.Delete(true);
+        }
+    }
+}
