@@ -23,8 +23,12 @@ public sealed partial class WebSunucusu
     {
         var adlar = new HashSet<string>(YerelIpler(), StringComparer.OrdinalIgnoreCase)
             { Environment.MachineName.ToLowerInvariant(), "localhost", "127.0.0.1" };
-        var eski = _sertifika;
-        if (eski == null && File.Exists(SertifikaDosyasi))
+        // The file is read on every panel start, so a replaced file is taken up; the old panel has
+        // stopped by now, so its certificate is released.
+        _sertifika?.Dispose();
+        _sertifika = null;
+        X509Certificate2? eski = null;
+        if (File.Exists(SertifikaDosyasi))
             try { eski = Yukle(File.ReadAllBytes(SertifikaDosyasi)); }
             catch (Exception ex) { Gunluk.Yaz("Panel sertifikası okunamadı: " + ex.Message); }
         if (eski != null)
@@ -34,7 +38,6 @@ public sealed partial class WebSunucusu
                 return _sertifika = eski;
             adlar.UnionWith(eskiAdlar);
             eski.Dispose();
-            _sertifika = null;
         }
 
         using var rsa = RSA.Create(2048);
