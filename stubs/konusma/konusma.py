@@ -6,7 +6,7 @@ Started by the program: SELVABEX_KONUSMA_EXE=<repo>/stubs/konusma/konusma.py (th
 KonusmaIstemcisi starts it as "<file> --port N", N = Ayarlar.KonusmaServisPortu).
 By hand:  python3 stubs/konusma/konusma.py [--port N] [--klasor DIR]
           (port also from KONUSMA_PORT; 0 or none = a free port; the first stdout line is "port N")
-Listens on 127.0.0.1 only. Python 3 standard library; /seslendir needs Debian's espeak-ng.
+Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library; /seslendir needs Debian's espeak-ng.
 
 GET  /saglik                      {"durum": "hazir", "oturum": n, "pid": ...}
 POST /basla {oturum, sesPortu, dil, ceviriler, altyaziDili}
@@ -202,6 +202,15 @@ class Istek(BaseHTTPRequestHandler):
         pass
 
 
+def sahipsiz_kapan():
+    # Ends when the process that started it (the program, a test run, a shell) is gone, so no
+    # stand-in is left behind holding its ports or inherited files.
+    ata = os.getppid()
+    while os.getppid() == ata:
+        time.sleep(1)
+    os._exit(0)
+
+
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
     a.add_argument("--port", type=int, default=int(os.environ.get("KONUSMA_PORT") or 0))
@@ -211,4 +220,5 @@ if __name__ == "__main__":
     os.makedirs(KLASOR, exist_ok=True)
     sunucu = ThreadingHTTPServer(("127.0.0.1", s.port), Istek)
     print("port", sunucu.server_address[1], flush=True)
+    threading.Thread(target=sahipsiz_kapan, daemon=True).start()
     sunucu.serve_forever()

@@ -6,12 +6,12 @@ Start:  python3 stubs/lisans/lisans.py [--port N]
         (port also from LISANS_PORT; 0 or none = a free port; the first stdout line is "port N",
         then one line per request: "<islem> <urun> <makine> -> <durum>")
 Point the program at it:  JALTERIA_LISANS_URL=http://127.0.0.1:N/api.php
-Listens on 127.0.0.1 only. Python 3 standard library only.
+Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library only.
 
 POST (any path) with the JSON LisansMotoru.GonderAsync sends; the answer has the fields of its Yanit
 record (durum, mesaj, belirtec, tasima, makineler, imza).
 """
-import argparse, json, os
+import argparse, json, os, threading, time
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 
 
@@ -53,9 +53,19 @@ class Istek(BaseHTTPRequestHandler):
         pass
 
 
+def sahipsiz_kapan():
+    # Ends when the process that started it (the program, a test run, a shell) is gone, so no
+    # stand-in is left behind holding its ports or inherited files.
+    ata = os.getppid()
+    while os.getppid() == ata:
+        time.sleep(1)
+    os._exit(0)
+
+
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
     a.add_argument("--port", type=int, default=int(os.environ.get("LISANS_PORT") or 0))
     sunucu = ThreadingHTTPServer(("127.0.0.1", a.parse_args().port), Istek)
     print("port", sunucu.server_address[1], flush=True)
+    threading.Thread(target=sahipsiz_kapan, daemon=True).start()
     sunucu.serve_forever()

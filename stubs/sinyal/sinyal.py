@@ -4,7 +4,7 @@
 Start:  python3 stubs/sinyal/sinyal.py [--port N] [--ice URL ...]
         (port also from SINYAL_PORT; 0 or none = a free port; the first stdout line is "port N")
 Point the program at it:  JALTERIA_SINYAL_URL=http://127.0.0.1:N/
-Listens on 127.0.0.1 only. Python 3 standard library only.
+Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library only.
 
 POST <any path>/api.php with a JSON body {"islem": ...}:
   oda-ac, port-dene          need the licence token ("belirtec": payload.signature, base64url), checked
@@ -237,6 +237,15 @@ class Istek(BaseHTTPRequestHandler):
         pass
 
 
+def sahipsiz_kapan():
+    # Ends when the process that started it (the program, a test run, a shell) is gone, so no
+    # stand-in is left behind holding its ports or inherited files.
+    ata = os.getppid()
+    while os.getppid() == ata:
+        time.sleep(1)
+    os._exit(0)
+
+
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
     a.add_argument("--port", type=int, default=int(os.environ.get("SINYAL_PORT") or 0))
@@ -245,4 +254,5 @@ if __name__ == "__main__":
     ICE = s.ice
     sunucu = ThreadingHTTPServer(("127.0.0.1", s.port), Istek)
     print("port", sunucu.server_address[1], flush=True)
+    threading.Thread(target=sahipsiz_kapan, daemon=True).start()
     sunucu.serve_forever()
