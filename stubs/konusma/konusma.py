@@ -148,6 +148,19 @@ def seslendir(g):
         return 200, {"wav": yol, "sure": round(w.getnframes() / w.getframerate(), 3)}
 
 
+def govde(istek):
+    """The request body, sent with Content-Length or chunked (as .NET's PostAsJsonAsync sends it)."""
+    if istek.headers.get("Transfer-Encoding", "").lower() != "chunked":
+        return istek.rfile.read(int(istek.headers.get("Content-Length") or 0))
+    b = b""
+    while n := int(istek.rfile.readline().split(b";")[0], 16):
+        b += istek.rfile.read(n)
+        istek.rfile.readline()
+    while istek.rfile.readline().strip():   # trailer lines up to the empty one
+        pass
+    return b
+
+
 class Istek(BaseHTTPRequestHandler):
     def do_GET(self):
         u = urlparse(self.path)
@@ -162,7 +175,7 @@ class Istek(BaseHTTPRequestHandler):
 
     def do_POST(self):
         try:
-            g = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+            g = json.loads(govde(self) or b"{}")
             if not isinstance(g, dict): raise ValueError
         except ValueError:
             return self.yanit(400, {"hata": "JSON okunamadı."})

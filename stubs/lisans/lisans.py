@@ -34,10 +34,23 @@ def karar(g):
     return 400, {"durum": "hata", "mesaj": "Bilinmeyen işlem."}
 
 
+def govde(istek):
+    """The request body, sent with Content-Length or chunked (as .NET's PostAsJsonAsync sends it)."""
+    if istek.headers.get("Transfer-Encoding", "").lower() != "chunked":
+        return istek.rfile.read(int(istek.headers.get("Content-Length") or 0))
+    b = b""
+    while n := int(istek.rfile.readline().split(b";")[0], 16):
+        b += istek.rfile.read(n)
+        istek.rfile.readline()
+    while istek.rfile.readline().strip():   # trailer lines up to the empty one
+        pass
+    return b
+
+
 class Istek(BaseHTTPRequestHandler):
     def do_POST(self):
         try:
-            g = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+            g = json.loads(govde(self) or b"{}")
             kod, v = karar(g) if isinstance(g, dict) else (400, {"durum": "hata", "mesaj": "JSON nesnesi değil."})
         except ValueError:
             g, kod, v = {}, 400, {"durum": "hata", "mesaj": "JSON okunamadı."}

@@ -215,11 +215,24 @@ def islem(g, istemci):
     return 400, {"hata": "islem"}
 
 
+def govde(istek):
+    """The request body, sent with Content-Length or chunked (as .NET's PostAsJsonAsync sends it)."""
+    if istek.headers.get("Transfer-Encoding", "").lower() != "chunked":
+        return istek.rfile.read(int(istek.headers.get("Content-Length") or 0))
+    b = b""
+    while n := int(istek.rfile.readline().split(b";")[0], 16):
+        b += istek.rfile.read(n)
+        istek.rfile.readline()
+    while istek.rfile.readline().strip():   # trailer lines up to the empty one
+        pass
+    return b
+
+
 class Istek(BaseHTTPRequestHandler):
     def do_POST(self):
         if not self.path.split("?")[0].endswith("/api.php"): return self.yanit(404, {"hata": "yol"})
         try:
-            g = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+            g = json.loads(govde(self) or b"{}")
             kod, v = islem(g, self.client_address[0]) if isinstance(g, dict) else (400, {"hata": "istek"})
         except (ValueError, TypeError):
             kod, v = 400, {"hata": "istek"}
