@@ -26,10 +26,7 @@ namespace JalteRia
             catch { return null; }
         });
 
-        public static string Surum
-        {
-            get { var v = typeof(App).Assembly.GetName().Version; return v == null ? "1.0.0" : $"{v.Major}.{v.Minor}.{v.Build}"; }
-        }
+        public static string Surum => Guncelleme.DerlemeSurumu;
 
         public App()
         {

@@ -362,7 +362,12 @@ namespace JalteRia.Core
         /// Any failure creating the update manager is treated as not installed.
         /// </summary>
         public static bool Kurulu { get { try { return Yonetici.IsInstalled; } catch { return false; } } }
-        public static string SimdikiSurum { get { try { return Yonetici.CurrentVersion?.ToString() ?? App.Surum; } catch { return App.Surum; } } }
+        public static string SimdikiSurum { get { try { return Yonetici.CurrentVersion?.ToString() ?? DerlemeSurumu; } catch { return DerlemeSurumu; } } }
+        /// <summary>Programın derleme sürümü; Core, WPF'in App türüne dokunmadan okur.</summary>
+        public static string DerlemeSurumu
+        {
+            get { var v = typeof(Guncelleme).Assembly.GetName().Version; return v == null ? "1.0.0" : $"{v.Major}.{v.Minor}.{v.Build}"; }
+        }
 
         /// <summary>Yeni sürüm varsa (sürüm no, yoksa null)</summary>
         public static async System.Threading.Tasks.Task<string> DenetleAsync()

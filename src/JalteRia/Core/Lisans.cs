@@ -21,7 +21,7 @@ public static class Lisans
     private static bool TestKopyasi => false;
 
     /// <summary>
-    /// The engine is built once, on first access through M, so Ayarlar.VeriKoku and App.Surum are
+    /// The engine is built once, on first access through M, so Ayarlar.VeriKoku and the version are
     /// read at that moment and not at type load.
     /// </summary>
     private static readonly Lazy<LisansMotoru> _motor = new(() => new LisansMotoru(new LisansAyari
@@ -31,7 +31,7 @@ public static class Lisans
         VeriKoku = Ayarlar.VeriKoku,
         KayitYolu = TestKopyasi ? null : "Software\\JalteRia",
         YerelKlasor = "JalteRia",
-        Surum = App.Surum,
+        Surum = Guncelleme.DerlemeSurumu,
         Adres = Adres,
         AcikAnahtar = AcikAnahtarPem,
         Gunluk = Gunluk.Yaz,

@@ -585,7 +585,7 @@ public sealed partial class WebSunucusu
 
     private object Durum() => new
     {
-        surum = App.Surum,
+        surum = Guncelleme.DerlemeSurumu,
         konuk = _m.KonukSayisi,
         hazir = _m.MotorHazir && _m.Motor.Calisiyor,
         biçim = _m.Motor.VideoBicimi,

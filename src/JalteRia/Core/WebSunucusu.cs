@@ -348,7 +348,7 @@ public sealed partial class WebSunucusu
         // The {{PORT}} and {{SURUM}} placeholders in the page are replaced on every request.
         string html = Encoding.UTF8.GetString(Kaynak("belge-" + dil + ".html")!)
             .Replace("{{PORT}}", StudyoPort.ToString())
-            .Replace("{{SURUM}}", App.Surum);
+            .Replace("{{SURUM}}", Guncelleme.DerlemeSurumu);
         await c.Response.WriteAsync(html);
     }
 
