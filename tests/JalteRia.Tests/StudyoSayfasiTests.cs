@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using static JalteRia.Tests.Bekleme;
 
 namespace JalteRia.Tests;
 
@@ -36,13 +37,6 @@ public class StudyoSayfasiTests
         a=sctp-port:5000
 
         """.ReplaceLineEndings("\r\n");
-
-    private static async Task Bekle(Func<bool> kosul, string ne)
-    {
-        for (var sure = Stopwatch.StartNew(); !kosul(); await Task.Delay(100))
-            if (sure.Elapsed > TimeSpan.FromSeconds(40))
-                throw new TimeoutException(ne);
-    }
 
     [Fact]
     public async Task SayfaMerhabaDerVeKonugunTeklifiniCevaplar()
