@@ -13,7 +13,7 @@ POST /basla {oturum, sesPortu, dil, ceviriler, altyaziDili}
                                   listens on 127.0.0.1:sesPortu for the engine's 16 kHz mono s16le audio
 GET  /altyazi?oturum=..&son=N     {"son", "satirlar": [{id, metin, ceviri}], "taslak": {no, metin, ceviri}|null,
                                   "sessizMs"}. Speech recognition is beyond a stand-in: each line reports what
-                                  it measured of one stretch of sound (length, level, pitch by zero crossings).
+                                  it measured of one stretch of sound (start, length, level, pitch by zero crossings).
 POST /dur {oturum}                closes the session and its audio port
 POST /sesler/hazirla              checks espeak-ng and its voices
 POST /seslendir {metin, dil, ses} espeak-ng speaks the text to a WAV: {"wav": path, "sure": seconds}
@@ -28,16 +28,17 @@ ESIK_DB = -50                  # a frame above this level counts as sound
 SESSIZ_KAPAT = 25              # 500 ms of quiet ends a stretch
 EN_UZUN = 150                  # a stretch is cut after 3 s of sound
 KALIP = {                      # a measured stretch of sound, in the languages the line is asked in
-    "tr": "Ses {s} sn, ortalama {d} dBFS, yaklaşık {h} Hz",
-    "en": "Sound {s} s, average {d} dBFS, about {h} Hz",
-    "de": "Ton {s} s, im Mittel {d} dBFS, etwa {h} Hz",
-    "ar": "صوت {s} ث، متوسط {d} dBFS، حوالي {h} Hz",
+    "tr": "{t} anında ses: {s} sn, ortalama {d} dBFS, yaklaşık {h} Hz",
+    "en": "Sound at {t}: {s} s, average {d} dBFS, about {h} Hz",
+    "de": "Ton bei {t}: {s} s, im Mittel {d} dBFS, etwa {h} Hz",
+    "ar": "صوت عند {t}: {s} ث، متوسط {d} dBFS، حوالي {h} Hz",
 }
 
 
-def metin(dil, sure, db, hz):
+def metin(dil, bas, sure, db, hz):
     s = f"{sure:.1f}"
-    return KALIP[dil].format(s=s.replace(".", ",") if dil in ("tr", "de") else s, d=round(db), h=round(hz))
+    return KALIP[dil].format(t=f"{int(bas) // 60}:{int(bas) % 60:02}", s=s.replace(".", ",") if dil in ("tr", "de") else s,
+                             d=round(db), h=round(hz))
 
 
 class Oturum:
@@ -45,7 +46,7 @@ class Oturum:
         self.dil = dil if dil in KALIP else "tr"
         self.ceviriler = [c for c in ceviriler if c in KALIP and c != self.dil]
         self.kilit = threading.Lock()
-        self.satirlar, self.no, self.parca, self.onceki = [], 0, None, 0
+        self.satirlar, self.no, self.parca, self.onceki, self.kareler = [], 0, None, 0, 0
         self.son_ses = time.monotonic()
         self.dinleyici = socket.create_server(("127.0.0.1", port))
         self.baglantilar = []
@@ -86,7 +87,7 @@ class Oturum:
             p = self.parca
             if db > ESIK_DB:
                 if p is None:
-                    p = self.parca = {"kare": 0, "ses": 0, "top": 0, "gecis": 0, "sessiz": 0}
+                    p = self.parca = {"bas": self.kareler, "kare": 0, "ses": 0, "top": 0, "gecis": 0, "sessiz": 0}
                 p["kare"] += 1 + p["sessiz"]
                 p["ses"] += 1
                 p["sessiz"] = 0
@@ -99,11 +100,13 @@ class Oturum:
                 p["sessiz"] += 1
                 if p["sessiz"] >= SESSIZ_KAPAT: self.bitir()
             self.onceki = a[-1]
+            self.kareler += 1
 
     def olcum(self, p, dil):
-        # Length of the stretch; level and zero-crossing pitch over its sounding frames only.
+        # Where the stretch starts in the received audio and how long it is; level and
+        # zero-crossing pitch over its sounding frames only.
         db = 10 * math.log10(max(p["top"], 1) / (p["ses"] * KARE) / 32768 ** 2)
-        return metin(dil, p["kare"] / 50, db, p["gecis"] / 2 / (p["ses"] / 50))
+        return metin(dil, p["bas"] / 50, p["kare"] / 50, db, p["gecis"] / 2 / (p["ses"] / 50))
 
     def satir(self, p, ad, no):
         return {ad: no, "metin": self.olcum(p, self.dil), "ceviri": {c: self.olcum(p, c) for c in self.ceviriler}}
