@@ -4,8 +4,8 @@ dubbing for CallMotoru.
 
 Started by the program: SELVABEX_KONUSMA_EXE=<repo>/stubs/konusma/konusma.py (this file is executable;
 KonusmaIstemcisi starts it as "<file> --port N", N = Ayarlar.KonusmaServisPortu).
-By hand:  python3 stubs/konusma/konusma.py [--port N] [--klasor DIR]
-          (port also from KONUSMA_PORT; 0 or none = a free port; the first stdout line is "port N")
+By hand:  python3 stubs/konusma/konusma.py [--port N]
+          (0 or none = a free port; the first stdout line is "port N"; WAV files go to <temp>/selvabex-konusma)
 Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library; /seslendir needs Debian's espeak-ng.
 
 GET  /saglik                      {"durum": "hazir", "oturum": n, "pid": ...}
@@ -229,12 +229,10 @@ def sahipsiz_kapan():
 
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
-    a.add_argument("--port", type=int, default=int(os.environ.get("KONUSMA_PORT") or 0))
-    a.add_argument("--klasor", default=os.path.join(tempfile.gettempdir(), "selvabex-konusma"), help="where WAV files go")
-    s = a.parse_args()
-    KLASOR = s.klasor
+    a.add_argument("--port", type=int, default=0)
+    KLASOR = os.path.join(tempfile.gettempdir(), "selvabex-konusma")
     os.makedirs(KLASOR, exist_ok=True)
-    sunucu = ThreadingHTTPServer(("127.0.0.1", s.port), Istek)
+    sunucu = ThreadingHTTPServer(("127.0.0.1", a.parse_args().port), Istek)
     print("port", sunucu.server_address[1], flush=True)
     threading.Thread(target=sahipsiz_kapan, daemon=True).start()
     sunucu.serve_forever()

@@ -3,7 +3,7 @@
 no trial, no valid key, nothing to release. It signs nothing and holds no key.
 
 Start:  python3 stubs/lisans/lisans.py [--port N]
-        (port also from LISANS_PORT; 0 or none = a free port; the first stdout line is "port N",
+        (0 or none = a free port; the first stdout line is "port N",
         then one line per request: "<islem> <urun> <makine> -> <durum>")
 Point the program at it:  JALTERIA_LISANS_URL=http://127.0.0.1:N/api.php
 Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library only.
@@ -77,7 +77,7 @@ def sahipsiz_kapan():
 
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
-    a.add_argument("--port", type=int, default=int(os.environ.get("LISANS_PORT") or 0))
+    a.add_argument("--port", type=int, default=0)
     sunucu = ThreadingHTTPServer(("127.0.0.1", a.parse_args().port), Istek)
     print("port", sunucu.server_address[1], flush=True)
     threading.Thread(target=sahipsiz_kapan, daemon=True).start()

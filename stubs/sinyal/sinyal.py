@@ -2,7 +2,7 @@
 """Stand-in for the jalteRia Call signalling server (the server's api.php, Core/SinyalServisi.cs).
 
 Start:  python3 stubs/sinyal/sinyal.py [--port N] [--ice URL ...]
-        (port also from SINYAL_PORT; 0 or none = a free port; the first stdout line is "port N")
+        (0 or none = a free port; the first stdout line is "port N")
 Point the program at it:  JALTERIA_SINYAL_URL=http://127.0.0.1:N/
 Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library only.
 
@@ -261,7 +261,7 @@ def sahipsiz_kapan():
 
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
-    a.add_argument("--port", type=int, default=int(os.environ.get("SINYAL_PORT") or 0))
+    a.add_argument("--port", type=int, default=0)
     a.add_argument("--ice", action="append", default=[], help="ICE server URL given to the studio (stun:/turn:)")
     s = a.parse_args()
     ICE = s.ice
