@@ -15,7 +15,7 @@ Stand-in only (for tries and tests; the real server opens rooms only through oda
   konuk-gonder {oda, konuk, tur, veri}  puts a guest message (teklif, ice, kapat ...) into the room
   konuk-al {oda, konuk, son}            what the studio sent to the guest after cursor son
 """
-import argparse, base64, hashlib, json, os, secrets, socket, sys, threading, time
+import argparse, base64, hashlib, json, os, secrets, socket, threading, time
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 
 # Public key of the licence server (Core/Lisans.cs, AcikAnahtar).
