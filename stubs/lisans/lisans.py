@@ -8,8 +8,8 @@ Start:  python3 stubs/lisans/lisans.py [--port N]
 Point the program at it:  JALTERIA_LISANS_URL=http://127.0.0.1:N/api.php
 Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 standard library only.
 
-POST (any path) with the JSON LisansMotoru.GonderAsync sends; the answer has the fields of its Yanit
-record (durum, mesaj, belirtec, tasima, makineler, imza).
+POST (any path) with the JSON LisansMotoru.GonderAsync sends; the answer carries durum and mesaj of
+its Yanit record (and an empty makineler for a refused key), never belirtec, tasima or imza.
 """
 import argparse, json, os, threading, time
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
