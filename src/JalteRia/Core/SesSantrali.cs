@@ -374,13 +374,13 @@ public sealed class SesSantrali : IDisposable
             d.Mik.Ekle(karisim, _yerelKonus[n - 1] ? 1 : 0);
             foreach (var t in konusmacilar)
                 t.Donus[n - 1].Ekle(karisim, t.Secili.ContainsKey(n) ? 1 : 0);
-            d.Akis.Writer.TryWrite(Pcm(karisim, 1));
+            d.Akis.Writer.TryWrite(Pcm(karisim));
         }
 
         foreach (var d in _dinleyiciler)
         {
             Dinlet(d, karisim);
-            d.Akis!.Writer.TryWrite(Pcm(karisim, 1));
+            d.Akis!.Writer.TryWrite(Pcm(karisim));
         }
 
         var kulaklik = _kulTampon;
@@ -405,12 +405,12 @@ public sealed class SesSantrali : IDisposable
     }
 
     /// <summary>Karışımı ses biçimine (s16le stereo) çevirir.</summary>
-    private static byte[] Pcm(ReadOnlySpan<float> karisim, float kazanc)
+    private static byte[] Pcm(ReadOnlySpan<float> karisim)
     {
         var v = new byte[karisim.Length * 2];
         var s = MemoryMarshal.Cast<byte, short>(v.AsSpan());
         for (int i = 0; i < karisim.Length; i++)
-            s[i] = (short)(Math.Clamp(karisim[i] * kazanc, -1f, 1f) * 32767);
+            s[i] = (short)(Math.Clamp(karisim[i], -1f, 1f) * 32767);
         return v;
     }
 
@@ -420,7 +420,6 @@ public sealed class SesSantrali : IDisposable
     private MMDeviceEnumerator? _sayici;
     private MMDeviceNotificationClient? _bildirim;
     private int _degisimBekliyor;
-    private bool _kapandi;
     private WasapiRecorder? _mikAygit;
     private MMDevice? _mikCihaz;
     private string? _mikKimlik;
@@ -483,7 +482,7 @@ public sealed class SesSantrali : IDisposable
     {
         lock (_aygitKilit)
         {
-            if (_kapandi) return;
+            if (_iptal.IsCancellationRequested) return;
             MikrofonKur();
             KulaklikKur();
         }
@@ -628,7 +627,6 @@ public sealed class SesSantrali : IDisposable
         _dongu?.Join(1000);
         lock (_aygitKilit)
         {
-            _kapandi = true;
             try { _bildirim?.Dispose(); _sayici?.Dispose(); } catch { }
             MikrofonKapat();
             KulaklikKapat();
