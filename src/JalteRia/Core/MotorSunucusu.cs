@@ -101,10 +101,10 @@ public sealed class MotorSunucusu : IDisposable
         catch (SocketException) { return false; }
     }
 
-    private static int BosPortBul(int tercih, int haric = 0)
+    private static int BosPortBul(int tercih)
     {
         for (var p = tercih; p < tercih + 200; p++)
-            if (p != haric && PortBos(p))
+            if (PortBos(p))
                 return p;
         throw new InvalidOperationException($"selvabex Engine için boş port yok ({tercih}-{tercih + 199}).");
     }
@@ -136,7 +136,7 @@ public sealed class MotorSunucusu : IDisposable
             throw new FileNotFoundException($"selvabex Engine bulunamadı: {exe}", exe);
 
         AmcpPort = BosPortBul(5250);
-        OscPort = BosPortBul(6250, AmcpPort);
+        OscPort = BosPortBul(6250);
         var motor = Path.Combine(VeriKlasoru, "motor");
         var sablon = Path.Combine(motor, "template");
         var gunluk = Path.Combine(motor, "log");
