@@ -74,7 +74,11 @@ public class MotorTests
             Assert.Contains(Path.Combine(bos, MotorSunucusu.ExeAdi), hata.Message);
             Assert.False(motor.Calisiyor);
         }
-        finally { Environment.SetEnvironmentVariable("SELVABEX_ENGINE_DIR", eski); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SELVABEX_ENGINE_DIR", eski);
+            Directory.Delete(bos, true);
+        }
     }
 
     [Fact]
