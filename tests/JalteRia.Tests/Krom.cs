@@ -27,6 +27,7 @@ public sealed class Krom : IAsyncDisposable
         var bilgi = new ProcessStartInfo("chromium") { RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var a in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
                      "--disable-background-networking", "--disable-component-update", "--disable-sync",
+                     "--mute-audio", "--disable-features=WebRtcHideLocalIpsWithMdns",
                      "--ignore-certificate-errors", "--user-data-dir=" + klasor, "--remote-debugging-port=" + port, "about:blank" })
             bilgi.ArgumentList.Add(a);
         var k = new Krom(Process.Start(bilgi)!, klasor);

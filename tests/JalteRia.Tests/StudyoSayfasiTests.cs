@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using static JalteRia.Tests.Bekleme;
 
 namespace JalteRia.Tests;
@@ -44,35 +43,11 @@ public class StudyoSayfasiTests
         await using var m = await MotorOrtami.BaslatAsync();
         var k = m.K(1);
         k.Baglanti = "bekliyor";   // SayfaBaglandi empties it when the page says merhaba
-        var profil = Directory.CreateTempSubdirectory("jalteria-chromium-");
-        var bilgi = new ProcessStartInfo("chromium")
-        {
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            ArgumentList =
-            {
-                "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
-                "--disable-background-networking", "--disable-component-update", "--disable-sync",
-                "--mute-audio", "--disable-features=WebRtcHideLocalIpsWithMdns",
-                "--user-data-dir=" + profil.FullName, m.Web.StudyoAdresi(1),
-            },
-        };
-        using var tarayici = Process.Start(bilgi)!;
-        tarayici.OutputDataReceived += (_, _) => { };
-        tarayici.ErrorDataReceived += (_, _) => { };
-        tarayici.BeginOutputReadLine();
-        tarayici.BeginErrorReadLine();
-        try
-        {
-            await Bekle(() => k.Baglanti == "", "merhaba");
-            // What SinyalServisi relays from the guest; the page answers and its ICE starts.
-            m.Web.StudyoyaGonder(1, new { tur = "sinyal", islem = "teklif", veri = new { sdp = Teklif, ad = "Konuk" } });
-            await Bekle(() => k.Baglanti is "connecting" or "failed", "durum");
-        }
-        finally
-        {
-            tarayici.Kill(true);
-            await tarayici.WaitForExitAsync();
-            profil.Delete(true);
-        }
+        await using var tarayici = await Krom.AcAsync(m.Web.StudyoAdresi(1));
+
+        await Bekle(() => k.Baglanti == "", "merhaba");
+        // What SinyalServisi relays from the guest; the page answers and its ICE starts.
+        m.Web.StudyoyaGonder(1, new { tur = "sinyal", islem = "teklif", veri = new { sdp = Teklif, ad = "Konuk" } });
+        await Bekle(() => k.Baglanti is "connecting" or "failed", "durum");
     }
 }
