@@ -70,7 +70,8 @@ internal sealed class SohbetPaneli : Border
     public void Yenile()
     {
         if (!Acik) return;
-        if (_k.Okunmamis > 0) _m.SohbetOkundu(_k.No);
+        // SohbetOkundu does nothing (no Bildir) while nothing is unread.
+        _m.SohbetOkundu(_k.No);
         SohbetSatiri[] liste;
         lock (_k.Sohbet) liste = _k.Sohbet.ToArray();
         // The list is capped at 200 and loses its head, so the count alone can stay the same; the
