@@ -11,9 +11,10 @@ internal sealed class VuMetre : FrameworkElement
 
     private static readonly Pen KenarKalem = Dondur(new Pen(Dondur(new SolidColorBrush(
         Color.FromRgb(0x2B, 0x2F, 0x33))), 1));
-    private static readonly Brush Yesil = Dondur(new SolidColorBrush(Color.FromRgb(0x3C, 0xCB, 0x7F)));
-    private static readonly Brush Sari = Dondur(new SolidColorBrush(Color.FromRgb(0xE8, 0xA1, 0x3A)));
-    private static readonly Brush Kirmizi = Dondur(new SolidColorBrush(Color.FromRgb(0xE0, 0x50, 0x50)));
+    // The zone colours are the theme's (App.xaml).
+    private static readonly Brush Yesil = Ui.F("Green");
+    private static readonly Brush Sari = Ui.F("Orange");
+    private static readonly Brush Kirmizi = Ui.F("Red");
 
     private static T Dondur<T>(T f) where T : Freezable { f.Freeze(); return f; }
 
