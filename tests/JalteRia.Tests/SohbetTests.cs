@@ -66,59 +66,42 @@ public class SohbetTests
     [Fact]
     public async Task BeklemeOdasiKabulVeRettiKonugaBildirir()
     {
-        using var sinyal = new SunucuTests.Taslak("sinyal");
-        var eski = Environment.GetEnvironmentVariable("JALTERIA_SINYAL_URL");
-        Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", $"http://127.0.0.1:{sinyal.Port}/");
-        try
+        using var sinyal = SunucuTests.Taslak.Sinyal();
+        var link = await sinyal.OdaAsync();
+        var ad = link.Oda;
+        await using var m = await PanelOturumu.MotorAsync(1, a =>
         {
-            // Empty secrets: DPAPI is absent here (see SunucuTests).
-            var oda = await sinyal.ApiAsync(new { islem = "oda-kur", konuk = "", studyo = "" });
-            var ad = (string)oda["oda"]!;
-            await using var m = await PanelOturumu.MotorAsync(1, a =>
-            {
-                a.BeklemeOdasi = true;
-                a.Linkler[0] = new LinkKaydi { Oda = ad, Olusturma = DateTime.UtcNow, Bitis = DateTimeOffset.FromUnixTimeSeconds((long)oda["bitis"]!).UtcDateTime };
-            });
-            using var p = await PanelOturumu.AcAsync(m);
-            await using var s = await StudyoSoketi.AcAsync(m, 1);
+            a.BeklemeOdasi = true;
+            a.Linkler[0] = link;
+        });
+        using var p = await PanelOturumu.AcAsync(m);
+        await using var s = await StudyoSoketi.AcAsync(m, 1);
 
-            long son = 0;
-            async Task<JsonNode> KonugaGelen(string tur)
-            {
-                for (var bitis = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < bitis; await Task.Delay(100))
-                {
-                    var c = await sinyal.ApiAsync(new { islem = "konuk-al", oda = ad, konuk = "", son });
-                    son = (long)c["son"]!;
-                    if (c["mesajlar"]!.AsArray().FirstOrDefault(x => (string?)x!["tur"] == tur) is { } i) return i;
-                }
-                throw new TimeoutException(tur);
-            }
-            Task Teklif(string oturum) => sinyal.ApiAsync(new { islem = "konuk-gonder", oda = ad, konuk = "", tur = "teklif",
-                veri = new { sdp = "v=0 " + oturum, ad = "Konuk", oturum } });
+        Task<JsonNode> KonugaGelen(string tur) => sinyal.KonugaGelenAsync(ad, tur);
+        Task Teklif(string oturum) => sinyal.ApiAsync(new { islem = "konuk-gonder", oda = ad, konuk = "", tur = "teklif",
+            veri = new { sdp = "v=0 " + oturum, ad = "Konuk", oturum } });
 
-            await KonugaGelen("yeniden");   // the studio's first poll
-            await Teklif("o1");
-            Assert.Equal("o1", (string?)(await KonugaGelen("bekle"))["veri"]!["oturum"]);
-            Assert.True(m.K(1).Bekliyor);
+        await KonugaGelen("yeniden");   // the studio's first poll
+        await Teklif("o1");
+        Assert.Equal("o1", (string?)(await KonugaGelen("bekle"))["veri"]!["oturum"]);
+        Assert.True(m.K(1).Bekliyor);
 
-            Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/bekleme", new { al = true })).Kod);
-            Assert.Equal("o1", (string?)(await KonugaGelen("kabul"))["veri"]!["oturum"]);
-            Assert.Equal("v=0 o1", (string?)(await s.BekleAsync(i => (string?)i["islem"] == "teklif"))["veri"]!["sdp"]);
+        Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/bekleme", new { al = true })).Kod);
+        Assert.Equal("o1", (string?)(await KonugaGelen("kabul"))["veri"]!["oturum"]);
+        Assert.Equal("v=0 o1", (string?)(await s.BekleAsync(i => (string?)i["islem"] == "teklif"))["veri"]!["sdp"]);
 
-            // Another session of the guest waits again and is turned away.
-            await Teklif("o2");
-            await KonugaGelen("bekle");
-            Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/bekleme", new { al = false })).Kod);
-            Assert.Equal("o2", (string?)(await KonugaGelen("reddedildi"))["veri"]!["oturum"]);
-            Assert.False(m.K(1).Bekliyor);
-            var yok = await p.PostAsync("konuk/1/bekleme", new { al = true });
-            Assert.Equal((HttpStatusCode.Conflict, Dil.T("bekleme_yok")), (yok.Kod, (string)yok.Govde!["hata"]!));
+        // Another session of the guest waits again and is turned away.
+        await Teklif("o2");
+        await KonugaGelen("bekle");
+        Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/bekleme", new { al = false })).Kod);
+        Assert.Equal("o2", (string?)(await KonugaGelen("reddedildi"))["veri"]!["oturum"]);
+        Assert.False(m.K(1).Bekliyor);
+        var yok = await p.PostAsync("konuk/1/bekleme", new { al = true });
+        Assert.Equal((HttpStatusCode.Conflict, Dil.T("bekleme_yok")), (yok.Kod, (string)yok.Govde!["hata"]!));
 
-            // The accepted session comes back without waiting.
-            await Teklif("o1");
-            Assert.Equal("v=0 o1", (string?)(await s.BekleAsync(i => (string?)i["islem"] == "teklif"))["veri"]!["sdp"]);
-            Assert.False(m.K(1).Bekliyor);
-        }
-        finally { Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", eski); }
+        // The accepted session comes back without waiting.
+        await Teklif("o1");
+        Assert.Equal("v=0 o1", (string?)(await s.BekleAsync(i => (string?)i["islem"] == "teklif"))["veri"]!["sdp"]);
+        Assert.False(m.K(1).Bekliyor);
     }
 }

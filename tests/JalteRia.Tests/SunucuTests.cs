@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -28,6 +27,8 @@ public sealed class SunucuTests
     public sealed class Taslak : IDisposable
     {
         private readonly Process _p;
+        private readonly Dictionary<string, long> _son = new();
+        private Action? _geri;
         public int Port { get; }
         public ConcurrentQueue<string> Satirlar { get; } = new();
 
@@ -41,6 +42,16 @@ public sealed class SunucuTests
             Port = int.Parse(ilk.Task.Wait(TimeSpan.FromSeconds(10)) ? ilk.Task.Result.Split(' ')[1] : "-1");
         }
 
+        /// <summary>stubs/sinyal; JALTERIA_SINYAL_URL points at it until Dispose.</summary>
+        public static Taslak Sinyal()
+        {
+            var t = new Taslak("sinyal");
+            var eski = Environment.GetEnvironmentVariable("JALTERIA_SINYAL_URL");
+            Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", $"http://127.0.0.1:{t.Port}/");
+            t._geri = () => Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", eski);
+            return t;
+        }
+
         public async Task<JsonNode> ApiAsync(object govde)
         {
             using var http = new HttpClient();
@@ -48,7 +59,32 @@ public sealed class SunucuTests
             return JsonNode.Parse(await r.Content.ReadAsStringAsync())!;
         }
 
-        public void Dispose() { _p.Kill(); _p.WaitForExit(); _p.Dispose(); }
+        /// <summary>A room made on the stand-in, as the program keeps its link. DPAPI is absent here:
+        /// Ayarlar.Sifrele keeps only an empty secret and Coz reads any other back as empty, so the
+        /// room has empty secrets.</summary>
+        public async Task<LinkKaydi> OdaAsync()
+        {
+            var oda = await ApiAsync(new { islem = "oda-kur", konuk = "", studyo = "" });
+            return new LinkKaydi { Oda = (string)oda["oda"]!, Olusturma = DateTime.UtcNow,
+                Bitis = DateTimeOffset.FromUnixTimeSeconds((long)oda["bitis"]!).UtcDateTime };
+        }
+
+        /// <summary>The first new message of type tur the studio sent to the room's guest (at most
+        /// 20 s); what was read once is not read again.</summary>
+        public async Task<JsonNode> KonugaGelenAsync(string oda, string tur, Func<JsonNode, bool>? kosul = null)
+        {
+            JsonNode? ileti = null;
+            await Bekle(async () =>
+            {
+                var c = await ApiAsync(new { islem = "konuk-al", oda, konuk = "", son = _son.GetValueOrDefault(oda) });
+                _son[oda] = (long)c["son"]!;
+                ileti = c["mesajlar"]!.AsArray().FirstOrDefault(x => (string?)x!["tur"] == tur && (kosul?.Invoke(x) ?? true));
+                return ileti != null;
+            }, tur, 20);
+            return ileti!;
+        }
+
+        public void Dispose() { _p.Kill(); _p.WaitForExit(); _p.Dispose(); _geri?.Invoke(); }
     }
 
     [Fact]
@@ -76,44 +112,19 @@ public sealed class SunucuTests
     [Fact]
     public async Task KonugunTeklifiStudyoyaCevabiOdayaGider()
     {
-        using var sinyal = new Taslak("sinyal");
-        var eski = Environment.GetEnvironmentVariable("JALTERIA_SINYAL_URL");
-        Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", $"http://127.0.0.1:{sinyal.Port}/");
-        try
-        {
-            // DPAPI is absent here: Ayarlar.Sifrele keeps only an empty secret and Coz reads any
-            // other back as empty, so the room is made with empty secrets.
-            var oda = await sinyal.ApiAsync(new { islem = "oda-kur", konuk = "", studyo = "" });
-            await using var m = await MotorOrtami.BaslatAsync(ayarla: a => a.Linkler[0] = new LinkKaydi
-            {
-                Oda = (string)oda["oda"]!, KonukGizli = Ayarlar.Sifrele(""), StudyoGizli = Ayarlar.Sifrele(""),
-                Olusturma = DateTime.UtcNow, Bitis = DateTimeOffset.FromUnixTimeSeconds((long)oda["bitis"]!).UtcDateTime,
-            });
-            using var soket = new ClientWebSocket();
-            await soket.ConnectAsync(new Uri(m.Web.StudyoAdresi(1).Replace("http://", "ws://")), default);
-            var konuk = new { oda = (string)oda["oda"]!, konuk = "" };
-            async Task<JsonArray> KonugaGelen() =>
-                (JsonArray)(await sinyal.ApiAsync(new { islem = "konuk-al", konuk.oda, konuk.konuk, son = 0 }))["mesajlar"]!;
-            // The studio's first poll asks the guest to reconnect; what the guest sends next is handled.
-            await Bekle(async () => (await KonugaGelen()).Any(x => (string)x!["tur"]! == "yeniden"), "yeniden");
+        using var sinyal = Taslak.Sinyal();
+        var link = await sinyal.OdaAsync();
+        await using var m = await MotorOrtami.BaslatAsync(ayarla: a => a.Linkler[0] = link);
+        await using var s = await StudyoSoketi.AcAsync(m, 1);
+        // The studio's first poll asks the guest to reconnect; what the guest sends next is handled.
+        await sinyal.KonugaGelenAsync(link.Oda, "yeniden");
 
-            await sinyal.ApiAsync(new { islem = "konuk-gonder", konuk.oda, konuk.konuk, tur = "teklif", veri = new { sdp = "v=0 konuk", ad = "Konuk", oturum = "o1" } });
-            var tampon = new byte[256 * 1024];
-            using var sure = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            JsonNode? ileti = null;
-            do
-            {
-                var r = await soket.ReceiveAsync(tampon, sure.Token);
-                if (r.MessageType == WebSocketMessageType.Text) ileti = JsonNode.Parse(tampon.AsSpan(0, r.Count));
-            } while ((string?)ileti?["islem"] != "teklif");
-            Assert.Equal("v=0 konuk", (string)ileti!["veri"]!["sdp"]!);
-            Assert.Equal("Konuk", m.K(1).Ad);
+        await sinyal.ApiAsync(new { islem = "konuk-gonder", oda = link.Oda, konuk = "", tur = "teklif", veri = new { sdp = "v=0 konuk", ad = "Konuk", oturum = "o1" } });
+        Assert.Equal("v=0 konuk", (string?)(await s.BekleAsync(i => (string?)i["islem"] == "teklif"))["veri"]!["sdp"]);
+        Assert.Equal("Konuk", m.K(1).Ad);
 
-            await soket.SendAsync(Encoding.UTF8.GetBytes("""{"t":"sinyal","tur":"cevap","veri":{"sdp":"v=0 studyo"}}"""),
-                WebSocketMessageType.Text, true, default);
-            await Bekle(async () => (await KonugaGelen()).Any(x => (string)x!["tur"]! == "cevap" && (string)x["veri"]!["sdp"]! == "v=0 studyo"), "cevap");
-        }
-        finally { Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", eski); }
+        await s.GonderAsync(new { t = "sinyal", tur = "cevap", veri = new { sdp = "v=0 studyo" } });
+        await sinyal.KonugaGelenAsync(link.Oda, "cevap", x => (string?)x["veri"]!["sdp"] == "v=0 studyo");
     }
 
     /// <summary>The program starts stubs/konusma through SELVABEX_KONUSMA_EXE; the engine stand-in

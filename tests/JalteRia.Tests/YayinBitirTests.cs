@@ -28,24 +28,18 @@ public class YayinBitirTests
     [Fact]
     public async Task YayinBitinceKonuklarInerEskiOdalarKapanir()
     {
-        using var sinyal = new SunucuTests.Taslak("sinyal");
-        var eski = Environment.GetEnvironmentVariable("JALTERIA_SINYAL_URL");
-        Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", $"http://127.0.0.1:{sinyal.Port}/");
-        try
-        {
-            var odalar = new List<string>();
-            for (var i = 0; i < 2; i++)
-                odalar.Add((string)(await sinyal.ApiAsync(new { islem = "oda-kur", konuk = "", studyo = "" }))["oda"]!);
-            await using var m = await PanelOturumu.MotorAsync(2, Linkler(odalar));
+        using var sinyal = SunucuTests.Taslak.Sinyal();
+        var odalar = new List<string>();
+        for (var i = 0; i < 2; i++)
+            odalar.Add((await sinyal.OdaAsync()).Oda);
+        await using var m = await PanelOturumu.MotorAsync(2, Linkler(odalar));
 
-            // Without a licence no new room opens; that first refusal is the answer.
-            var (kod, hata) = await BitirAsync(m);
-            Assert.Equal((HttpStatusCode.Conflict, Dil.T("link_yetki_yok")), (kod, hata));
-            await Bekle(() => m.Sinyal.BekleyenKapatma == 0, "kapatma", 10);
-            foreach (var oda in odalar)
-                Assert.True((bool?)(await sinyal.ApiAsync(new { islem = "konuk-al", oda, konuk = "", son = 0 }))["kapali"]);
-        }
-        finally { Environment.SetEnvironmentVariable("JALTERIA_SINYAL_URL", eski); }
+        // Without a licence no new room opens; that first refusal is the answer.
+        var (kod, hata) = await BitirAsync(m);
+        Assert.Equal((HttpStatusCode.Conflict, Dil.T("link_yetki_yok")), (kod, hata));
+        await Bekle(() => m.Sinyal.BekleyenKapatma == 0, "kapatma", 10);
+        foreach (var oda in odalar)
+            Assert.True((bool?)(await sinyal.ApiAsync(new { islem = "konuk-al", oda, konuk = "", son = 0 }))["kapali"]);
     }
 
     [Fact]
