@@ -116,6 +116,10 @@ public sealed class StudyoSoketi : IAsyncDisposable
         throw new InvalidOperationException("Studyo soketi kapandı");
     }
 
+    /// <summary>Sayfanın kontrol kanalına giden, türü t olan ilk ileti (kontrol zarfının içi).</summary>
+    public async Task<JsonNode> KontrolAsync(string t) =>
+        (await BekleAsync(i => (string?)i["t"] == "kontrol" && (string?)i["m"]!["t"] == t))["m"]!;
+
     public Task GonderAsync(object ileti) =>
         _ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(ileti), WebSocketMessageType.Text, true, default);
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 using JalteRia.Core;
 using static JalteRia.Tests.Bekleme;
 
@@ -9,8 +8,6 @@ namespace JalteRia.Tests;
 /// sayfasına giden iletiler ve motorun karıştırıcı komutları.</summary>
 public class GorunumTests
 {
-    private static bool Kontrol(JsonNode i, string t) => (string?)i["t"] == "kontrol" && (string?)i["m"]!["t"] == t;
-
     private static async Task<string?> Dolgu(CallMotoru m) =>
         (string?)(await m.InfoAsync(MotorSunucusu.Kaynak(1))).Descendants("layer_10").SingleOrDefault()?.Element("fill");
 
@@ -25,7 +22,7 @@ public class GorunumTests
         Assert.Equal(("Ayşe Yılmaz", "doldur", true), (m.K(1).Ayar.Etiket, m.K(1).Ayar.Uyum, m.K(1).Yayinda));
         Assert.Equal("Ayşe Yılmaz", (string?)(await s.BekleAsync(i => (string?)i["t"] == "kopma" && (string?)i["isim"] != ""))["isim"]);
         await s.BekleAsync(i => (string?)i["t"] == "uyum" && (string?)i["deger"] == "doldur");
-        Assert.True((bool)(await s.BekleAsync(i => Kontrol(i, "durum")))["m"]!["yayinda"]!);
+        Assert.True((bool)(await s.KontrolAsync("durum"))["yayinda"]!);
 
         // Framing: the source layer is scaled by the zoom and moved by the offsets.
         Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/kadraj", new { yakinlik = 2, x = 0.5, y = -0.5 })).Kod);
@@ -35,7 +32,7 @@ public class GorunumTests
         await Bekle(async () => await Dolgu(m) == "0 0 1 1 0 linear", "kart", 10);
 
         Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/sinir", new { enYuk = 720, enKbps = 50 })).Kod);
-        var sinir = (await s.BekleAsync(i => Kontrol(i, "sinir")))["m"]!;
+        var sinir = await s.KontrolAsync("sinir");
         Assert.Equal((720, 100, 250), ((int)sinir["enYuk"]!, (int)sinir["enKbps"]!, (int)sinir["zayifKbps"]!));
         Assert.Equal((720, 100), (m.K(1).Ayar.EnYuk, m.K(1).Ayar.EnKbps));
     }

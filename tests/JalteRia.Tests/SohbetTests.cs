@@ -9,8 +9,6 @@ namespace JalteRia.Tests;
 /// API'si ve (bekleme için) sinyal sunucusu yerine stubs/sinyal.</summary>
 public class SohbetTests
 {
-    private static bool Kontrol(JsonNode i, string t) => (string?)i["t"] == "kontrol" && (string?)i["m"]!["t"] == t;
-
     [Fact]
     public async Task KonukMesajiSohbeteDuserPanelMesajiVeKomutSayfayaGider()
     {
@@ -27,7 +25,7 @@ public class SohbetTests
 
         // The studio's answer goes to the page and counts as read.
         Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/mesaj", new { metin = "Evet, net." })).Kod);
-        Assert.Equal("Evet, net.", (string?)(await s.BekleAsync(i => Kontrol(i, "mesaj")))["m"]!["metin"]);
+        Assert.Equal("Evet, net.", (string?)(await s.KontrolAsync("mesaj"))["metin"]);
         Assert.Equal(0, k.Okunmamis);
         lock (k.Sohbet) Assert.Equal([(false, "Ses geliyor mu?"), (true, "Evet, net.")], k.Sohbet.Select(x => (x.Studyo, x.Metin)));
 
@@ -38,7 +36,7 @@ public class SohbetTests
         await s.GonderAsync(new { t = "konuk", veri = new { t = "aygitlar", kamVar = true, fener = true } });
         await Bekle(() => k.Bagli && k.Yonetilebilir, "aygıtlar", 10);
         Assert.Equal(HttpStatusCode.OK, (await p.PostAsync("konuk/1/komut", new { ad = "fener", deger = true })).Kod);
-        var komut = (await s.BekleAsync(i => Kontrol(i, "komut")))["m"]!;
+        var komut = await s.KontrolAsync("komut");
         Assert.Equal(("fener", true), ((string)komut["ad"]!, (bool)komut["deger"]!));
     }
 
