@@ -40,7 +40,7 @@ public class GorunumTests
     [Fact]
     public async Task KadrajSinirEtiketVeUyumKurallari()
     {
-        await using var m = new CallMotoru(new Ayarlar { WebAcik = false, Konuklar = { new KonukAyari() } }, 1);
+        await using var m = MotorOrtami.Olustur();
         var a = m.K(1).Ayar;
 
         m.KadrajAta(1, 9, 3, -3);

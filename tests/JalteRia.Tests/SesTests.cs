@@ -21,14 +21,6 @@ public class SesTests
     private static double Tepe(byte[] p) => Ornek(p).Select(x => Math.Abs(x / 32768.0)).DefaultIfEmpty().Max();
     private static double Ortalama(byte[] p) => Ornek(p).Select(x => x / 32768.0).DefaultIfEmpty().Average();
 
-    /// <summary>İki konuklu, başlatılmamış bir CallMotoru (varsayılan ayarlar, KismaDb -18).</summary>
-    private static CallMotoru Motor()
-    {
-        var a = new Ayarlar { WebAcik = false };
-        while (a.Konuklar.Count < Ayarlar.EnCokKonuk) a.Konuklar.Add(new KonukAyari());
-        return new CallMotoru(a, 2);
-    }
-
     /// <summary>Akıştan koşulu sağlayan bir paket gelene kadar okur (en çok 10 sn).</summary>
     private static async Task<bool> BekleAsync(ChannelReader<byte[]> akis, Func<byte[], bool> kosul)
     {
@@ -88,7 +80,7 @@ public class SesTests
     [Fact]
     public async Task KonusmaDurumuKonusuIzler()
     {
-        await using var m = Motor();
+        await using var m = MotorOrtami.Olustur(2);
         int bildirim = 0;
         m.Degisti += () => bildirim++;
 
@@ -110,7 +102,7 @@ public class SesTests
     [Fact]
     public async Task DonusCiftiVeDigerKonuklarDonusuSecer()
     {
-        await using var m = Motor();
+        await using var m = MotorOrtami.Olustur(2);
         m.Ses.Baslat();
         using var dur = new CancellationTokenSource();
         // Programme pair 1 at 0.1, pair 2 at 0.2; guest 1 at 0.3 (never in its own return), guest 2 at 0.4.
@@ -132,7 +124,7 @@ public class SesTests
         Assert.True(await Donus(0.6));
         m.DonusAyarla(1, cift: 1);
         Assert.True(await Donus(0.5));
-        // While the operator talks to the guest the return is ducked by KismaDb.
+        // While the operator talks to the guest the return is ducked by KismaDb (-18 by default).
         m.Ses.Konus(1, true);
         Assert.True(await Donus(0.5 * CallMotoru.Genlik(-18)));
 

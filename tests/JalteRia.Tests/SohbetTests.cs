@@ -43,7 +43,7 @@ public class SohbetTests
     [Fact]
     public async Task MesajVeKomutKurallari()
     {
-        await using var m = new CallMotoru(new Ayarlar { WebAcik = false, Konuklar = { new KonukAyari() } }, 1);
+        await using var m = MotorOrtami.Olustur();
         var k = m.K(1);
         k.Baglanti = "connected";
         k.Yonetilebilir = true;
