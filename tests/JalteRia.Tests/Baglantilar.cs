@@ -42,10 +42,14 @@ public sealed class PanelOturumu : IDisposable
     public static Task<CallMotoru> MotorAsync(int konukSayisi = 1, Action<Ayarlar>? ayarla = null) =>
         MotorOrtami.BaslatAsync(konukSayisi, a => { a.WebAcik = true; a.WebParolaAta(Parola); ayarla?.Invoke(a); });
 
+    /// <summary>Panelin API'sine (kendinden imzalı sertifikayla) giden, henüz girmemiş bir istemci.</summary>
+    public static HttpClient Istemci(CallMotoru m, CookieContainer? cerezler = null) =>
+        new(new HttpClientHandler { CookieContainer = cerezler ?? new(), ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+            { BaseAddress = new Uri($"https://127.0.0.1:{m.Web.PanelPort}/api/"), Timeout = TimeSpan.FromSeconds(30) };
+
     public static async Task<PanelOturumu> AcAsync(CallMotoru m)
     {
-        var h = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
-            { BaseAddress = new Uri($"https://127.0.0.1:{m.Web.PanelPort}/api/"), Timeout = TimeSpan.FromSeconds(30) };
+        var h = Istemci(m);
         using var r = await h.PostAsync("oturum", Govde(new { parola = Parola }));
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         return new PanelOturumu(h);

@@ -8,14 +8,9 @@ using JalteRia.Core;
 namespace JalteRia.Tests;
 
 /// <summary>Panel girişi ve oturumları (/api/oturum): parola, adres kilidi, beni hatırla,
-/// Origin denetimi. Yetki gerektiren yol olarak /api/gorusmeler kullanılır (/api/durum App.Surum'u,
-/// yani WPF'i yükler; burada yok).</summary>
+/// Origin denetimi. Yetki gerektiren yol olarak /api/gorusmeler kullanılır.</summary>
 public class OturumTests
 {
-    private static HttpClient Istemci(CallMotoru m, CookieContainer cerezler) =>
-        new(new HttpClientHandler { CookieContainer = cerezler, ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
-            { BaseAddress = new Uri($"https://127.0.0.1:{m.Web.PanelPort}/api/"), Timeout = TimeSpan.FromSeconds(30) };
-
     private static async Task<HttpStatusCode> Giris(HttpClient h, string parola, bool hatirla = false)
     {
         using var r = await h.PostAsJsonAsync("oturum", new { parola, hatirla });
@@ -29,8 +24,8 @@ public class OturumTests
         var m = await PanelOturumu.MotorAsync();
         try
         {
-            using var h = Istemci(m, hatirlanan);
-            using var k = Istemci(m, kisa);
+            using var h = PanelOturumu.Istemci(m, hatirlanan);
+            using var k = PanelOturumu.Istemci(m, kisa);
             using var yetkisiz = await h.GetAsync("gorusmeler");
             Assert.Equal(HttpStatusCode.Unauthorized, yetkisiz.StatusCode);
             Assert.Equal("yetki", (string?)JsonNode.Parse(await yetkisiz.Content.ReadAsStringAsync())!["hata"]);
@@ -54,8 +49,8 @@ public class OturumTests
             a.WebParolaOzet = kayit.WebParolaOzet;
             a.WebOturumlar = kayit.WebOturumlar;
         });
-        using var h2 = Istemci(m2, hatirlanan);
-        using var k2 = Istemci(m2, kisa);
+        using var h2 = PanelOturumu.Istemci(m2, hatirlanan);
+        using var k2 = PanelOturumu.Istemci(m2, kisa);
         Assert.Equal(HttpStatusCode.OK, (await h2.GetAsync("oturum")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await k2.GetAsync("oturum")).StatusCode);
 
@@ -69,7 +64,7 @@ public class OturumTests
     public async Task YabanciKaynakReddedilirSekizHatadaAdresKilitlenir()
     {
         await using var m = await PanelOturumu.MotorAsync();
-        using var h = Istemci(m, new());
+        using var h = PanelOturumu.Istemci(m);
 
         using var istek = new HttpRequestMessage(HttpMethod.Post, "oturum") { Content = JsonContent.Create(new { parola = PanelOturumu.Parola }) };
         istek.Headers.Add("Origin", "https://kotu.example");

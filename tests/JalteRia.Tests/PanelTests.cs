@@ -7,33 +7,26 @@ namespace JalteRia.Tests;
 /// <summary>Web paneli (web/panel.html, panel.js, ses.js, ikon.png) ve API belgesi (web/belge-*.html).</summary>
 public class PanelTests
 {
-    /// <summary>App.Surum's value, read without loading the WPF App type (no WPF runtime here).</summary>
-    private static readonly string Surum = typeof(WebSunucusu).Assembly.GetName().Version is { } v ? $"{v.Major}.{v.Minor}.{v.Build}" : "1.0.0";
-
-    private static Task<CallMotoru> PanelleAsync(string? parola = null) =>
-        MotorOrtami.BaslatAsync(1, a => { a.WebAcik = true; if (parola != null) a.WebParolaAta(parola); });
-
     [Fact]
     public async Task PanelDosyalariTurleriyleSunulur()
     {
-        await using var m = await PanelleAsync();
-        using var h = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        var kok = $"https://127.0.0.1:{m.Web.PanelPort}";
+        await using var m = await PanelOturumu.MotorAsync();
+        using var h = PanelOturumu.Istemci(m);
         foreach (var (yol, tur) in new[] { ("/", "text/html"), ("/panel.js", "text/javascript"), ("/ses.js", "text/javascript"),
                      ("/ikon.png", "image/png"), ("/favicon.ico", "image/png") })
         {
-            using var r = await h.GetAsync(kok + yol);
+            using var r = await h.GetAsync(yol);
             Assert.True(r.StatusCode == HttpStatusCode.OK, yol);
             Assert.Equal(tur, r.Content.Headers.ContentType?.MediaType);
         }
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await h.GetByteArrayAsync(kok + "/ikon.png"))[..4]);
-        Assert.Equal(HttpStatusCode.NotFound, (await h.GetAsync(kok + "/yok.js")).StatusCode);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await h.GetByteArrayAsync("/ikon.png"))[..4]);
+        Assert.Equal(HttpStatusCode.NotFound, (await h.GetAsync("/yok.js")).StatusCode);
     }
 
     [Fact]
     public async Task PanelParolaylaGirerDurumuGosterirVeDugmeYolunaUlasir()
     {
-        await using var m = await PanelleAsync("panel-parolasi-1");
+        await using var m = await PanelOturumu.MotorAsync();
         await using var k = await Krom.AcAsync($"https://127.0.0.1:{m.Web.PanelPort}/");
 
         // Without a session the page shows the login, in the texts of /api/dil.
@@ -41,11 +34,11 @@ public class PanelTests
         var dil = (await k.DegerAsync("document.documentElement.lang"))!;
         Assert.Equal(Dil.Sozluk(dil)["p_giris"], await k.DegerAsync("$('#girisDugme').textContent"));
 
-        await k.DegerAsync("$('#parola').value = 'panel-parolasi-1'; $('#girisForm').requestSubmit(); ''");
+        await k.DegerAsync("$('#parola').value = '" + PanelOturumu.Parola + "'; $('#girisForm').requestSubmit(); ''");
         // The state arrives over /api/ws: the guest's card and the program's version.
         var ad = await k.BekleAsync("!$('#ana').hidden && $('.kart [data-f=ad]').textContent");
         Assert.Equal("1 · " + string.Format(Dil.Sozluk(dil)["konuk_no"], 1), ad);
-        Assert.EndsWith(" · " + Surum, await k.DegerAsync("$('#lisansYazi').textContent"));
+        Assert.EndsWith(" · " + Guncelleme.DerlemeSurumu, await k.DegerAsync("$('#lisansYazi').textContent"));
 
         // Controls reach their routes (POST /api/konuk/1/ayar) and the new state comes back.
         await k.DegerAsync("$('.kart [data-a=yayinda]').click(); ''");
@@ -74,7 +67,7 @@ public class PanelTests
             // An unknown language gives the active one.
             Assert.Contains($"<html lang=\"{(d == "xx" ? Dil.Aktif : d)}\">", html);
             Assert.Contains(adres, html);
-            Assert.Contains(Surum, html);
+            Assert.Contains(Guncelleme.DerlemeSurumu, html);
             Assert.DoesNotContain("{{", html);
         }
     }
