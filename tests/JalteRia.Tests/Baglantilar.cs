@@ -22,6 +22,19 @@ public static class Bekleme
 
     public static Task Bekle(Func<bool> kosul, string ne, int sn = 40) => Bekle(() => Task.FromResult(kosul()), ne, sn);
 
+    /// <summary>Akıştan koşulu sağlayan ilk öğe (en çok sn saniye); öncekiler atlanır.</summary>
+    public static async Task<T> IlkAsync<T>(this ChannelReader<T> akis, Func<T, bool> kosul, string ne, int sn = 10)
+    {
+        using var sure = new CancellationTokenSource(TimeSpan.FromSeconds(sn));
+        try
+        {
+            await foreach (var x in akis.ReadAllAsync(sure.Token))
+                if (kosul(x)) return x;
+        }
+        catch (OperationCanceledException) { }
+        throw new TimeoutException(ne);
+    }
+
     public static async Task<XElement> InfoAsync(this CallMotoru m, int kanal)
     {
         var cevap = await m.Amcp!.GonderAsync($"INFO {kanal}", 8000);
@@ -112,13 +125,7 @@ public sealed class StudyoSoketi : IAsyncDisposable
     }
 
     /// <summary>Koşulu sağlayan ilk iletiyi bekler (en çok 10 sn); öncekiler atlanır.</summary>
-    public async Task<JsonNode> BekleAsync(Func<JsonNode, bool> kosul)
-    {
-        using var sure = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        await foreach (var i in _gelen.Reader.ReadAllAsync(sure.Token))
-            if (kosul(i)) return i;
-        throw new InvalidOperationException("Studyo soketi kapandı");
-    }
+    public Task<JsonNode> BekleAsync(Func<JsonNode, bool> kosul) => _gelen.Reader.IlkAsync(kosul, "Studyo soketi");
 
     /// <summary>Sayfanın kontrol kanalına giden, türü t olan ilk ileti (kontrol zarfının içi).</summary>
     public async Task<JsonNode> KontrolAsync(string t) =>

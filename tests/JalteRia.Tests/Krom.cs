@@ -38,11 +38,9 @@ public sealed class Krom : IAsyncDisposable
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-            var son = DateTime.UtcNow.AddSeconds(30);
             string? soket = null;
-            while (soket == null)
+            await Bekleme.Bekle(async () =>
             {
-                if (DateTime.UtcNow > son) throw new TimeoutException("chromium DevTools");
                 try
                 {
                     using var j = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/json/list"));
@@ -50,8 +48,8 @@ public sealed class Krom : IAsyncDisposable
                         .Select(t => t.GetProperty("webSocketDebuggerUrl").GetString()).FirstOrDefault();
                 }
                 catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
-                if (soket == null) await Task.Delay(200);
-            }
+                return soket != null;
+            }, "chromium DevTools", 30);
             using var zaman = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await k._ws.ConnectAsync(new Uri(soket), zaman.Token);
             await k.GonderAsync("Page.navigate", new { url = adres });

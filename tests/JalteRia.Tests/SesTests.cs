@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Threading.Channels;
 using JalteRia.Core;
 
 namespace JalteRia.Tests;
@@ -20,19 +19,6 @@ public class SesTests
     private static short[] Ornek(byte[] p) => MemoryMarshal.Cast<byte, short>(p.AsSpan()).ToArray();
     private static double Tepe(byte[] p) => Ornek(p).Select(x => Math.Abs(x / 32768.0)).DefaultIfEmpty().Max();
     private static double Ortalama(byte[] p) => Ornek(p).Select(x => x / 32768.0).DefaultIfEmpty().Average();
-
-    /// <summary>Akıştan koşulu sağlayan bir paket gelene kadar okur (en çok 10 sn).</summary>
-    private static async Task<bool> BekleAsync(ChannelReader<byte[]> akis, Func<byte[], bool> kosul)
-    {
-        using var sure = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        try
-        {
-            await foreach (var p in akis.ReadAllAsync(sure.Token))
-                if (kosul(p)) return true;
-        }
-        catch (OperationCanceledException) { }
-        return false;
-    }
 
     /// <summary>Bir bloğu gerçek zamanda (20 ms'de bir, 40 ms önde) yazar.</summary>
     private static async Task BesleAsync(Action<byte[]> yaz, byte[] blok, CancellationToken ct)
@@ -63,7 +49,7 @@ public class SesTests
 
         // The stand-in's tone reaches the meters and a panel listening to the programme.
         m.Ses.ProgramDinle(dinleyici, true);
-        Assert.True(await BekleAsync(akis, p => Tepe(p) > 0.05));
+        await akis.IlkAsync(p => Tepe(p) > 0.05, "program");
         Assert.True(m.Ses.ProgramTepe[0] > 0.05 && m.Ses.KonukTepe[0, 0] > 0.05 && m.Ses.KonukTepe[1, 1] > 0.05);
 
         // With no programme pair in guest 1's return, what it holds is the talking panel.
@@ -71,7 +57,7 @@ public class SesTests
         m.Ses.Konus(konusmaci, 1, true);
         using var dur = new CancellationTokenSource();
         var besle = BesleAsync(b => SesSantrali.WebMikrofon(konusmaci, b), Blok(960, 0.5, 0.5), dur.Token);
-        Assert.True(await BekleAsync(m.Ses.DonusAkisi(1), p => Math.Abs(Ortalama(p) - 0.5) < 0.01));
+        await m.Ses.DonusAkisi(1).IlkAsync(p => Math.Abs(Ortalama(p) - 0.5) < 0.01, "konuşan");
         dur.Cancel();
         await besle;
         m.Ses.WebAyir(konusmaci, dinleyici);
@@ -115,18 +101,18 @@ public class SesTests
             PortaBesleAsync(m.Ses.KonukPort(1), Blok(960, 0.3, 0.3), dur.Token),
             PortaBesleAsync(m.Ses.KonukPort(2), Blok(960, 0.4, 0.4), dur.Token),
         };
-        Task<bool> Donus(double beklenen) =>
-            BekleAsync(m.Ses.DonusAkisi(1), p => Math.Abs(Ortalama(p) - beklenen) < 0.005);
+        Task Donus(double beklenen) =>
+            m.Ses.DonusAkisi(1).IlkAsync(p => Math.Abs(Ortalama(p) - beklenen) < 0.005, "dönüş " + beklenen);
 
         m.DonusAyarla(1, cift: 2, duzeyDb: 0, digerKonuklar: false);
-        Assert.True(await Donus(0.2));
+        await Donus(0.2);
         m.DonusAyarla(1, digerKonuklar: true);
-        Assert.True(await Donus(0.6));
+        await Donus(0.6);
         m.DonusAyarla(1, cift: 1);
-        Assert.True(await Donus(0.5));
+        await Donus(0.5);
         // While the operator talks to the guest the return is ducked by KismaDb (-18 by default).
         m.Ses.Konus(1, true);
-        Assert.True(await Donus(0.5 * CallMotoru.Genlik(-18)));
+        await Donus(0.5 * CallMotoru.Genlik(-18));
 
         dur.Cancel();
         await Task.WhenAll(besleyenler).ContinueWith(_ => { });

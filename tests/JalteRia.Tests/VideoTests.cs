@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using JalteRia.Core;
+using static JalteRia.Tests.Bekleme;
 
 namespace JalteRia.Tests;
 
@@ -36,7 +37,7 @@ public class VideoTests
         await Task.Delay(500);
         Assert.Single(await Akislar(m));
         ayril2();
-        while ((await Akislar(m)).Length > 0) await Task.Delay(100, zaman.Token);
+        await Bekle(async () => (await Akislar(m)).Length == 0, "STREAM kalkmadı", 20);
     }
 
     [Fact]
