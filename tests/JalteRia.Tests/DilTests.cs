@@ -11,8 +11,7 @@ namespace JalteRia.Tests;
 /// </summary>
 public class DilTests
 {
-    static readonly string Kok = Bul(AppContext.BaseDirectory);
-    static string Bul(string d) => File.Exists(Path.Combine(d, "src/JalteRia/JalteRia.csproj")) ? Path.Combine(d, "src/JalteRia") : Bul(Path.GetDirectoryName(d)!);
+    static readonly string Kok = Path.Combine(MotorOrtami.Kok, "src", "JalteRia");
 
     // Strings and comments of C# and JavaScript; comments are blanked before calls are read.
     const string Desen = @"@""(?:[^""]|"""")*""|\$?""(?:[^""\\\n]|\\.)*""|'(?:[^'\\\n]|\\.)*'|`(?:[^`\\]|\\.)*`|//[^\n]*|/\*[\s\S]*?\*/|<!--[\s\S]*?-->";
