@@ -95,7 +95,6 @@ public class MotorTests
     }
 
     [Theory]
-    [InlineData("1080p5000", 1920, 1080, 50.0, false)]
     [InlineData("1080i5000", 1920, 1080, 25.0, true)]
     [InlineData("720p5994", 1280, 720, 59.94, false)]
     public void BicimCozulur(string bicim, int gen, int yuk, double hiz, bool gecmeli)

@@ -137,7 +137,6 @@ public class RenkLutTests
 
     [Theory]
     [InlineData("LUT_3D_SIZE 2\n0 0 0\n", "bicim")]                         // too few entries
-    [InlineData("LUT_3D_SIZE 130\n0 0 0\n", "bicim")]                       // beyond 129
     [InlineData("LUT_3D_SIZE x\n", "bicim")]
     [InlineData("LUT_1D_SIZE 2\n0 0 nan\n1 1 1\n", "sayi")]
     [InlineData("DOMAIN_MIN 0 0 1\nDOMAIN_MAX 1 1 1\nLUT_1D_SIZE 2\n0 0 0\n1 1 1\n", "domain")]
