@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using JalteRia.Core;
+using JalteRia.Core.Renk;
 
 namespace JalteRia.Tests;
 
@@ -47,6 +48,17 @@ public class PanelTests
         await k.DegerAsync("(e => { e.value = 'Ayşe'; e.dispatchEvent(new Event('change', { bubbles: true })); })($('.kart [data-f=etiket]')); ''");
         await k.BekleAsync("$('.kart [data-f=ad]').textContent.includes('Ayşe')");
         Assert.Equal("Ayşe", m.K(1).Ayar.Etiket);
+
+        // A .cube file chosen in the LUT input is added under its name (POST /api/lut with veri).
+        var kup = Path.Combine(Path.GetTempPath(), "Panel LUT.cube");
+        File.WriteAllText(kup, "LUT_3D_SIZE 2\n0 0 0\n1 0 0\n0 1 0\n1 1 0\n0 0 1\n1 0 1\n0 1 1\n1 1 1\n");
+        try
+        {
+            var girdi = (await k.GonderAsync("Runtime.evaluate", new { expression = "$('#lutDosya')" })).GetProperty("result").GetProperty("objectId").GetString();
+            await k.GonderAsync("DOM.setFileInputFiles", new { files = new[] { kup }, objectId = girdi });
+            await Bekleme.Bekle(() => LutKitapligi.Var("Panel LUT"), "LUT from the panel's file input", 20);
+        }
+        finally { File.Delete(kup); LutKitapligi.Sil("Panel LUT"); }
 
         // Logging out (DELETE /api/oturum) returns to the login.
         await k.DegerAsync("$('#cikisYap').click(); ''");

@@ -542,7 +542,7 @@ const degisimler = {
     lutYukle: async e => {
         const d = e.files[0];
         e.value = '';
-        if (d && await api('lut', { ad: d.name.replace(/\.[^.]*$/, ''), veri: await okuDosya(d) })) bildir(T('lut_eklendi', 1), false);
+        if (d && await api('lut', { ad: d.name, veri: await okuDosya(d) })) bildir(T('lut_eklendi', 1), false);
     },
     gorusmeAyar: () => api('gorusmeler/ayar', { acik: $('#gkAcik').checked, gun: +$('#gkGun').value }),
     beklemeOdasi: e => api('bekleme', { acik: e.checked }),
