@@ -124,6 +124,8 @@ class Oturum:
                     "sessizMs": int((time.monotonic() - self.son_ses) * 1000)}
 
     def kapat(self):
+        try: self.dinleyici.shutdown(socket.SHUT_RDWR)   # wakes accept(); close alone leaves it listening
+        except OSError: pass
         self.dinleyici.close()
         for b in self.baglantilar:
             try: b.shutdown(socket.SHUT_RDWR)

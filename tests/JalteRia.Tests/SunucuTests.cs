@@ -173,6 +173,12 @@ public sealed class SunucuTests
         Assert.Equal("ADD", basilan[0].Item1);
         Assert.All(basilan, b => Assert.Matches(Olcum, b.Item2));
         Assert.Matches(Olcum, m.AltyaziDurumu(1).Metin);
+
+        // Off and on again: the guest's audio port is free for a new session, whose lines reach the template again.
+        Assert.Null(await m.AltyaziAyarlaAsync(1, acik: false));
+        int once = Basilan().Count;
+        Assert.Null(await m.AltyaziAyarlaAsync(1, acik: true));
+        await Bekle(() => Basilan().Skip(once).Any(b => b.Item1 == "UPDATE"), "CG UPDATE of the second session");
     });
 
     [Fact]
