@@ -51,7 +51,7 @@ public class PanelTests
 
         // A .cube file chosen in the LUT input is added under its name (POST /api/lut with veri).
         var kup = Path.Combine(Path.GetTempPath(), "Panel LUT.cube");
-        File.WriteAllText(kup, "LUT_3D_SIZE 2\n0 0 0\n1 0 0\n0 1 0\n1 1 0\n0 0 1\n1 0 1\n0 1 1\n1 1 1\n");
+        File.WriteAllText(kup, RenkLutTests.Kup);
         try
         {
             var girdi = (await k.GonderAsync("Runtime.evaluate", new { expression = "$('#lutDosya')" })).GetProperty("result").GetProperty("objectId").GetString();

@@ -11,7 +11,7 @@ namespace JalteRia.Tests;
 public class RenkLutTests
 {
     /// <summary>Renkleri ters çeviren 2'lik küp (kırmızı en hızlı).</summary>
-    private const string Kup = "LUT_3D_SIZE 2\n1 1 1\n0 1 1\n1 0 1\n0 0 1\n1 1 0\n0 1 0\n1 0 0\n0 0 0\n";
+    internal const string Kup = "LUT_3D_SIZE 2\n1 1 1\n0 1 1\n1 0 1\n0 0 1\n1 1 0\n0 1 0\n1 0 0\n0 0 0\n";
     private const string Ters = "TITLE \"Ters\"\n" + Kup;
 
     /// <summary>Kitaplıkta kullanıcı tablosu bırakmaz (veri klasörü süreç boyunca ortak).</summary>
