@@ -19,7 +19,8 @@ POST /sesler/hazirla              checks espeak-ng and its voices
 POST /seslendir {metin, dil, ses} espeak-ng speaks the text to a WAV: {"wav": path, "sure": seconds}
 """
 import argparse, array, json, math, os, shutil, socket, subprocess, sys, tempfile, threading, time, wave
-from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))   # stubs/ortak.py
+from ortak import JsonIstek, calistir, govde
 from urllib.parse import urlparse, parse_qs
 
 ORNEK = 16000                  # samples per second of the engine's audio
@@ -153,20 +154,7 @@ def seslendir(g):
         return 200, {"wav": yol, "sure": round(w.getnframes() / w.getframerate(), 3)}
 
 
-def govde(istek):
-    """The request body, sent with Content-Length or chunked (as .NET's PostAsJsonAsync sends it)."""
-    if istek.headers.get("Transfer-Encoding", "").lower() != "chunked":
-        return istek.rfile.read(int(istek.headers.get("Content-Length") or 0))
-    b = b""
-    while n := int(istek.rfile.readline().split(b";")[0], 16):
-        b += istek.rfile.read(n)
-        istek.rfile.readline()
-    while istek.rfile.readline().strip():   # trailer lines up to the empty one
-        pass
-    return b
-
-
-class Istek(BaseHTTPRequestHandler):
+class Istek(JsonIstek):
     def do_GET(self):
         u = urlparse(self.path)
         if u.path == "/saglik":
@@ -208,33 +196,10 @@ class Istek(BaseHTTPRequestHandler):
             return self.yanit(*seslendir(g))
         self.yanit(404, {"hata": "Yol yok."})
 
-    def yanit(self, kod, v):
-        b = json.dumps(v, ensure_ascii=False).encode()
-        self.send_response(kod)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(b)))
-        self.end_headers()
-        self.wfile.write(b)
-
-    def log_message(self, *a):
-        pass
-
-
-def sahipsiz_kapan():
-    # Ends when the process that started it (the program, a test run, a shell) is gone, so no
-    # stand-in is left behind holding its ports or inherited files.
-    ata = os.getppid()
-    while os.getppid() == ata:
-        time.sleep(1)
-    os._exit(0)
-
 
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
     a.add_argument("--port", type=int, default=0)
     KLASOR = os.path.join(tempfile.gettempdir(), "selvabex-konusma")
     os.makedirs(KLASOR, exist_ok=True)
-    sunucu = ThreadingHTTPServer(("127.0.0.1", a.parse_args().port), Istek)
-    print("port", sunucu.server_address[1], flush=True)
-    threading.Thread(target=sahipsiz_kapan, daemon=True).start()
-    sunucu.serve_forever()
+    calistir(Istek, a.parse_args().port)

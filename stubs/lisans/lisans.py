@@ -11,8 +11,9 @@ Listens on 127.0.0.1 only; ends when the process that started it ends. Python 3 
 POST (any path) with the JSON LisansMotoru.GonderAsync sends; the answer carries durum and mesaj of
 its Yanit record (and an empty makineler for a refused key), never belirtec, tasima or imza.
 """
-import argparse, json, os, threading, time
-from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
+import argparse, json, os, sys
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))   # stubs/ortak.py
+from ortak import JsonIstek, calistir, govde
 
 
 def karar(g):
@@ -34,20 +35,7 @@ def karar(g):
     return 400, {"durum": "hata", "mesaj": "Bilinmeyen işlem."}
 
 
-def govde(istek):
-    """The request body, sent with Content-Length or chunked (as .NET's PostAsJsonAsync sends it)."""
-    if istek.headers.get("Transfer-Encoding", "").lower() != "chunked":
-        return istek.rfile.read(int(istek.headers.get("Content-Length") or 0))
-    b = b""
-    while n := int(istek.rfile.readline().split(b";")[0], 16):
-        b += istek.rfile.read(n)
-        istek.rfile.readline()
-    while istek.rfile.readline().strip():   # trailer lines up to the empty one
-        pass
-    return b
-
-
-class Istek(BaseHTTPRequestHandler):
+class Istek(JsonIstek):
     def do_POST(self):
         try:
             g = json.loads(govde(self) or b"{}")
@@ -55,30 +43,10 @@ class Istek(BaseHTTPRequestHandler):
         except ValueError:
             g, kod, v = {}, 400, {"durum": "hata", "mesaj": "JSON okunamadı."}
         print(g.get("islem"), g.get("urun"), str(g.get("makine"))[:16], "->", v["durum"], flush=True)
-        b = json.dumps(v).encode()
-        self.send_response(kod)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(b)))
-        self.end_headers()
-        self.wfile.write(b)
-
-    def log_message(self, *a):
-        pass
-
-
-def sahipsiz_kapan():
-    # Ends when the process that started it (the program, a test run, a shell) is gone, so no
-    # stand-in is left behind holding its ports or inherited files.
-    ata = os.getppid()
-    while os.getppid() == ata:
-        time.sleep(1)
-    os._exit(0)
+        self.yanit(kod, v)
 
 
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
     a.add_argument("--port", type=int, default=0)
-    sunucu = ThreadingHTTPServer(("127.0.0.1", a.parse_args().port), Istek)
-    print("port", sunucu.server_address[1], flush=True)
-    threading.Thread(target=sahipsiz_kapan, daemon=True).start()
-    sunucu.serve_forever()
+    calistir(Istek, a.parse_args().port)

@@ -15,8 +15,9 @@ Stand-in only (for tries and tests; the real server opens rooms only through oda
   konuk-gonder {oda, konuk, tur, veri}  puts a guest message (teklif, ice, kapat ...) into the room
   konuk-al {oda, konuk, son}            what the studio sent to the guest after cursor son
 """
-import argparse, base64, hashlib, json, os, secrets, socket, threading, time
-from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
+import argparse, base64, hashlib, json, os, secrets, socket, sys, threading, time
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))   # stubs/ortak.py
+from ortak import JsonIstek, calistir, govde
 
 # Public key of the licence server (Core/Lisans.cs, AcikAnahtar).
 ACIK_ANAHTAR = """MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEdj4WOBfb+BRIU4lffRBJMpch8Vwb
@@ -215,20 +216,7 @@ def islem(g, istemci):
     return 400, {"hata": "islem"}
 
 
-def govde(istek):
-    """The request body, sent with Content-Length or chunked (as .NET's PostAsJsonAsync sends it)."""
-    if istek.headers.get("Transfer-Encoding", "").lower() != "chunked":
-        return istek.rfile.read(int(istek.headers.get("Content-Length") or 0))
-    b = b""
-    while n := int(istek.rfile.readline().split(b";")[0], 16):
-        b += istek.rfile.read(n)
-        istek.rfile.readline()
-    while istek.rfile.readline().strip():   # trailer lines up to the empty one
-        pass
-    return b
-
-
-class Istek(BaseHTTPRequestHandler):
+class Istek(JsonIstek):
     def do_POST(self):
         if not self.path.split("?")[0].endswith("/api.php"): return self.yanit(404, {"hata": "yol"})
         try:
@@ -238,26 +226,6 @@ class Istek(BaseHTTPRequestHandler):
             kod, v = 400, {"hata": "istek"}
         self.yanit(kod, v)
 
-    def yanit(self, kod, v):
-        b = json.dumps(v).encode()
-        self.send_response(kod)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(b)))
-        self.end_headers()
-        self.wfile.write(b)
-
-    def log_message(self, *a):
-        pass
-
-
-def sahipsiz_kapan():
-    # Ends when the process that started it (the program, a test run, a shell) is gone, so no
-    # stand-in is left behind holding its ports or inherited files.
-    ata = os.getppid()
-    while os.getppid() == ata:
-        time.sleep(1)
-    os._exit(0)
-
 
 if __name__ == "__main__":
     a = argparse.ArgumentParser()
@@ -265,7 +233,4 @@ if __name__ == "__main__":
     a.add_argument("--ice", action="append", default=[], help="ICE server URL given to the studio (stun:/turn:)")
     s = a.parse_args()
     ICE = s.ice
-    sunucu = ThreadingHTTPServer(("127.0.0.1", s.port), Istek)
-    print("port", sunucu.server_address[1], flush=True)
-    threading.Thread(target=sahipsiz_kapan, daemon=True).start()
-    sunucu.serve_forever()
+    calistir(Istek, s.port)
