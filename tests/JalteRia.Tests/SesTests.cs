@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using JalteRia.Core;
+using static JalteRia.Tests.Bekleme;
 
 namespace JalteRia.Tests;
 
@@ -50,7 +51,8 @@ public class SesTests
         // The stand-in's tone reaches the meters and a panel listening to the programme.
         m.Ses.ProgramDinle(dinleyici, true);
         await akis.IlkAsync(p => Tepe(p) > 0.05, "program");
-        Assert.True(m.Ses.ProgramTepe[0] > 0.05 && m.Ses.KonukTepe[0, 0] > 0.05 && m.Ses.KonukTepe[1, 1] > 0.05);
+        // Each guest's tone comes through its own engine stream, which may start after the programme's.
+        await Bekle(() => m.Ses.ProgramTepe[0] > 0.05 && m.Ses.KonukTepe[0, 0] > 0.05 && m.Ses.KonukTepe[1, 1] > 0.05, "tepeler");
 
         // With no programme pair in guest 1's return, what it holds is the talking panel.
         m.DonusAyarla(1, cift: 0, digerKonuklar: false);
