@@ -24,6 +24,7 @@ class JsonIstek(BaseHTTPRequestHandler):
         self.send_response(kod)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(b)))
+        self.send_header("Connection", "close")   # as HTTP/1.0 serves: else .NET may send the next request on it
         self.end_headers()
         self.wfile.write(b)
 
