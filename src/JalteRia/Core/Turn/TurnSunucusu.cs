@@ -218,13 +218,11 @@ public sealed class TurnSunucusu : IDisposable
             for (;;)
             {
                 // tahsisi olmayan boşta istemciler 15 sn, tahsisliler 2 dk sessizlikten sonra kesilir
-                using (var sure = CancellationTokenSource.CreateLinkedTokenSource(_iptal.Token))
-                {
-                    // The idle timeout covers only the 4-byte header read. Once a header arrives,
-                    // the body read waits with only the shutdown token.
-                    sure.CancelAfter(i.Tahsis is null ? 15000 : 120000);
-                    await akis.ReadExactlyAsync(b.AsMemory(0, 4), sure.Token);
-                }
+                // The idle timeout covers the 4-byte header and the body read after it, so a client
+                // that goes silent after a header does not hold its slot.
+                using var sure = CancellationTokenSource.CreateLinkedTokenSource(_iptal.Token);
+                sure.CancelAfter(i.Tahsis is null ? 15000 : 120000);
+                await akis.ReadExactlyAsync(b.AsMemory(0, 4), sure.Token);
                 var boy = BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(2));
                 var stun = (b[0] & 0xC0) == 0;
                 int tam;
@@ -233,7 +231,7 @@ public sealed class TurnSunucusu : IDisposable
                 // A STUN header can announce up to 20 + 65535 bytes, which exceeds the 4 + 65536
                 // buffer. Such a frame closes the connection instead of being read.
                 if (tam > b.Length) return;
-                await akis.ReadExactlyAsync(b.AsMemory(4, tam - 4), _iptal.Token);
+                await akis.ReadExactlyAsync(b.AsMemory(4, tam - 4), sure.Token);
                 Isle(i, b.AsSpan(0, stun ? tam : 4 + boy));
             }
         }
