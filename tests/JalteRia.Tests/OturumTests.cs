@@ -79,4 +79,16 @@ public class OturumTests
         Assert.Equal(HttpStatusCode.TooManyRequests, await Giris(h, PanelOturumu.Parola));
         Assert.Equal(HttpStatusCode.Unauthorized, (await h.GetAsync("gorusmeler")).StatusCode);
     }
+
+    [Fact]
+    public async Task EsZamanliHatalarDaSekizdeKilitlenir()
+    {
+        await using var m = await PanelOturumu.MotorAsync();
+        using var h = PanelOturumu.Istemci(m);
+        // Sixteen connections are opened first, so the sixteen wrong tries below arrive together.
+        await Task.WhenAll(Enumerable.Range(0, 16).Select(_ => h.GetAsync("oturum")));
+        var kodlar = await Task.WhenAll(Enumerable.Range(0, 16).Select(i => Giris(h, "yanlış-" + i)));
+        Assert.Equal(8, kodlar.Count(k => k == HttpStatusCode.Forbidden));
+        Assert.Equal(HttpStatusCode.TooManyRequests, await Giris(h, PanelOturumu.Parola));
+    }
 }

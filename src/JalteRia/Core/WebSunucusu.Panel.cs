@@ -131,17 +131,17 @@ public sealed partial class WebSunucusu
         }
         if (yontem != "POST") { c.Response.StatusCode = 405; return; }
         string ip = c.Connection.RemoteIpAddress?.ToString() ?? "?";
-        // An unknown IP gets (0, MinValue), and the window check below then resets it.
-        var sey = _hataliGiris.GetValueOrDefault(ip);
+        // Each try is counted as a failure at once, in one atomic step, before the password is
+        // checked, so concurrent tries each see their own count; a successful login clears it below.
         // The window is fixed at 15 minutes from its start and later failures do not extend it.
-        if (DateTime.UtcNow - sey.Pencere > TimeSpan.FromMinutes(15)) sey = (0, DateTime.UtcNow);
+        var sey = _hataliGiris.AddOrUpdate(ip, _ => (1, DateTime.UtcNow),
+            (_, o) => DateTime.UtcNow - o.Pencere > TimeSpan.FromMinutes(15) ? (1, DateTime.UtcNow) : (o.Hatali + 1, o.Pencere));
         // Eight failures block the IP until the window ends; for example, a window that starts at
         // 10:00 stays blocked until 10:15.
-        if (sey.Hatali >= 8) { await YazAsync(c, 429, new { hata = "sinir" }); return; }
+        if (sey.Hatali > 8) { await YazAsync(c, 429, new { hata = "sinir" }); return; }
         var g = await JsonNode.ParseAsync(c.Request.Body);
         if (!_m.Ayarlar.WebParolaDogru(g?["parola"]?.ToString() ?? ""))
         {
-            _hataliGiris[ip] = (sey.Hatali + 1, sey.Pencere);
             Gunluk.Yaz("Web paneli: hatalı parola (" + ip + ")");
             // Each wrong password delays the reply by 0.6 seconds.
             await Task.Delay(600);
