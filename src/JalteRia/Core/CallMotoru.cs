@@ -413,6 +413,7 @@ public sealed class CallMotoru : IAsyncDisposable
 		o.Kuyruk.Clear();
 		o.CalmaSonu = o.SonKonusma = DateTime.MinValue;
 		o.Tutma = false;
+		o.Iptal?.Dispose();
 		o.Iptal = CancellationTokenSource.CreateLinkedTokenSource(_iptal.Token);
 		if (a.Dublaj)
 			_ = Konusma.IsitAsync();

@@ -180,6 +180,7 @@ public sealed class SinyalServisi : IDisposable
         k.Aygit = null;
         k.Yonetilebilir = false; k.Cihaz = "";
         k.Okunmamis = 0;
+        k.Bekliyor = false; k.BekleyenTeklif = null;
         lock (k.Sohbet) k.Sohbet.Clear();
         _m.Ses.Konus(konuk, false);
     }
@@ -492,10 +493,10 @@ public sealed class SinyalServisi : IDisposable
         try
         {
             using var yanit = await Http4.PostAsJsonAsync(Sunucu + "api.php", new { islem = "port-dene", belirtec, makine = Lisans.MakineKimligi, port });
-            var v = JsonNode.Parse(await yanit.Content.ReadAsStringAsync());
-            // The JSON parse above runs before this status check. A 429 reply whose body is not
-            // valid JSON therefore ends in the catch and reports link_sunucu_yok.
+            // The status is checked before the JSON parse, so a 429 reply whose body is not valid
+            // JSON still reports turn_cok_deneme.
             if (yanit.StatusCode == HttpStatusCode.TooManyRequests) return (null, Dil.T("turn_cok_deneme"));
+            var v = JsonNode.Parse(await yanit.Content.ReadAsStringAsync());
             if (v?["ip"] == null) return (null, Dil.T("turn_sunucu_eski"));
             return (new CallMotoru.TurnDenemesi(v["ip"]!.ToString(), (bool?)v["tcp"] == true, (bool?)v["udp"] == true, DateTime.Now), null);
         }

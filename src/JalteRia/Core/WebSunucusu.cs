@@ -161,6 +161,7 @@ public sealed partial class WebSunucusu
         // With web access off the panel stays down and PanelPort stays 0, which makes
         // PanelAdresleri return an empty list.
         if (!_m.Ayarlar.WebAcik) { _m.Bildir(); return; }
+        WebApplication? panel = null;
         try
         {
             int tercih = int.TryParse(
@@ -169,7 +170,7 @@ public sealed partial class WebSunucusu
             int port = PortBul(tercih);
             var sertifika = Sertifika();
             // The panel listens on every interface and only over HTTPS.
-            var panel = Olustur(k => k.ListenAnyIP(port, l => l.UseHttps(sertifika)));
+            panel = Olustur(k => k.ListenAnyIP(port, l => l.UseHttps(sertifika)));
             // tarayıcı tarafı güvenlik üstbilgileri (yalnız panel sunucusunda)
             panel.Use(async (c, sonraki) =>
             {
@@ -195,6 +196,8 @@ public sealed partial class WebSunucusu
         }
         catch (Exception ex)
         {
+            // A panel that was built but failed to start is disposed with its host services.
+            if (panel != null) try { await panel.DisposeAsync(); } catch { }
             PanelHata = ex.Message;
             Gunluk.Yaz("Web paneli açılamadı: " + ex.Message);
         }

@@ -87,7 +87,7 @@ public sealed class GpuOnizlemeHost : HwndHost
                 GetClientRect(hwnd, out var r);
                 // A NULL brush draws nothing, but BeginPaint/EndPaint validate the region so
                 // WM_PAINT is not sent again.
-                FillRect(dc, &r, GetStockObject(4));                    // NULL_BRUSH → dokunma
+                FillRect(dc, &r, GetStockObject(5));                    // NULL_BRUSH → dokunma
                 EndPaint(hwnd, fo);
             }
             else ValidateRect(hwnd, IntPtr.Zero);
@@ -245,7 +245,7 @@ public sealed class GpuOnizlemeHost : HwndHost
             }
         }
         catch (Exception ex) { Hata = true; Core.Gunluk.Yaz("Önizleme sunumu hata (" + Ad + "): " + ex.Message); }
-        finally { Birak(); Serbest(ref baglam); Serbest(ref aygit); acc?.Dispose(); mmf?.Dispose(); }
+        finally { Birak(); Serbest(ref baglam); Serbest(ref aygit); acc?.Dispose(); mmf?.Dispose(); timeEndPeriod(1); }
     }
 
     private void OlcumYaz(double simdi)
@@ -594,6 +594,7 @@ public sealed class GpuOnizlemeHost : HwndHost
     [DllImport("gdi32.dll")] private static extern nint GetStockObject(int i);
     [DllImport("user32.dll")] internal static extern bool ValidateRect(nint h, nint rect);
     [DllImport("winmm.dll")] internal static extern uint timeBeginPeriod(uint ms);
+    [DllImport("winmm.dll")] internal static extern uint timeEndPeriod(uint ms);
     [DllImport("dwmapi.dll")] internal static extern unsafe int DwmGetCompositionTimingInfo(nint hwnd,
         byte* info);
 

@@ -100,7 +100,7 @@ public static class GuncellemeHakki
             SizeToContent = SizeToContent.WidthAndHeight,
             ResizeMode = ResizeMode.NoResize,
             Content = icerik,
-            ShowInTaskbar = sahip == null,
+            ShowInTaskbar = sahip is not { IsVisible: true },
             WindowStartupLocation = sahip != null && sahip.IsVisible
                 ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
             Background = Cizim.F("#111111"),
@@ -110,7 +110,7 @@ public static class GuncellemeHakki
         if (System.Windows.Application.Current?.TryFindResource("KoyuPencere") is Style stil)
             pencere.Style = stil;
         // A hidden owner is not assigned, so the dialog does not depend on a window the user
-        // cannot see and is centred on the screen instead.
+        // cannot see and is centred on the screen instead, with its own taskbar entry.
         if (sahip != null && sahip.IsVisible)
             pencere.Owner = sahip;
         // The native handle only exists from SourceInitialized on, so the dark title bar has to be

@@ -96,9 +96,10 @@ public sealed class AmcpIstemci : IDisposable
             if (motorKapandi?.Invoke() == true)
                 throw new InvalidOperationException(
                     $"selvabex Engine açılırken kapandı ({_port} portu açılmadı).", hata);
+            TcpClient? tcp = null;
             try
             {
-                var tcp = new TcpClient { NoDelay = true };
+                tcp = new TcpClient { NoDelay = true };
                 await tcp.ConnectAsync("127.0.0.1", _port);
                 var akis = tcp.GetStream();
                 // The reader and writer share the stream; _tcp is set last, so Bagli becomes true
@@ -110,6 +111,7 @@ public sealed class AmcpIstemci : IDisposable
             }
             catch (Exception ex)
             {
+                tcp?.Dispose();
                 hata = ex;
                 await Task.Delay(300);
             }
