@@ -40,7 +40,7 @@ public sealed class Ayarlar
     public bool BeklemeOdasi { get; set; }
     public GirisAyari Giris { get; set; } = new();
     public List<KonukAyari> Konuklar { get; set; } = new();
-    public LinkKaydi[] Linkler { get; set; } = new LinkKaydi[4];
+    public LinkKaydi[] Linkler { get; set; } = new LinkKaydi[EnCokKonuk];
     public List<KapanacakOda> Kapanacaklar { get; set; } = new();
     public int LinkSuresiSaat { get; set; } = 24;
     public double PencereSol { get; set; }
@@ -169,11 +169,11 @@ public sealed class Ayarlar
             try
             {
                 Directory.CreateDirectory(VeriKoku);
-                var palan = Dosya + ".yeni";
-                File.WriteAllText(palan, JsonSerializer.Serialize(this, Secenek));
+                var gecici = Dosya + ".yeni";
+                File.WriteAllText(gecici, JsonSerializer.Serialize(this, Secenek));
                 // Writes to a side file and then renames over the real one, so a crash mid-write
                 // leaves the previous ayarlar.json intact.
-                File.Move(palan, Dosya, overwrite: true);
+                File.Move(gecici, Dosya, overwrite: true);
             }
             catch (Exception e) { Gunluk.Yaz("Ayarlar yazılamadı: " + e.Message); }
         }
@@ -211,7 +211,7 @@ public sealed class Ayarlar
         while (a.Konuklar.Count < EnCokKonuk) { a.Konuklar.Add(new KonukAyari()); }
         // Pads or trims the link array to exactly four slots; absent or short arrays from older
         // files get null entries, longer ones are cut.
-        if (a.Linkler is not { Length: 4 }) { var e = a.Linkler ?? Array.Empty<LinkKaydi>(); Array.Resize(ref e, 4); a.Linkler = e; }
+        if (a.Linkler is not { Length: EnCokKonuk }) { var e = a.Linkler ?? Array.Empty<LinkKaydi>(); Array.Resize(ref e, EnCokKonuk); a.Linkler = e; }
         // A key that fails to decrypt reads as empty, for example under another Windows user, so
         // it is regenerated here; 32 random bytes give a 43-character URL-safe string.
         if (a.ApiAnahtari.Length < 20) { a.ApiAnahtari = Rastgele(32); }

@@ -128,7 +128,7 @@ public sealed class CallMotoru : IAsyncDisposable
 	private readonly Dictionary<int, CikisDurumu> _cikis = new();
 	private readonly HashSet<int> _onizlemeEkli = new();
 	private readonly Dictionary<int, long> _onizlemeGerek = new();
-	private readonly int[] _renkBekleyen = new int[4];
+	private readonly int[] _renkBekleyen = new int[Ayarlar.EnCokKonuk];
 	private readonly Dictionary<int, string> _turnBildirilen = new();
 
 	private static readonly HashSet<string> Komutlar = new()
@@ -633,8 +633,8 @@ public sealed class CallMotoru : IAsyncDisposable
 			o.SonKonusma = simdi;
 
 		var boslukta = (simdi - o.SonKonusma).TotalSeconds;
-		var calıyor = simdi < o.CalmaSonu;
-		if (!calıyor && o.Kuyruk.Count > 0)
+		var caliyor = simdi < o.CalmaSonu;
+		if (!caliyor && o.Kuyruk.Count > 0)
 		{
 			while (o.Kuyruk.Count > 2)
 				o.Kuyruk.Dequeue(); // geride kalan eski cümleler atlanır
@@ -655,7 +655,7 @@ public sealed class CallMotoru : IAsyncDisposable
 			o.Tutma = true;
 			await CikisSesiUygulaAsync(k, 10);
 		}
-		else if (o.Tutma && !calıyor && o.Kuyruk.Count == 0 && Volatile.Read(ref o.Sentezde) == 0
+		else if (o.Tutma && !caliyor && o.Kuyruk.Count == 0 && Volatile.Read(ref o.Sentezde) == 0
 			&& boslukta > 6)
 		{
 			o.Tutma = false;
@@ -741,7 +741,7 @@ public sealed class CallMotoru : IAsyncDisposable
 	private Task<string> SesYoluAsync(int kanal, int port, string suzgec)
 	{
 		return KomutAsync($"ADD {kanal}-{PortSes} STREAM {Engine.Amcp.Tirnak($"tcp://127.0.0.1:{port}")} "
-			+ $"-vn -codec:a pcm_s16le -ar:a 48000 {suzgec}-flush_packets 1 -format s16le");
+			+ $"-vn -codec:a pcm_s16le -ar:a {SesSantrali.Hiz} {suzgec}-flush_packets 1 -format s16le");
 	}
 
 	internal Task<string> KomutAsync(string komut)

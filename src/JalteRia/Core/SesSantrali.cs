@@ -245,7 +245,7 @@ public sealed class SesSantrali : IDisposable
         for (int i = 0; i < _konukSayisi; i++)
         {
             int s = i;
-            _konukPort[s] = GirisAc(2, [_konuk[s]], (l, r) =>
+            _konukPort[s] = GirisAc(Kanal, [_konuk[s]], (l, r) =>
             {
                 Yukselt(ref KonukTepe[s, 0], l);
                 Yukselt(ref KonukTepe[s, 1], r);

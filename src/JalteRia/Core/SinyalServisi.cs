@@ -67,7 +67,7 @@ public sealed class SinyalServisi : IDisposable
     public void Baslat()
     {
         // Kullanılmayan yuvalarda kalmış linkler kapatma kuyruğuna alınır; ardından studyo-al döngüsü başlar.
-        for (int n = _m.KonukSayisi; n < 4; n++) KapanacakEkle(n);
+        for (int n = _m.KonukSayisi; n < Ayarlar.EnCokKonuk; n++) KapanacakEkle(n);
         _ = Task.Run(DonguAsync);
         _ = Task.Run(KapatmaKuyruguAsync);
     }
@@ -264,26 +264,26 @@ public sealed class SinyalServisi : IDisposable
             int bekle = 700;
             try
             {
-                var koşular = new List<(int no, LinkKaydi l)>();
+                var yoklananlar = new List<(int no, LinkKaydi l)>();
                 foreach (var k in _m.Konuklar)
                 {
                     var l = Link(k.No);
-                    if (l != null) koşular.Add((k.No, l));
+                    if (l != null) yoklananlar.Add((k.No, l));
                     else if (_m.Ayarlar.Linkler[k.No - 1] != null) await LinkOldurAsync(k.No);
                 }
-                if (koşular.Count > 0)
+                if (yoklananlar.Count > 0)
                 {
                     var (kod, v) = await GonderAsync(new
                     {
                         islem = "studyo-al",
-                        odalar = koşular.Select(o => new { oda = o.l.Oda, studyo = Ayarlar.Coz(o.l.StudyoGizli), son = _son[o.no - 1] }).ToArray()
+                        odalar = yoklananlar.Select(o => new { oda = o.l.Oda, studyo = Ayarlar.Coz(o.l.StudyoGizli), son = _son[o.no - 1] }).ToArray()
                     });
                     CevrimiciAta(kod == HttpStatusCode.OK);
                     if (v?["odalar"] is JsonArray odalar)
                         foreach (var o in odalar)
                         {
                             var odaAd = o?["oda"]?.ToString() ?? "";
-                            var eslesen = koşular.FirstOrDefault(x => x.l.Oda == odaAd);
+                            var eslesen = yoklananlar.FirstOrDefault(x => x.l.Oda == odaAd);
                             // Slots are numbered from 1, so a default tuple with no 0 means no
                             // polled room matched this name. The second check skips rooms whose
                             // link was replaced or killed while the request was running.
@@ -301,7 +301,7 @@ public sealed class SinyalServisi : IDisposable
                         }
                     // When every polled guest is connected, polling slows from 700 ms to 1500 ms.
                     // With no active links it waits 1000 ms, and after an error 2000 ms.
-                    if (koşular.All(o => _m.K(o.no).Bagli)) bekle = 1500;
+                    if (yoklananlar.All(o => _m.K(o.no).Bagli)) bekle = 1500;
                 }
                 else bekle = 1000;
             }

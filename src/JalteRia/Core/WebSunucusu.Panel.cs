@@ -134,11 +134,11 @@ public sealed partial class WebSunucusu
         // Each try is counted as a failure at once, in one atomic step, before the password is
         // checked, so concurrent tries each see their own count; a successful login clears it below.
         // The window is fixed at 15 minutes from its start and later failures do not extend it.
-        var sey = _hataliGiris.AddOrUpdate(ip, _ => (1, DateTime.UtcNow),
+        var sayac = _hataliGiris.AddOrUpdate(ip, _ => (1, DateTime.UtcNow),
             (_, o) => DateTime.UtcNow - o.Pencere > TimeSpan.FromMinutes(15) ? (1, DateTime.UtcNow) : (o.Hatali + 1, o.Pencere));
         // Eight failures block the IP until the window ends; for example, a window that starts at
         // 10:00 stays blocked until 10:15.
-        if (sey.Hatali > 8) { await YazAsync(c, 429, new { hata = "sinir" }); return; }
+        if (sayac.Hatali > 8) { await YazAsync(c, 429, new { hata = "sinir" }); return; }
         var g = await JsonNode.ParseAsync(c.Request.Body);
         if (!_m.Ayarlar.WebParolaDogru(g?["parola"]?.ToString() ?? ""))
         {
@@ -361,8 +361,8 @@ public sealed partial class WebSunucusu
                         case ("POST", "cikis"):
                         {
                             string? hata = null;
-                            if (I(g, "decklink") is int ecihaz)
-                                hata = await _m.DeckLinkCikisAsync(no, ecihaz);
+                            if (I(g, "decklink") is int deckLinkNo)
+                                hata = await _m.DeckLinkCikisAsync(no, deckLinkNo);
                             // Outputs are applied in order and stop at the first error, but the
                             // sound setting is always applied when sent.
                             if (hata == null && (B(g, "ndi") != null || M(g, "ndiAd") != null))
@@ -420,8 +420,8 @@ public sealed partial class WebSunucusu
                             break;
                         }
                         case ("POST", "ayar"):
-                            if (M(g, "etiket") is string e1) _m.EtiketAta(no, e1);
-                            if (M(g, "uyum") is string e2) _m.UyumAta(no, e2);
+                            if (M(g, "etiket") is string etiket) _m.EtiketAta(no, etiket);
+                            if (M(g, "uyum") is string uyum) _m.UyumAta(no, uyum);
                             if (B(g, "yayinda") is bool y) _m.YayindaAta(no, y);
                             await CevapAsync();
                             break;
@@ -475,13 +475,13 @@ public sealed partial class WebSunucusu
         var piksel = await Task.Run(() => LutKitapligi.Onizle(o.Veri, ayar, lut));
         if (piksel == null) { await YazAsync(c, 404, new { hata = Dil.T("lut_yok") }); return; }
         // 96x54, 24 bit, sıkıştırmasız BMP
-        var bmp = new byte[14 + 40 + 96 * 54 * 3];
+        var bmp = new byte[14 + 40 + LutKitapligi.OrnekGen * LutKitapligi.OrnekYuk * 3];
         bmp[0] = (byte)'B'; bmp[1] = (byte)'M';
         // Total file size goes at offset 2, and pixel data starts at offset 54.
         BitConverter.TryWriteBytes(bmp.AsSpan(2), bmp.Length);
         bmp[10] = 54; bmp[14] = 40;
-        BitConverter.TryWriteBytes(bmp.AsSpan(18), 96);
-        BitConverter.TryWriteBytes(bmp.AsSpan(22), -54);       // üstten alta
+        BitConverter.TryWriteBytes(bmp.AsSpan(18), LutKitapligi.OrnekGen);
+        BitConverter.TryWriteBytes(bmp.AsSpan(22), -LutKitapligi.OrnekYuk);       // üstten alta
         // One colour plane and 24 bits per pixel.
         bmp[26] = 1; bmp[28] = 24;
         // The source is RGB; BMP stores each pixel as B, G, R.

@@ -27,7 +27,7 @@ public sealed partial class WebSunucusu
     /// <summary>
     /// Indexed by guest number minus 1, so it has room for guests 1 to 4.
     /// </summary>
-    private readonly long[] _sonOlcumGunluk = new long[4];
+    private readonly long[] _sonOlcumGunluk = new long[Ayarlar.EnCokKonuk];
 
     private sealed class StudyoBaglantisi
     {
@@ -256,11 +256,11 @@ public sealed partial class WebSunucusu
     {
         if (!_studyoSayfa.ContainsKey(konuk) || !_m.K(konuk).Bagli) return null;
         var bekleyen = new TaskCompletionSource<byte[]?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var her = _ornekBekleyen.GetOrAdd(konuk, bekleyen);   // eşzamanlı çağırana aynı cevabı paylaşır, ikinci örnek bozmasın
-        if (her == bekleyen) StudyoyaGonder(konuk, new { t = "ornek" });
-        if (await Task.WhenAny(her.Task, Task.Delay(2500)) == her.Task) return await her.Task;
+        var ortak = _ornekBekleyen.GetOrAdd(konuk, bekleyen);   // eşzamanlı çağırana aynı cevabı paylaşır, ikinci örnek bozmasın
+        if (ortak == bekleyen) StudyoyaGonder(konuk, new { t = "ornek" });
+        if (await Task.WhenAny(ortak.Task, Task.Delay(2500)) == ortak.Task) return await ortak.Task;
         // The pair overload removes only this request, never a newer one.
-        _ornekBekleyen.TryRemove(new(konuk, her));
+        _ornekBekleyen.TryRemove(new(konuk, ortak));
         return null;
     }
 

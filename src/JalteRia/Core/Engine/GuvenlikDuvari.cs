@@ -17,7 +17,7 @@ public static class GuvenlikDuvari
     private const string PanelKurali = "jalteRia - Web Paneli (TCP)";
     private const string AktarmaKurali = "jalteRia - Aktarma Sunucusu";
 
-    public static string MotorYolu() => Path.GetFullPath(Path.Combine(MotorSunucusu.MotorKlasorunuBul(), "SelvabexEngine.exe"));
+    public static string MotorYolu() => Path.GetFullPath(Path.Combine(MotorSunucusu.MotorKlasorunuBul(), MotorSunucusu.ExeAdi));
 
     /// <summary>
     /// Eski kuralları silip motor, web paneli ve (port verilmişse) aktarma sunucusu için gelen
@@ -49,7 +49,7 @@ public static class GuvenlikDuvari
         {
             // All netsh commands run in one elevated cmd, so a single consent prompt covers them;
             // "&" joins them, so a failing command does not stop the rest.
-            var bilgi = new ProcessStartInfo("cmd.exe", BirleksiKabuk(komutlar))
+            var bilgi = new ProcessStartInfo("cmd.exe", BirlesikKabuk(komutlar))
             {
                 UseShellExecute = true,
                 Verb = "runas",
@@ -69,7 +69,7 @@ public static class GuvenlikDuvari
         }
     }
 
-    private static string BirleksiKabuk(IEnumerable<string> kk) => "/c " + string.Join(" & ", kk);
+    private static string BirlesikKabuk(IEnumerable<string> komutlar) => "/c " + string.Join(" & ", komutlar);
 
     /// <summary>
     /// Verilen programa ait etkin gelen kurallarına bakar: engelleyen kural varsa Engelli,
@@ -81,10 +81,10 @@ public static class GuvenlikDuvari
         {
             var tip = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
             if (tip is null) return Durum.Bilinmiyor;           // istemci olmayan SKU
-            dynamic fos = Activator.CreateInstance(tip)!;
+            dynamic politika = Activator.CreateInstance(tip)!;
             var izinli = false;
             var engelli = false;
-            foreach (dynamic kural in (IEnumerable)fos.Rules)
+            foreach (dynamic kural in (IEnumerable)politika.Rules)
             {
                 try
                 {

@@ -168,9 +168,9 @@ public sealed class Lut3B
         // The file lists triples with its first loop index outermost. This loop moves each triple
         // into the layout where that index varies fastest.
         for (int kirmizi = 0; kirmizi < n; kirmizi++)
-            for (int mavi = 0; mavi < n; mavi++)
-                for (int yesil = 0; yesil < n; yesil++, i++)
-                    for (int q = 0; q < 3; q++) { o[(kirmizi + n * (mavi + n * yesil)) * 3 + q] = (float)(v[i * 3 + q] / olc); }
+            for (int yesil = 0; yesil < n; yesil++)
+                for (int mavi = 0; mavi < n; mavi++, i++)
+                    for (int q = 0; q < 3; q++) { o[(kirmizi + n * (yesil + n * mavi)) * 3 + q] = (float)(v[i * 3 + q] / olc); }
         return new Lut3B(n, o);
     }
 

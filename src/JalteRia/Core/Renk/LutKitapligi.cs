@@ -348,34 +348,34 @@ public static class LutKitapligi
         a.Isi = a.RenkTonu = a.Pozlama = a.Kontrast = a.Siyah = 0;
         a.Beyaz = 1;
         double hr = 0, hg = 0, hb = 0;
-        var hesaba = 0;
+        var notrSayisi = 0;
         var lums = new List<double>(rgb.Length / 3);
         for (var i = 0; i + 2 < rgb.Length; i += 3)
         {
             double r = rgb[i] / 255.0, g = rgb[i + 1] / 255.0, b = rgb[i + 2] / 255.0;
             lums.Add(0.2126 * r + 0.7152 * g + 0.0722 * b);
-            var kan = Math.Max(r, Math.Max(g, b));
+            var azami = Math.Max(r, Math.Max(g, b));
             var asgari = Math.Min(r, Math.Min(g, b));
             // Only mid-bright, weakly saturated pixels count as neutral; near-black, clipped and
             // strongly coloured pixels would skew the white-balance average.
-            if (kan < 0.08 || kan > 0.97 || (kan - asgari) / kan > 0.55) continue;
-            hr += r; hg += g; hb += b; hesaba++;
+            if (azami < 0.08 || azami > 0.97 || (azami - asgari) / azami > 0.55) continue;
+            hr += r; hg += g; hb += b; notrSayisi++;
         }
         // Fewer than 50 pixels returns the reset settings without any estimate.
         if (lums.Count < 50) return a;
         // White balance is changed only when more than 5% of pixels qualify as neutral; otherwise
         // Isi and RenkTonu stay at the zero set above.
-        if (hesaba > lums.Count / 20)
+        if (notrSayisi > lums.Count / 20)
         {
-            hr /= hesaba; hg /= hesaba; hb /= hesaba;
+            hr /= notrSayisi; hg /= notrSayisi; hb /= notrSayisi;
             var yesilKirmizi = hg / hr; var yesilMavi = hg / hb;
             // Warm versus cool is the gap between the green/red and green/blue ratios; a gap of
             // 0.50 or more saturates at ±1, then is scaled by 0.85, so Isi stays within ±0.85.
-            var ampulBoyutu = Math.Clamp((yesilKirmizi - yesilMavi) / 0.50, -1.0, 1.0);
+            var sicaklik = Math.Clamp((yesilKirmizi - yesilMavi) / 0.50, -1.0, 1.0);
             // Tint is how far the mean of both green ratios is from 1; a mean of 1.24 reaches +1
             // before the 0.85 scale.
             var tonMagenta = Math.Clamp(((yesilKirmizi + yesilMavi) / 2 - 1) / 0.24, -1.0, 1.0);
-            a.Isi = Math.Round(ampulBoyutu * 0.85, 2);
+            a.Isi = Math.Round(sicaklik * 0.85, 2);
             a.RenkTonu = Math.Round(tonMagenta * 0.85, 2);
         }
         lums.Sort();

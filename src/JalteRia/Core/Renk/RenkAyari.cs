@@ -156,10 +156,10 @@ public sealed class RenkAyari
         return Math.Pow(Math.Clamp(v, 0, 1), Math.Pow(2, -Gamma[i] * 2));
     }
 
-    internal static double Sinirla(double v, double en, double cok, double yok)
+    internal static double Sinirla(double v, double enAz, double enCok, double yok)
     {
         if (!double.IsFinite(v)) return yok;
-        return Math.Clamp(v, en, cok);
+        return Math.Clamp(v, enAz, enCok);
     }
 
     internal static double[] DiziSinirla(double[] d, double notr)

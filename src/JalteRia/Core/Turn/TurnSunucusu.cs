@@ -173,7 +173,7 @@ public sealed class TurnSunucusu : IDisposable
                 var u = (IPEndPoint)uc;
                 Istemci i;
                 // When 4000 UDP peers are tracked, datagrams from unknown peers are dropped until
-                // line 259 prunes idle ones.
+                // BakimAsync prunes idle ones.
                 lock (_kilit) if (!_udpIstemci.TryGetValue(u, out i!)) { if (_udpIstemci.Count > 4000) continue; _udpIstemci[u] = i = new Istemci { Uc = u }; }
                 Isle(i, tampon.AsSpan(0, n));
             }
@@ -207,7 +207,7 @@ public sealed class TurnSunucusu : IDisposable
         using var akis = new NetworkStream(s, ownsSocket: true);
         _ = Task.Run(async () =>
         {
-            // This loop ends when the queue is completed at line 231 or in TahsisSil, or on
+            // This loop ends when the queue is completed in the finally block below or in TahsisSil, or on
             // shutdown. The socket is then disposed.
             try { await foreach (var v in i.Kuyruk.Reader.ReadAllAsync(_iptal.Token)) await akis.WriteAsync(v, _iptal.Token); } catch { }
             try { s.Dispose(); } catch { }
@@ -250,7 +250,7 @@ public sealed class TurnSunucusu : IDisposable
 
     private void Gonder(Istemci i, ReadOnlySpan<byte> v)
     {
-        // TCP clients need ChannelData padded to 4 bytes, matching how line 222 reads it. The
+        // TCP clients need ChannelData padded to 4 bytes, matching how TcpIstemciAsync reads it. The
         // fresh array is zeroed, so the pad bytes are zero. If the bounded queue is full, the
         // frame is dropped.
         if (i.Kuyruk is not null) { var p = new byte[(v[0] & 0xC0) == 0x40 ? (v.Length + 3) & ~3 : v.Length]; v.CopyTo(p); i.Kuyruk.Writer.TryWrite(p); }
@@ -285,7 +285,7 @@ public sealed class TurnSunucusu : IDisposable
         // The owner's reference is cleared only if it still points at this allocation, so a newer
         // allocation on the same client is kept.
         if (ReferenceEquals(t.Sahip.Tahsis, t)) t.Sahip.Tahsis = null;
-        // Completing the queue ends the writer task at line 202, which disposes the socket. So
+        // Completing the queue ends the writer task in TcpIstemciAsync, which disposes the socket. So
         // removing a TCP client's allocation also drops its connection.
         t.Sahip.Kuyruk?.Writer.TryComplete();
     }
@@ -376,17 +376,15 @@ public sealed class TurnSunucusu : IDisposable
         { Kimliksiz(i, hata, islem, 401, "Unauthorized"); return; }
         var kullanici = Encoding.UTF8.GetString(k);
         var gizli = _parola(kullanici);
-        (string oda, bool studyo) kim;
-        if (gizli is null || KullaniciCoz(kullanici) is not { } c) { Kimliksiz(i, hata, islem, 401, "Unauthorized"); return; }
-        kim = c;
+        if (gizli is null || KullaniciCoz(kullanici) is not { } kim) { Kimliksiz(i, hata, islem, 401, "Unauthorized"); return; }
         var anahtar = MD5.HashData(Encoding.UTF8.GetBytes($"{kullanici}:{Alan}:{gizli}"));
-        var dBak = m.V[..hmacYer].ToArray();
+        var imzalanan = m.V[..hmacYer].ToArray();
         // MESSAGE-INTEGRITY is checked over the bytes before the attribute, with the header length
         // patched to end just after it. The +24 is 4 bytes of attribute header plus the 20-byte
         // HMAC. For example, if the integrity attribute starts at offset 60, the length field
         // becomes 60 - 20 + 24 = 64.
-        BinaryPrimitives.WriteUInt16BigEndian(dBak.AsSpan(2), (ushort)(hmacYer - 20 + 24));
-        if (!CryptographicOperations.FixedTimeEquals(HMACSHA1.HashData(anahtar, dBak), hmac)) { Kimliksiz(i, hata, islem, 401, "Unauthorized"); return; }
+        BinaryPrimitives.WriteUInt16BigEndian(imzalanan.AsSpan(2), (ushort)(hmacYer - 20 + 24));
+        if (!CryptographicOperations.FixedTimeEquals(HMACSHA1.HashData(anahtar, imzalanan), hmac)) { Kimliksiz(i, hata, islem, 401, "Unauthorized"); return; }
         // The nonce is checked after the HMAC, so 438 Stale Nonce is sent only to clients holding
         // a valid key.
         if (!NonceGecerli(Encoding.ASCII.GetString(n))) { Kimliksiz(i, hata, islem, 438, "Stale Nonce"); return; }
@@ -399,7 +397,7 @@ public sealed class TurnSunucusu : IDisposable
             // under the same username. Otherwise it gets 437.
             if (m.Tur != 0x0003 && (t is null || t.Kullanici != kullanici))
             { Hata(437, "Allocation Mismatch"); return; }
-            void Hata(int kd, string se) { Gonder(i, new Yazici(hata, islem).Hata(kd, se).Bitir(anahtar)); }
+            void Hata(int kod, string neden) { Gonder(i, new Yazici(hata, islem).Hata(kod, neden).Bitir(anahtar)); }
             switch (m.Tur)
             {
                 case 0x0003:   // Allocate
@@ -578,7 +576,7 @@ public sealed class TurnSunucusu : IDisposable
         public Yazici(ushort tur, ReadOnlySpan<byte> islem)
         {
             BinaryPrimitives.WriteUInt16BigEndian(_b, tur);
-            BinaryPrimitives.WriteUInt32BigEndian(_b.AsSpan(4), 0x2112A442);
+            BinaryPrimitives.WriteUInt32BigEndian(_b.AsSpan(4), Cerez);
             islem.CopyTo(_b.AsSpan(8));
         }
 
@@ -595,7 +593,7 @@ public sealed class TurnSunucusu : IDisposable
         {
             Span<byte> a = stackalloc byte[8];
             a[0] = 0; a[1] = 0x01;
-            BinaryPrimitives.WriteUInt16BigEndian(a[2..], (ushort)(uc.Port ^ (0x2112A442 >> 16)));
+            BinaryPrimitives.WriteUInt16BigEndian(a[2..], (ushort)(uc.Port ^ (Cerez >> 16)));
             var ip = uc.Address.MapToIPv4().GetAddressBytes();
             // _b[4..8] already holds the magic cookie written in the constructor, so this matches
             // the XOR in AdresCoz.
@@ -623,7 +621,7 @@ public sealed class TurnSunucusu : IDisposable
             if (anahtar is not null)
             {
                 // The signing side uses the same rule: the length counts the integrity attribute
-                // that is about to be appended. Line 558 then rewrites the length to the final
+                // that is about to be appended. The write below then rewrites the length to the final
                 // size.
                 BinaryPrimitives.WriteUInt16BigEndian(_b.AsSpan(2), (ushort)(_n - 20 + 24));
                 Ekle(0x0008, HMACSHA1.HashData(anahtar, _b.AsSpan(0, _n)));
