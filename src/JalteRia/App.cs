@@ -50,10 +50,10 @@ namespace JalteRia
                 Surum, () => Core.Dil.Aktif);
 
             // Açılış ekranı kayıtlı pencere konumunda açılır
-            var acilisKapisi = ayar.PencereGen >= 600
+            var acilisYeri = ayar.PencereGen >= 600
                 ? new System.Windows.Rect(ayar.PencereSol, ayar.PencereUst, ayar.PencereGen, ayar.PencereYuk)
                 : (System.Windows.Rect?)null;
-            Selvabex.Arayuz.AcilisEkrani.Ac(acilisKapisi);
+            Selvabex.Arayuz.AcilisEkrani.Ac(acilisYeri);
 
             _tek = new System.Threading.Mutex(false, ad);
             bool elAlindi;

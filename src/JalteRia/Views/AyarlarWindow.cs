@@ -124,7 +124,7 @@ internal sealed class AyarlarWindow : Window
         };
         panel.Children.Add(Ui.Satir("link_suresi", sure));
 
-        var gd = Ui.Dugme("gd_dugme", "ayar-gd", _w.GuvenlikDuvariEkle, null, "\uEA18");
+        var gd = Ui.Dugme("gd_dugme", "ayar-gd", _w.GuvenlikDuvariEkle, null, Simge.Kalkan);
         gd.HorizontalAlignment = HorizontalAlignment.Left;
         gd.Margin = new Thickness(0, 10, 0, 6);
         panel.Children.Add(gd);
@@ -163,9 +163,7 @@ internal sealed class AyarlarWindow : Window
             var i = 0;
             foreach (var a in _m.Web.PanelAdresleri())
             {
-                // A copy of the loop variable is taken for the link before it is added.
-                var metin = a;
-                adres.Children.Add(Ui.Baglanti(metin, "ayar-adres-" + ++i, x => mesaj.Text = x));
+                adres.Children.Add(Ui.Baglanti(a, "ayar-adres-" + ++i, x => mesaj.Text = x));
             }
             // A port of 0 together with a non-empty error is the condition for showing the startup
             // failure under the addresses.
@@ -204,7 +202,7 @@ internal sealed class AyarlarWindow : Window
                 _m.Web.OturumlariKapat();
                 mesaj.Text = Dil.T("web_parola_tamam");
                 _m.Bildir();
-            }, null, "\uE74E"), "auto"))));
+            }, null, Simge.Kaydet), "auto"))));
 
         var port = Ui.Kimlik(new TextBox
         {
@@ -255,15 +253,15 @@ internal sealed class AyarlarWindow : Window
             // whatever the key length, so the mask does not reveal how long the key is.
             anahtar.Text = acik ? A.ApiAnahtari : new string('•', 24);
             Ui.Bagla(goster!, ContentProperty, acik ? "gizle" : "goster");
-            Simge.SetKod(goster!, acik ? "\uED1A" : "\uE7B3");
-        }, null, "\uE7B3");
+            Simge.SetKod(goster!, acik ? Simge.Gizle : Simge.Goster);
+        }, null, Simge.Goster);
         var kopyala = Ui.Dugme("kopyala", "api-kopyala", () =>
         {
             // Clipboard.SetText can throw when another process holds the clipboard, so the
             // exception message is shown instead of letting it escape the handler.
             try { System.Windows.Clipboard.SetText(A.ApiAnahtari); mesaj.Text = Dil.T("kopyalandi"); }
             catch (Exception ex) { mesaj.Text = ex.Message; }
-        }, null, "\uE8C8");
+        }, null, Simge.Kopyala);
         var yenile = Ui.Dugme("api_yenile", "api-yenile", () =>
         {
             if (KoyuMesaj.Goster(this, Dil.T("api_yenile_onay"), "jalteRia", MessageBoxButton.YesNo, MessageBoxImage.Warning)
@@ -274,7 +272,7 @@ internal sealed class AyarlarWindow : Window
             // value, so the next click on the show button flips from that state.
             anahtar.Text = new string('•', 24);
             mesaj.Text = Dil.T("kaydet") + " ✓";
-        }, null, "\uE72C");
+        }, null, Simge.Yenile);
         panel.Children.Add(Ui.Satir("api_anahtari", anahtar));
         var dugmeler = new WrapPanel { Margin = new Thickness(206, -2, 0, 8) };
         foreach (var d in new[] { goster!, kopyala, yenile })
@@ -395,8 +393,8 @@ internal sealed class AyarlarWindow : Window
             {
                 sonuc.Text = await _m.TurnPortAcAsync();
             }, null);
-        }, null, "\uEC05");
-        var gd = Ui.Dugme("gd_dugme", "ag-gd", _w.GuvenlikDuvariEkle, "gd_not", "\uEA18");
+        }, null, Simge.Ag);
+        var gd = Ui.Dugme("gd_dugme", "ag-gd", _w.GuvenlikDuvariEkle, "gd_not", Simge.Kalkan);
         var dene = Ui.Dugme("ag_dene", "ag-dene", () =>
         {
             sonuc.Text = Dil.T("ag_deneniyor");
@@ -407,7 +405,7 @@ internal sealed class AyarlarWindow : Window
                     ? Dil.T("ag_deneme", d.Ip, UlasimMetni(d.Udp), UlasimMetni(d.Tcp))
                     : "");
             }, null);
-        }, null, "\uE768");
+        }, null, Simge.Dene);
         var dugmeler = new WrapPanel { Margin = new Thickness(0, 4, 0, 8) };
         foreach (var d in new[] { upnp, gd, dene })
         {
@@ -440,8 +438,8 @@ internal sealed class AyarlarWindow : Window
         // If the saved mode is not in the list, IndexOf returns -1. Math.Max clamps that to 0 so
         // the first option is selected instead of leaving the box empty.
         kopma.SelectedIndex = Math.Max(0, Array.IndexOf(turler, A.KopmaGoruntu));
-        var gorselSatir = (Grid?)null;
-        var adYaz = (CheckBox?)null;
+        Grid? gorselSatir = null;
+        CheckBox? adYaz = null;
         var gorselAd = Ui.Metin("", "Text2");
 
         // This reads gorselSatir and adYaz, which are assigned further down. Every call, including
@@ -470,7 +468,7 @@ internal sealed class AyarlarWindow : Window
             var hata = _m.KopmaGorselAta(File.ReadAllBytes(d.FileName), Path.GetFileName(d.FileName));
             if (hata is not null) sonuc.Text = hata;
             Gorunumu();
-        }, null, "\uE91B");
+        }, null, Simge.Resim);
         gorselSatir = Ui.Satir("kopma_gorsel",
             Ui.Sutunlar((gorselAd, "*"), (gorselSec, "auto")));
         panel.Children.Add(Ui.Satir("ag_kopma", kopma));
@@ -541,12 +539,12 @@ internal sealed class AyarlarWindow : Window
             _m.Bildir();
             if (Lisans.KonukSayisi != once)
                 KoyuMesaj.Goster(this, Dil.T("ls_yeniden_ac"), "jalteRia", MessageBoxButton.OK, MessageBoxImage.Information);
-        }, null, "\uE8D7");
-        var gun = Ui.Dugme("guncelleme_denetle", "guncelleme",
-            () => Ui.Baslat(() => _w.GuncellemeSorAsync(true, this), null), null, "\uE895");
-        gun.Margin = new Thickness(8, 0, 0, 0);
+        }, null, Simge.Anahtar);
+        var guncelle = Ui.Dugme("guncelleme_denetle", "guncelleme",
+            () => Ui.Baslat(() => _w.GuncellemeSorAsync(true, this), null), null, Simge.Guncelle);
+        guncelle.Margin = new Thickness(8, 0, 0, 0);
         satir.Children.Add(ls);
-        satir.Children.Add(gun);
+        satir.Children.Add(guncelle);
         panel.Children.Add(satir);
 
         panel.Children.Add(new TextBlock
@@ -646,7 +644,7 @@ internal sealed class AyarlarWindow : Window
         };
         panel.Children.Add(Ui.Satir("gorusme_gun", gun));
 
-        var goster = Ui.Dugme("gorusmeler", "gorusme-goster", () => GorusmelerWindow.Ac(_w, _m), null, "\uE81C");
+        var goster = Ui.Dugme("gorusmeler", "gorusme-goster", () => GorusmelerWindow.Ac(_w, _m), null, Simge.Gecmis);
         goster!.HorizontalAlignment = HorizontalAlignment.Left;
         goster.Margin = new Thickness(0, 10, 0, 0);
         // This second handler closes the settings window after the call-history window has been

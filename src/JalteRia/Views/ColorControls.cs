@@ -80,20 +80,20 @@ internal sealed class RenkTekerlegi : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        var on = ActualWidth;
-        var ar = ActualHeight;
-        var r = Math.Min(on, ar) / 2 - 1;
-        var m = new Point(on / 2, ar / 2);
+        var gen = ActualWidth;
+        var yuk = ActualHeight;
+        var r = Math.Min(gen, yuk) / 2 - 1;
+        var m = new Point(gen / 2, yuk / 2);
 
         dc.DrawEllipse(TekerZemin, null, m, r, r);
 
         // The ring is rebuilt only when the size changes; it holds about 180 geometries, too
         // costly to redo on every point move.
-        if (_halka is null || on != _halkaW || ar != _halkaH)
+        if (_halka is null || gen != _halkaW || yuk != _halkaH)
         {
             _halka = HalkaKur(m, r);
-            _halkaW = on;
-            _halkaH = ar;
+            _halkaW = gen;
+            _halkaH = yuk;
         }
         dc.DrawDrawing(_halka);
 

@@ -117,7 +117,7 @@ public sealed class GpuOnizlemeHost : HwndHost
         MemoryMappedViewAccessor? acc = null;
         ulong tutSurum = ulong.MaxValue;
         long bizimSonKare = -1;
-        int gen = 0, en = 0;
+        int boy = 0, en = 0;
         try
         {
             if (!AygitAc(out aygit, out baglam)) { Hata = true;
@@ -149,10 +149,10 @@ public sealed class GpuOnizlemeHost : HwndHost
                     // Old textures and the chain are released before the new handles are opened.
                     // Resetting the last frame makes the next announcement seed timing afresh.
                     Birak(); tutSurum = surum; bizimSonKare = -1;
-                    en = acc.ReadInt32(8); gen = acc.ReadInt32(12);
+                    en = acc.ReadInt32(8); boy = acc.ReadInt32(12);
                     var tut = new[] { acc.ReadUInt64(40), acc.ReadUInt64(48), acc.ReadUInt64(56) };
-                    bool tamam = en > 0 && gen > 0 && DokulariAc(ref aygit, ref baglam, tut, dokular)
-                                 && ZincirKur(aygit, _hwnd, en, gen, out zincir, out arka, dc);
+                    bool tamam = en > 0 && boy > 0 && DokulariAc(ref aygit, ref baglam, tut, dokular)
+                                 && ZincirKur(aygit, _hwnd, en, boy, out zincir, out arka, dc);
                     if (!tamam)
                     { Birak(); Thread.Sleep(500); tutSurum = ulong.MaxValue; continue; }
                     // The new chain is shown once without waiting for a refresh, before any frame
@@ -162,7 +162,7 @@ public sealed class GpuOnizlemeHost : HwndHost
                 // Görünmeyen önizleme sunulmaz.
                 if (_gizli) { Thread.Sleep(5); continue; }
                 // Yakınlaştırma sunumda zincirin dönüşüm matrisiyle uygulanır (bkz. _yakinlik).
-                if (dc[0] != 0) OlcekYenile(zincir, en, gen);
+                if (dc[0] != 0) OlcekYenile(zincir, en, boy);
                 double simdi = System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
                 if (Olc)
                 {
@@ -271,14 +271,14 @@ public sealed class GpuOnizlemeHost : HwndHost
     private static unsafe double YenilemeOku()
     {
         // DWM_TIMING_INFO (292 bayt): cbSize, ardından rateRefresh pay/payda.
-        var zonaliyon = stackalloc byte[292];
-        *(int*)zonaliyon = 292;
+        var bilgi = stackalloc byte[292];
+        *(int*)bilgi = 292;
         try
         {
-            if (DwmGetCompositionTimingInfo(0, zonaliyon) >= 0)
+            if (DwmGetCompositionTimingInfo(0, bilgi) >= 0)
             {
-                var pay = *(uint*)(zonaliyon + 4);
-                var payda = *(uint*)(zonaliyon + 8);
+                var pay = *(uint*)(bilgi + 4);
+                var payda = *(uint*)(bilgi + 8);
                 // The period is payda/pay seconds. For example, 60/1 gives 16.67 ms and 144/1
                 // gives 6.94 ms, clamped to 4–34.
                 if (pay > 0 && payda > 0) return Math.Clamp(1000.0 * payda / pay, 4, 34);
@@ -385,7 +385,7 @@ public sealed class GpuOnizlemeHost : HwndHost
         // After a failed search, no new search runs for 3000 ms. The caller sleeps 500 ms on false
         // and tries again.
         lock (s_kartKilidi) { if (s_aramaZamani != 0 && simdi - s_aramaZamani < 3000) return false; }
-        var kartKimligi = AygitKartKimligi(aygit, out string? adaptorAd);
+        var kartKimligi = AygitKartKimligi(aygit, out _);
         // With no identity given, every card except the current device's is tried.
         if (!KarttaAygitAc(0, kartKimligi, out var kart, out var kartBaglam, out var bulunan, t, dokular))
         { lock (s_kartKilidi) s_aramaZamani = Environment.TickCount64; return false; }

@@ -9,14 +9,6 @@ using System.Windows.Media;
 using Selvabex.Konusma;
 using JalteRia.Core;
 using JalteRia.Core.Engine;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfSize = System.Windows.Size;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
 
 namespace JalteRia.Views;
 
@@ -34,11 +26,11 @@ internal sealed class KonukKarti : Border
     readonly TextBlock _link = Ui.Metin("", "Orange", 11.5);
     readonly Border _goruntu = new() { Background = Ui.Siyah };
     readonly VuMetre _vu = new() { Width = 14, Margin = new Thickness(2, 0, 0, 0) };
-    readonly WpfButton _konus, _dinle, _ses, _yayin, _ndi, _omt, _kopya, _kare, _paylas, _oldur, _yeni;
+    readonly Button _konus, _dinle, _ses, _yayin, _ndi, _omt, _kopya, _kare, _paylas, _oldur, _yeni;
     readonly ComboBox _dl;
     readonly Popup _ayar, _yonetPencere;
     readonly YonetimPaneli _yonetim;
-    readonly WpfButton _yonet, _sohbet, _renk;
+    readonly Button _yonet, _sohbet, _renk;
     readonly SohbetPaneli _sohbetPanel;
     readonly Border _serit, _bekleSerit;
     readonly TextBlock _seritMetin = new()
@@ -50,13 +42,13 @@ internal sealed class KonukKarti : Border
     {
         TextWrapping = TextWrapping.Wrap, FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center,
     };
-    readonly WpfTextBox _etiket, _ndiAd, _omtAd;
+    readonly TextBox _etiket, _ndiAd, _omtAd;
     readonly ComboBox _cift, _uyum;
     readonly Slider _donusDb, _cikisDb;
-    readonly WpfCheckBox _diger, _donusGoruntu;
-    readonly WpfButton _altyazi;
+    readonly CheckBox _diger, _donusGoruntu;
+    readonly Button _altyazi;
     readonly Popup _altyaziPencere;
-    readonly WpfCheckBox _aAcik, _dAcik;
+    readonly CheckBox _aAcik, _dAcik;
     readonly ComboBox _aKonusma, _aDil, _dDil, _dSes;
     readonly TextBlock _aDurum = new() { TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 2, 0, 6) };
     readonly List<Border> _kutular = new();
@@ -81,18 +73,17 @@ internal sealed class KonukKarti : Border
         _ad.FontWeight = FontWeights.SemiBold;
         _durum.FontWeight = FontWeights.SemiBold;
 
-        var cyw = new Border { Background = Ui.F("DugmeZemin"), CornerRadius = new CornerRadius(2), Padding = new Thickness(8, 1, 8, 1) };
-        cyw.VerticalAlignment = VerticalAlignment.Center;
-        cyw.Child = Ui.Metin($"{n}", "Text1", 13);
-        var rozetEleman = new Border { CornerRadius = new CornerRadius(2), Padding = new Thickness(8, 2, 8, 2) };
-        rozetEleman.VerticalAlignment = VerticalAlignment.Center;
-        rozetEleman.Child = _durum;
-        _rozet = rozetEleman;
+        var noRozeti = new Border { Background = Ui.F("DugmeZemin"), CornerRadius = new CornerRadius(2), Padding = new Thickness(8, 1, 8, 1) };
+        noRozeti.VerticalAlignment = VerticalAlignment.Center;
+        noRozeti.Child = Ui.Metin($"{n}", "Text1", 13);
+        _rozet = new Border { CornerRadius = new CornerRadius(2), Padding = new Thickness(8, 2, 8, 2) };
+        _rozet.VerticalAlignment = VerticalAlignment.Center;
+        _rozet.Child = _durum;
         _ad.Margin = new Thickness(8, 0, 0, 0);
         _olcum.Margin = new Thickness(8, 0, 8, 0);
         _olcum.TextAlignment = TextAlignment.Right;
-        var sag = Ui.Sutunlar((cyw, "auto"), (_ad, "*"), (_olcum, "1.4*"), (_rozet, "auto"));
-        var ust = new Border { Background = Ui.F("BgTitle"), Padding = new Thickness(6, 0, 6, 0), Height = 32, Child = sag };
+        var ustSatir = Ui.Sutunlar((noRozeti, "auto"), (_ad, "*"), (_olcum, "1.4*"), (_rozet, "auto"));
+        var ust = new Border { Background = Ui.F("BgTitle"), Padding = new Thickness(6, 0, 6, 0), Height = 32, Child = ustSatir };
 
         var izgara = new DockPanel { Background = Ui.Siyah };
 
@@ -100,18 +91,18 @@ internal sealed class KonukKarti : Border
         _sohbetPanel.Degisti += () => { _m.Bildir(); Yenile(); };
 
         Ui.Kimlik(_seritMetin, $"konuk{n}-mesaj-metin");
-        var yanitla = Ui.Dugme("yanitla", $"konuk{n}-mesaj-yanitla", () => _sohbetPanel.Goster(true), icon: "\uE8BD");
+        var yanitla = Ui.Dugme("yanitla", $"konuk{n}-mesaj-yanitla", () => _sohbetPanel.Goster(true), icon: Simge.Sohbet);
         yanitla.Height = 28;
         yanitla.Margin = new Thickness(10, 0, 4, 0);
         Ui.Renk(yanitla, "turuncu");
-        var okundu = Ui.SimgeDugme("\uE711", $"konuk{n}-mesaj-kapat", "okundu", () => _m.SohbetOkundu(n));
+        var okundu = Ui.SimgeDugme(Simge.Kapat, $"konuk{n}-mesaj-kapat", "okundu", () => _m.SohbetOkundu(n));
         okundu.Height = 28;
         okundu.FontSize = 10;
         _serit = Ui.Kimlik(new Border
         {
             Visibility = Visibility.Collapsed, Background = Ui.F("Secili"),
             BorderBrush = Ui.F("Vurgu"), BorderThickness = new Thickness(4, 1, 0, 1), Padding = new Thickness(10, 6, 6, 6),
-            Cursor = WpfCursors.Hand, Child = Ui.Sutunlar((_seritMetin, "*"), (yanitla, "auto"), (okundu, "auto")),
+            Cursor = Cursors.Hand, Child = Ui.Sutunlar((_seritMetin, "*"), (yanitla, "auto"), (okundu, "auto")),
         }, $"konuk{n}-mesaj-serit");
         _serit.MouseLeftButtonUp += (_, _) => _sohbetPanel.Goster(true);
         DockPanel.SetDock(_serit, Dock.Bottom);
@@ -119,12 +110,12 @@ internal sealed class KonukKarti : Border
 
         Ui.Kimlik(_bekleMetin, $"konuk{n}-bekleme-metin");
         var bekleAl = Ui.Dugme("bekleme_al", $"konuk{n}-bekleme-al",
-            () => _m.Sinyal.BekleyeniKararAsync(n, true), icon: "\uE73E");
+            () => _m.Sinyal.BekleyeniKararAsync(n, true), icon: Simge.Onay);
         bekleAl.Height = 28;
         bekleAl.Margin = new Thickness(10, 0, 4, 0);
         Ui.Renk(bekleAl, "yesil");
         var bekleRed = Ui.Dugme("bekleme_reddet", $"konuk{n}-bekleme-reddet",
-            () => _m.Sinyal.BekleyeniKararAsync(n, false), icon: "\uE711");
+            () => _m.Sinyal.BekleyeniKararAsync(n, false), icon: Simge.Kapat);
         bekleRed.Height = 28;
         _bekleSerit = Ui.Kimlik(new Border
         {
@@ -141,10 +132,10 @@ internal sealed class KonukKarti : Border
         izgara.Children.Add(_vu);
         izgara.Children.Add(new OranKutusu { Child = _goruntu });
 
-        _konus = Ui.Dugme("konus", $"konuk{n}-konus", () => { }, "konus_ipucu", "\uE720"); // basma-bırakma: aşağı Tus
-        _dinle = Ui.Dugme("dinle", $"konuk{n}-dinle", () => _m.Ses.YerelDinle(n, !_m.Ses.YerelDinliyor(n)), "dinle_ipucu", "\uE7F6");
-        _ses = Ui.Dugme("cikis_sesi", $"konuk{n}-ses", () => Ui.Baslat(() => _m.CikisSesiAsync(n, !k.Ayar.CikisSesi)), "cikis_sesi_ipucu", "\uE767");
-        _yayin = Ui.Dugme("yayinda", $"konuk{n}-yayinda", () => _m.YayindaAta(n, !k.Yayinda), "yayinda_ipucu", "\uE93E");
+        _konus = Ui.Dugme("konus", $"konuk{n}-konus", () => { }, "konus_ipucu", Simge.Mikrofon); // basma-bırakma: aşağı Tus
+        _dinle = Ui.Dugme("dinle", $"konuk{n}-dinle", () => _m.Ses.YerelDinle(n, !_m.Ses.YerelDinliyor(n)), "dinle_ipucu", Simge.Kulaklik);
+        _ses = Ui.Dugme("cikis_sesi", $"konuk{n}-ses", () => Ui.Baslat(() => _m.CikisSesiAsync(n, !k.Ayar.CikisSesi)), "cikis_sesi_ipucu", Simge.Ses);
+        _yayin = Ui.Dugme("yayinda", $"konuk{n}-yayinda", () => _m.YayindaAta(n, !k.Yayinda), "yayinda_ipucu", Simge.Yayin);
         foreach (var d in new[] { _konus, _dinle, _ses, _yayin })
         {
             d.Height = 36;
@@ -155,8 +146,8 @@ internal sealed class KonukKarti : Border
         // empty.
         Tus = new KonusTusu(_konus, m.Ses, () => new[] { n });
 
-        var s1 = new UniformGrid { Columns = 4, Margin = new Thickness(-3) };
-        foreach (var d in new[] { _konus, _dinle, _ses, _yayin }) { d.Margin = new Thickness(3); s1.Children.Add(d); }
+        var dugmeSatiri = new UniformGrid { Columns = 4, Margin = new Thickness(-3) };
+        foreach (var d in new[] { _konus, _dinle, _ses, _yayin }) { d.Margin = new Thickness(3); dugmeSatiri.Children.Add(d); }
 
         _dl = Ui.Kimlik(new ComboBox { Height = 30, VerticalContentAlignment = VerticalAlignment.Center }, $"konuk{n}-decklink");
         _dl.SelectionChanged += (_, _) =>
@@ -166,47 +157,44 @@ internal sealed class KonukKarti : Border
             if (!_dolduruyor && _dl.SelectedItem is ComboBoxItem { Tag: int no })
                 Ui.Baslat(async () =>
                 {
-                    var w = _w;
-                    w.Bildir(await m.DeckLinkCikisAsync(n, no));
+                    _w.Bildir(await m.DeckLinkCikisAsync(n, no));
                     Yenile();
                 });
         };
-        _ndi = new WpfButton { Content = "NDI", Padding = new Thickness(9, 0, 9, 0), Height = 30 };
+        _ndi = new Button { Content = "NDI", Padding = new Thickness(9, 0, 9, 0), Height = 30 };
         _ndi.Click += (_, _) => Ui.Baslat(async () =>
         {
-            var w = _w;
-            w.Bildir(await m.AgCikisAsync(n, false, !k.Ayar.Ndi));
+            _w.Bildir(await m.AgCikisAsync(n, false, !k.Ayar.Ndi));
         });
-        _omt = new WpfButton { Content = "OMT", Padding = new Thickness(9, 0, 9, 0), Height = 30 };
+        _omt = new Button { Content = "OMT", Padding = new Thickness(9, 0, 9, 0), Height = 30 };
         _omt.Click += (_, _) => Ui.Baslat(async () =>
         {
-            var w = _w;
-            w.Bildir(await m.AgCikisAsync(n, true, !k.Ayar.Omt));
+            _w.Bildir(await m.AgCikisAsync(n, true, !k.Ayar.Omt));
         });
-        Simge.SetKod(_ndi, "\uEC05");
-        Simge.SetKod(_omt, "\uEC05");
+        Simge.SetKod(_ndi, Simge.Ag);
+        Simge.SetKod(_omt, Simge.Ag);
         Ui.Kimlik(_ndi, $"konuk{n}-ndi");
         Ui.Kimlik(_omt, $"konuk{n}-omt");
-        var ayar = Ui.SimgeDugme("\uE713", $"konuk{n}-ayar", "diger_ayarlar", () => { });
-        _renk = Ui.SimgeDugme("\uE790", $"konuk{n}-renk", "renk", () => RenkWindow.Ac(_w, m, n));
-        _yonet = Ui.SimgeDugme("\uE7F8", $"konuk{n}-yonet", "yonetim", () => { });
-        _sohbet = Ui.SimgeDugme("\uE8BD", $"konuk{n}-sohbet", "sohbet", () => _sohbetPanel.Goster(!_sohbetPanel.Acik));
-        _altyazi = Ui.SimgeDugme("\uE7F0", $"konuk{n}-altyazi", "altyazi_dublaj", () => { });
+        var ayar = Ui.SimgeDugme(Simge.Ayarlar, $"konuk{n}-ayar", "diger_ayarlar", () => { });
+        _renk = Ui.SimgeDugme(Simge.Renk, $"konuk{n}-renk", "renk", () => RenkWindow.Ac(_w, m, n));
+        _yonet = Ui.SimgeDugme(Simge.Yonet, $"konuk{n}-yonet", "yonetim", () => { });
+        _sohbet = Ui.SimgeDugme(Simge.Sohbet, $"konuk{n}-sohbet", "sohbet", () => _sohbetPanel.Goster(!_sohbetPanel.Acik));
+        _altyazi = Ui.SimgeDugme(Simge.Altyazi, $"konuk{n}-altyazi", "altyazi_dublaj", () => { });
         var dlAd = Ui.Metin("DeckLink", "Text2", 12);
-        var s2 = Ui.Sutunlar((dlAd, "auto"), (_dl, "*"), (_ndi, "auto"), (_omt, "auto"), (_sohbet, "auto"), (_yonet, "auto"), (_renk, "auto"), (_altyazi, "auto"), (ayar, "auto"));
-        s2.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        s2.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var cikisSatiri = Ui.Sutunlar((dlAd, "auto"), (_dl, "*"), (_ndi, "auto"), (_omt, "auto"), (_sohbet, "auto"), (_yonet, "auto"), (_renk, "auto"), (_altyazi, "auto"), (ayar, "auto"));
+        cikisSatiri.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        cikisSatiri.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        _kopya = Ui.SimgeDugme("\uE8C8", $"konuk{n}-kopyala", "kopyala", Kopyala);
+        _kopya = Ui.SimgeDugme(Simge.Kopyala, $"konuk{n}-kopyala", "kopyala", Kopyala);
         _kare = Ui.SimgeDugme("\uED14", $"konuk{n}-karekod", "karekod", () =>
         {
             string? a = m.Sinyal.LinkAdresi(n);
             if (a != null) KarekodWindow.Goster(_w, a, $"{n} · {k.GorunenAd}");
         });
         _paylas = Ui.SimgeDugme("\uE72D", $"konuk{n}-paylas", "paylas", Paylas);
-        _yeni = Ui.Dugme("link_yeni", $"konuk{n}-yeni", YeniLink, icon: "\uE71B");
+        _yeni = Ui.Dugme("link_yeni", $"konuk{n}-yeni", YeniLink, icon: Simge.Baglanti);
         Ui.Renk(_yeni, "turuncu");
-        _oldur = Ui.Dugme("link_oldur", $"konuk{n}-oldur", LinkOldur, icon: "\uE74D");
+        _oldur = Ui.Dugme("link_oldur", $"konuk{n}-oldur", LinkOldur, icon: Simge.Sil);
         var linkKutu = new Border
         {
             Background = Ui.F("Alan"), BorderBrush = Ui.F("AlanKenar"),
@@ -214,12 +202,12 @@ internal sealed class KonukKarti : Border
             Padding = new Thickness(8, 0, 8, 0), Height = 30, Child = _link,
         };
         _link.FontFamily = new FontFamily("Consolas");
-        linkKutu.Cursor = WpfCursors.Hand;
+        linkKutu.Cursor = Cursors.Hand;
         Ui.Kimlik(linkKutu, $"konuk{n}-linkkutu");
         linkKutu.MouseLeftButtonUp += (_, _) => Kopyala();
-        var s3 = Ui.Sutunlar((linkKutu, "*"), (_kopya, "auto"), (_kare, "auto"), (_paylas, "auto"), (_yeni, "auto"), (_oldur, "auto"));
-        s3.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        s3.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var linkSatiri = Ui.Sutunlar((linkKutu, "*"), (_kopya, "auto"), (_kare, "auto"), (_paylas, "auto"), (_yeni, "auto"), (_oldur, "auto"));
+        linkSatiri.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        linkSatiri.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         _etiket = Kutu($"konuk{n}-etiket", 40, t => _m.EtiketAta(n, t));
         _cift = Ui.Kimlik(new ComboBox { Height = 28 }, $"konuk{n}-donus");
@@ -231,9 +219,9 @@ internal sealed class KonukKarti : Border
         var (donusGrid, donus) = Ui.Kaydirici(-40, 12, $"konuk{n}-donusdb", v => m.DonusAyarla(n, duzeyDb: v));
         var (cikisGrid, cikis) = Ui.Kaydirici(-40, 12, $"konuk{n}-cikisdb", v => Ui.Baslat(() => m.CikisSesiAsync(n, duzeyDb: v)));
         _donusDb = donus; _cikisDb = cikis;
-        _diger = Ui.Kimlik(new WpfCheckBox { VerticalAlignment = VerticalAlignment.Center }, $"konuk{n}-diger");
+        _diger = Ui.Kimlik(new CheckBox { VerticalAlignment = VerticalAlignment.Center }, $"konuk{n}-diger");
         _diger.Click += (_, _) => m.DonusAyarla(n, digerKonuklar: _diger.IsChecked == true);
-        _donusGoruntu = Ui.Kimlik(new WpfCheckBox { VerticalAlignment = VerticalAlignment.Center }, $"konuk{n}-donusgoruntu");
+        _donusGoruntu = Ui.Kimlik(new CheckBox { VerticalAlignment = VerticalAlignment.Center }, $"konuk{n}-donusgoruntu");
         _donusGoruntu.Click += (_, _) => m.DonusAyarla(n, donusGoruntu: _donusGoruntu.IsChecked == true);
         _uyum = Ui.Kimlik(new ComboBox { Height = 28 }, $"konuk{n}-uyum");
         _uyum.SelectionChanged += (_, _) =>
@@ -241,8 +229,8 @@ internal sealed class KonukKarti : Border
             if (!_dolduruyor && _uyum.SelectedIndex >= 0)
                 m.UyumAta(n, _uyum.SelectedIndex == 1 ? "doldur" : "sigdir");
         };
-        _ndiAd = Kutu($"konuk{n}-ndiad", 60, t => Ui.Baslat(async () => { var w = _w; w.Bildir(await m.AgCikisAsync(n, false, ad: t)); }));
-        _omtAd = Kutu($"konuk{n}-omtad", 60, t => Ui.Baslat(async () => { var w = _w; w.Bildir(await m.AgCikisAsync(n, true, ad: t)); }));
+        _ndiAd = Kutu($"konuk{n}-ndiad", 60, t => Ui.Baslat(async () => { _w.Bildir(await m.AgCikisAsync(n, false, ad: t)); }));
+        _omtAd = Kutu($"konuk{n}-omtad", 60, t => Ui.Baslat(async () => { _w.Bildir(await m.AgCikisAsync(n, true, ad: t)); }));
         var o = new StackPanel { Margin = new Thickness(14, 14, 14, 6) };
         o.Children.Add(Ui.Satir("konuk_adi", _etiket, width: 150));
         o.Children.Add(Ui.Satir("donus_sesi", _cift, "donus_sesi_ipucu", 150));
@@ -255,9 +243,9 @@ internal sealed class KonukKarti : Border
         o.Children.Add(Ui.Satir("omt_adi", _omtAd, width: 150));
         _yonetim = new YonetimPaneli(m, k, _w.Bildir);
 
-        static WpfCheckBox OtomatikKutu(string id) => Ui.Kimlik(new WpfCheckBox { VerticalAlignment = VerticalAlignment.Center }, id);
-        _aAcik = OtomatikKutu($"konuk{n}-altyazi-ac");
-        _dAcik = OtomatikKutu($"konuk{n}-dublaj-ac");
+        static CheckBox IsaretKutusu(string id) => Ui.Kimlik(new CheckBox { VerticalAlignment = VerticalAlignment.Center }, id);
+        _aAcik = IsaretKutusu($"konuk{n}-altyazi-ac");
+        _dAcik = IsaretKutusu($"konuk{n}-dublaj-ac");
         foreach (var (kutu, altyazi) in new[] { (_aAcik, true), (_dAcik, false) })
         {
             RoutedEventHandler degisti = (_, _) =>
@@ -310,13 +298,13 @@ internal sealed class KonukKarti : Border
             // Below 540 the control buttons go from four columns to two, and the link box and the
             // DeckLink list take a full row, with their buttons moved to the second row.
             bool darSatir = ActualWidth < 540;
-            s1.Columns = darSatir ? 2 : 4;
+            dugmeSatiri.Columns = darSatir ? 2 : 4;
             Grid.SetColumnSpan(linkKutu, darSatir ? 6 : 1);
-            foreach (UIElement c in s3.Children)
+            foreach (UIElement c in linkSatiri.Children)
                 if (c != linkKutu) Grid.SetRow(c, darSatir ? 1 : 0);
             linkKutu.Margin = new Thickness(0, 0, 0, darSatir ? 6 : 0);
             Grid.SetColumnSpan(_dl, darSatir ? 8 : 1);
-            foreach (UIElement c in s2.Children)
+            foreach (UIElement c in cikisSatiri.Children)
                 if (c != dlAd && c != _dl) Grid.SetRow(c, darSatir ? 1 : 0);
             _dl.Margin = new Thickness(6, 0, 0, darSatir ? 6 : 0);
         };
@@ -325,10 +313,10 @@ internal sealed class KonukKarti : Border
         Dil.Degisti += () => Dispatcher.BeginInvoke(new Action(ListeleriKur));
         ListeleriKur();
         var alt = new StackPanel { Margin = new Thickness(6) };
-        s3.Margin = s2.Margin = new Thickness(0, 6, 0, 0);
-        alt.Children.Add(s1);
-        alt.Children.Add(s2);
-        alt.Children.Add(s3);
+        linkSatiri.Margin = cikisSatiri.Margin = new Thickness(0, 6, 0, 0);
+        alt.Children.Add(dugmeSatiri);
+        alt.Children.Add(cikisSatiri);
+        alt.Children.Add(linkSatiri);
         alt.Children.Add(_ayar);
         alt.Children.Add(_yonetPencere);
         alt.Children.Add(_altyaziPencere);
@@ -341,20 +329,20 @@ internal sealed class KonukKarti : Border
         Child = kok;
     }
 
-    static WpfTextBox Kutu(string id, int enCok, Action<string> degisti)
+    static TextBox Kutu(string id, int enCok, Action<string> degisti)
     {
-        var t = Ui.Kimlik(new WpfTextBox { Height = 28, MaxLength = enCok, VerticalContentAlignment = VerticalAlignment.Center }, id);
+        var t = Ui.Kimlik(new TextBox { Height = 28, MaxLength = enCok, VerticalContentAlignment = VerticalAlignment.Center }, id);
         string son = "";
         t.GotKeyboardFocus += (_, _) => son = t.Text;
-        void son_kontrol()
+        void Gonder()
         {
             // The value is sent only if it differs from what it was when focus arrived, so leaving
             // the field, or pressing Enter again, without an edit sends nothing; the value is sent
             // trimmed.
             if (t.Text != son) { son = t.Text; degisti(t.Text.Trim()); }
         }
-        t.LostKeyboardFocus += (_, _) => son_kontrol();
-        t.KeyDown += (_, e) => { if (e.Key == Key.Enter) son_kontrol(); };
+        t.LostKeyboardFocus += (_, _) => Gonder();
+        t.KeyDown += (_, e) => { if (e.Key == Key.Enter) Gonder(); };
         return t;
     }
 
@@ -437,8 +425,8 @@ internal sealed class KonukKarti : Border
         if (_sohbet.Tag as string != sayi)
         {
             _sohbet.Tag = sayi;
-            _sohbet.Content = sayi.Length == 0 ? "\uE8BD"
-                : new TextBlock { Inlines = { new Run("\uE8BD"), new Run(sayi)
+            _sohbet.Content = sayi.Length == 0 ? Simge.Sohbet
+                : new TextBlock { Inlines = { new Run(Simge.Sohbet), new Run(sayi)
                     { FontFamily = new FontFamily("Segoe UI"), FontSize = 11, FontWeight = FontWeights.Bold } } };
             _sohbet.Width = sayi.Length == 0 ? 32 : 44;
         }
@@ -628,7 +616,7 @@ internal sealed class KonukKarti : Border
         if (a == null) return;
         // Clipboard access can throw, for example when another process holds the clipboard, so the
         // error is shown as a notice rather than raised.
-        try { WpfClipboard.SetText(a); _w.Bildir(Dil.T("link_kopyalandi")); } catch (Exception ex) { _w.Bildir(ex.Message); }
+        try { Clipboard.SetText(a); _w.Bildir(Dil.T("link_kopyalandi")); } catch (Exception ex) { _w.Bildir(ex.Message); }
     }
 
     /// <summary>Linki WhatsApp veya e-postayla paylaşır.</summary>
@@ -676,33 +664,33 @@ internal sealed class KonukKarti : Border
         if (_k.Bekliyor)
         {
             // Şeritteki yeşil/kırmızı düğmelerle aynı karar.
-            menu.Items.Add(Ui.MenuOgesi("bekleme_al", $"konuk{n}-menu-al", () => _m.Sinyal.BekleyeniKararAsync(n, true), icon: "\uE73E"));
-            menu.Items.Add(Ui.MenuOgesi("bekleme_reddet", $"konuk{n}-menu-reddet", () => _m.Sinyal.BekleyeniKararAsync(n, false), icon: "\uE711"));
+            menu.Items.Add(Ui.MenuOgesi("bekleme_al", $"konuk{n}-menu-al", () => _m.Sinyal.BekleyeniKararAsync(n, true), icon: Simge.Onay));
+            menu.Items.Add(Ui.MenuOgesi("bekleme_reddet", $"konuk{n}-menu-reddet", () => _m.Sinyal.BekleyeniKararAsync(n, false), icon: Simge.Kapat));
             menu.Items.Add(new Separator());
         }
         menu.Items.Add(Ui.MenuOgesi("m_dinle", $"konuk{n}-menu-dinle",
-            () => _m.Ses.YerelDinle(n, !_m.Ses.YerelDinliyor(n)), icon: "\uE7F6", secili: _m.Ses.YerelDinliyor(n)));
+            () => _m.Ses.YerelDinle(n, !_m.Ses.YerelDinliyor(n)), icon: Simge.Kulaklik, secili: _m.Ses.YerelDinliyor(n)));
         menu.Items.Add(Ui.MenuOgesi("m_cikis_sesi", $"konuk{n}-menu-ses",
-            () => Ui.Baslat(() => _m.CikisSesiAsync(n, !_k.Ayar.CikisSesi)), icon: "\uE767", secili: a.CikisSesi));
+            () => Ui.Baslat(() => _m.CikisSesiAsync(n, !_k.Ayar.CikisSesi)), icon: Simge.Ses, secili: a.CikisSesi));
         menu.Items.Add(Ui.MenuOgesi("m_yayinda", $"konuk{n}-menu-yayinda",
-            () => _m.YayindaAta(n, !_k.Yayinda), icon: "\uE93E", secili: _k.Yayinda));
+            () => _m.YayindaAta(n, !_k.Yayinda), icon: Simge.Yayin, secili: _k.Yayinda));
         menu.Items.Add(new Separator());
         menu.Items.Add(Ui.MenuOgesi("sohbet", $"konuk{n}-menu-sohbet",
-            () => _sohbetPanel.Goster(!_sohbetPanel.Acik), icon: "\uE8BD", secili: _sohbetPanel.Acik));
-        menu.Items.Add(Ui.MenuOgesi("yonetim", $"konuk{n}-menu-yonet", () => Ac(_yonetPencere), icon: "\uE7F8"));
+            () => _sohbetPanel.Goster(!_sohbetPanel.Acik), icon: Simge.Sohbet, secili: _sohbetPanel.Acik));
+        menu.Items.Add(Ui.MenuOgesi("yonetim", $"konuk{n}-menu-yonet", () => Ac(_yonetPencere), icon: Simge.Yonet));
         menu.Items.Add(Ui.MenuOgesi("renk", $"konuk{n}-menu-renk",
-            () => RenkWindow.Ac(_w, _m, n), icon: "\uE790"));
-        menu.Items.Add(Ui.MenuOgesi("altyazi_dublaj", $"konuk{n}-menu-altyazi", () => Ac(_altyaziPencere), icon: "\uE7F0"));
-        menu.Items.Add(Ui.MenuOgesi("diger_ayarlar", $"konuk{n}-menu-ayar", () => Ac(_ayar), icon: "\uE713"));
+            () => RenkWindow.Ac(_w, _m, n), icon: Simge.Renk));
+        menu.Items.Add(Ui.MenuOgesi("altyazi_dublaj", $"konuk{n}-menu-altyazi", () => Ac(_altyaziPencere), icon: Simge.Altyazi));
+        menu.Items.Add(Ui.MenuOgesi("diger_ayarlar", $"konuk{n}-menu-ayar", () => Ac(_ayar), icon: Simge.Ayarlar));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Ui.MenuOgesi("m_link_kopyala", $"konuk{n}-menu-kopyala", Kopyala, icon: "\uE8C8", etkin: linkVar));
+        menu.Items.Add(Ui.MenuOgesi("m_link_kopyala", $"konuk{n}-menu-kopyala", Kopyala, icon: Simge.Kopyala, etkin: linkVar));
         menu.Items.Add(Ui.MenuOgesi("karekod", $"konuk{n}-menu-karekod", () =>
         {
             string? ad = _m.Sinyal.LinkAdresi(n);
             if (ad != null) KarekodWindow.Goster(_w, ad, $"{n} · {_k.GorunenAd}");
         }, icon: "\uED14", etkin: linkVar));
-        menu.Items.Add(Ui.MenuOgesi("link_yeni", $"konuk{n}-menu-yeni", YeniLink, icon: "\uE71B"));
-        menu.Items.Add(Ui.MenuOgesi("link_oldur", $"konuk{n}-menu-oldur", LinkOldur, icon: "\uE74D", etkin: linkVar));
+        menu.Items.Add(Ui.MenuOgesi("link_yeni", $"konuk{n}-menu-yeni", YeniLink, icon: Simge.Baglanti));
+        menu.Items.Add(Ui.MenuOgesi("link_oldur", $"konuk{n}-menu-oldur", LinkOldur, icon: Simge.Sil, etkin: linkVar));
     }
 
     /// <summary>Konuğa yeni link üretir; mevcut bir link varsa önce onay ister.</summary>
@@ -734,15 +722,14 @@ internal sealed class KonukKarti : Border
         string? ses = null, string? konusmaDili = null)
         => Ui.Baslat(async () =>
         {
-            var w = _w;
-            w.Bildir(await _m.AltyaziAyarlaAsync(_k.No, acik, dil, dublaj, dublajDili, ses, konusmaDili));
+            _w.Bildir(await _m.AltyaziAyarlaAsync(_k.No, acik, dil, dublaj, dublajDili, ses, konusmaDili));
             Yenile();
         });
 
-    Popup Pencere(WpfButton dugme, string baslik, UIElement icerik)
+    Popup Pencere(Button dugme, string baslik, UIElement icerik)
     {
-        Popup a = null!;
-        var kapat = Ui.SimgeDugme("\uE711", AutomationProperties.GetAutomationId(dugme) + "-kapat", "kapat", () => a.IsOpen = false);
+        Popup pencere = null!;
+        var kapat = Ui.SimgeDugme(Simge.Kapat, AutomationProperties.GetAutomationId(dugme) + "-kapat", "kapat", () => pencere.IsOpen = false);
         kapat.Width = 26; kapat.Height = 24; kapat.FontSize = 10;
         var t = Ui.Yazi(baslik, "Text1", 12.5);
         t.FontWeight = FontWeights.SemiBold;
@@ -764,13 +751,13 @@ internal sealed class KonukKarti : Border
         {
             if (e.Key == Key.Escape)
             {
-                a.IsOpen = false;
+                pencere.IsOpen = false;
                 e.Handled = true;
             }
         };
         _kutular.Add(kutu);
         long kapandi = 0;
-        a = new Popup
+        pencere = new Popup
         {
             PlacementTarget = this,
             Placement = PlacementMode.Custom, StaysOpen = false, AllowsTransparency = true, Child = kutu,
@@ -793,14 +780,14 @@ internal sealed class KonukKarti : Border
         // A button click that arrives within 250 ms of the popup closing is ignored; clicking the
         // button while the popup is open first closes it through StaysOpen = false, and without
         // this gap the same click would reopen it at once.
-        dugme.Click += (_, _) => { if (Environment.TickCount64 - kapandi > 250) a.IsOpen = true; };
-        a.Opened += (_, _) => Ui.Renk(dugme, "turuncu");
+        dugme.Click += (_, _) => { if (Environment.TickCount64 - kapandi > 250) pencere.IsOpen = true; };
+        pencere.Opened += (_, _) => Ui.Renk(dugme, "turuncu");
         // Recording the close time here is what the 250 ms check on the button relies on; Yenile
         // runs after close because list rebuilds and the subtitle button colour are held back
         // while a popup or drop-down is open.
-        a.Closed += (_, _) => { kapandi = Environment.TickCount64; Ui.Renk(dugme, ""); Yenile(); };
-        TextElement.SetForeground(a, Ui.F("Text1"));
-        return a;
+        pencere.Closed += (_, _) => { kapandi = Environment.TickCount64; Ui.Renk(dugme, ""); Yenile(); };
+        TextElement.SetForeground(pencere, Ui.F("Text1"));
+        return pencere;
     }
 
 }

@@ -90,13 +90,13 @@ public sealed partial class MainWindow : Window
             if (el != marka && el != baslik) el.Margin = new Thickness(0, 0, 8, 0);
             soldakiler.Children.Add(el);
         }
-        var bitir = Ui.Dugme("yayini_bitir", "yayini-bitir", YayiniBitir, icon: "\uE71A");
+        var bitir = Ui.Dugme("yayini_bitir", "yayini-bitir", YayiniBitir, icon: Simge.Durdur);
         Ui.Renk(bitir, "kirmizi");
         bitir.FontWeight = FontWeights.SemiBold;
         bitir.Padding = new Thickness(16, 0, 16, 0);
-        var ayarlar = Ui.Dugme("ayarlar", "ayarlar", () => new AyarlarWindow(this, _m).ShowDialog(), icon: "\uE713");
+        var ayarlar = Ui.Dugme("ayarlar", "ayarlar", () => new AyarlarWindow(this, _m).ShowDialog(), icon: Simge.Ayarlar);
         var sag = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        var gorusme = Ui.SimgeDugme("\uE81C", "gorusmeler", "gorusmeler",
+        var gorusme = Ui.SimgeDugme(Simge.Gecmis, "gorusmeler", "gorusmeler",
             () => Views.GorusmelerWindow.Ac(this, _m));
         foreach (var d in new[] { gorusme, ayarlar })
             d.Margin = new Thickness(0, 0, 8, 0);
@@ -135,14 +135,14 @@ public sealed partial class MainWindow : Window
         programP.Children.Add(_pgmVu);
         programP.Children.Add(new OranKutusu { Child = _donusGoruntu });
         _pgmDinle = Ui.Dugme("program_dinle", "program-dinle", () =>
-            _m.Ses.YerelProgramDinle(!_m.Ses.YerelDinleme.Program), icon: "\uE7F6");
+            _m.Ses.YerelProgramDinle(!_m.Ses.YerelDinleme.Program), icon: Simge.Kulaklik);
         _pgmDinle.Margin = new Thickness(8);
-        var progSol = new StackPanel();
-        progSol.Children.Add(programP);
-        progSol.Children.Add(_pgmDinle);
+        var programIcerik = new StackPanel();
+        programIcerik.Children.Add(programP);
+        programIcerik.Children.Add(_pgmDinle);
 
         // Ses intercom'u
-        _herkes = Ui.Dugme("herkese_konus", "herkese-konus", () => { }, "konus_ipucu", "\uE789");
+        _herkes = Ui.Dugme("herkese_konus", "herkese-konus", () => { }, "konus_ipucu", Simge.Megafon);
         _herkes.Height = 44; _herkes.FontSize = 14; _herkes.FontWeight = FontWeights.Bold;
         _herkes.Margin = new Thickness(0, 0, 0, 10);
         // The shared talk button targets every guest.
@@ -154,9 +154,9 @@ public sealed partial class MainWindow : Window
         _kulaklik.SelectionChanged += (_, _) => AygitSecildi(_kulaklik, false);
         _mikrofon.DropDownOpened += (_, _) => AygitDoldur(_mikrofon, true);
         _kulaklik.DropDownOpened += (_, _) => AygitDoldur(_kulaklik, false);
-        var (db1, dbMik) = Ui.Kaydirici(-20, 20, "mik-db", v => { _a.MikrofonDb = v; _a.Kaydet(); });
-        var (db2, dbKul) = Ui.Kaydirici(-40, 12, "kul-db", v => { _a.KulaklikDb = v; _a.Kaydet(); });
-        var (db3, dbKis) = Ui.Kaydirici(-40, 0, "kisma-db", v => { _a.KismaDb = v; _a.Kaydet(); });
+        var (mikGrid, dbMik) = Ui.Kaydirici(-20, 20, "mik-db", v => { _a.MikrofonDb = v; _a.Kaydet(); });
+        var (kulGrid, dbKul) = Ui.Kaydirici(-40, 12, "kul-db", v => { _a.KulaklikDb = v; _a.Kaydet(); });
+        var (kisGrid, dbKis) = Ui.Kaydirici(-40, 0, "kisma-db", v => { _a.KismaDb = v; _a.Kaydet(); });
         _mikDb = dbMik; _kulDb = dbKul; _kisma = dbKis;
         sesPanel.Children.Add(_herkes);
         sesPanel.Children.Add(Ui.Satir("mikrofon", _mikrofon));
@@ -166,14 +166,14 @@ public sealed partial class MainWindow : Window
         _mikVu.Margin = new Thickness(116, 0, 0, 8);
         sesPanel.Children.Add(_mikVu);
         sesPanel.Children.Add(_mikHata);
-        sesPanel.Children.Add(Ui.Satir("mik_duzeyi", db1));
+        sesPanel.Children.Add(Ui.Satir("mik_duzeyi", mikGrid));
         sesPanel.Children.Add(Ui.Satir("kulaklik", _kulaklik));
-        sesPanel.Children.Add(Ui.Satir("kulaklik_duzeyi", db2));
-        sesPanel.Children.Add(Ui.Satir("kisma", db3));
+        sesPanel.Children.Add(Ui.Satir("kulaklik_duzeyi", kulGrid));
+        sesPanel.Children.Add(Ui.Satir("kisma", kisGrid));
 
         // Sağ kolon
-        var kisayollar = new StackPanel { Margin = new Thickness(10, 8, 10, 8) };
-        kisayollar.Children.Add(Ui.Kimlik(_webAdres, "web-adres"));
+        var webIcerik = new StackPanel { Margin = new Thickness(10, 8, 10, 8) };
+        webIcerik.Children.Add(Ui.Kimlik(_webAdres, "web-adres"));
         var sagSutun = new StackPanel { Width = 380, Margin = new Thickness(0, 8, 8, 8) };
         void Ekle(string anahtar, UIElement g)
         {
@@ -181,11 +181,11 @@ public sealed partial class MainWindow : Window
             kutu.Margin = new Thickness(0, 0, 0, 8);
             sagSutun.Children.Add(kutu);
         }
-        Ekle("program_donusu", progSol);
+        Ekle("program_donusu", programIcerik);
         Ekle("intercom", sesPanel);
-        Ekle("ayar_web", kisayollar);
+        Ekle("ayar_web", webIcerik);
 
-        var sag2 = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = sagSutun };
+        var sagKaydirma = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = sagSutun };
 
         // Durum satırı
         _uyari.HorizontalAlignment = HorizontalAlignment.Center;
@@ -198,10 +198,10 @@ public sealed partial class MainWindow : Window
         var dock = new DockPanel();
         DockPanel.SetDock(topbar, Dock.Top);
         DockPanel.SetDock(durumBar, Dock.Bottom);
-        DockPanel.SetDock(sag2, Dock.Right);
+        DockPanel.SetDock(sagKaydirma, Dock.Right);
         dock.Children.Add(topbar);
         dock.Children.Add(durumBar);
-        dock.Children.Add(sag2);
+        dock.Children.Add(sagKaydirma);
         dock.Children.Add(liste);
         Content = dock;
 
@@ -535,7 +535,7 @@ public sealed partial class MainWindow : Window
         }
         bool hata = _m.GirisDurum == "hata";
         _girisDurum.Text = Dil.T(hata ? "giris_hata" : "giris_acik");
-        _girisSimge.Text = hata ? "\uE7BA" : "\uE93E";
+        _girisSimge.Text = hata ? Simge.Uyari : Simge.Yayin;
         _girisDurum.Foreground = _girisSimge.Foreground = Brushes.White;
         _girisRozet.Background = Ui.F(hata ? "Canli" : "Program");
         _girisRozet.Visibility = _m.GirisDurum.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -679,9 +679,9 @@ public sealed partial class MainWindow : Window
         var butonlar = new StackPanel { Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
         var evet = Ui.Dugme("yayini_bitir", "bitir-evet", () =>
-        { yeni = chk.IsChecked == true; w.DialogResult = true; }, icon: "\uE71A");
+        { yeni = chk.IsChecked == true; w.DialogResult = true; }, icon: Simge.Durdur);
         Ui.Renk(evet, "kirmizi");
-        var iptal = Ui.Dugme("iptal", "bitir-iptal", () => w.DialogResult = false, icon: "\uE711");
+        var iptal = Ui.Dugme("iptal", "bitir-iptal", () => w.DialogResult = false, icon: Simge.Kapat);
         iptal.IsCancel = true;
         evet.MinWidth = iptal.MinWidth = 100; iptal.Margin = new Thickness(0, 0, 8, 0);
         butonlar.Children.Add(iptal); butonlar.Children.Add(evet);

@@ -72,8 +72,8 @@ internal sealed class RenkWindow : Window
 		Ui.Bagla(_acik, ContentProperty, "renk_ac");
 		_acik.Click += (_, _) => Ver(r => r.Acik = _acik.IsChecked == true, ac: false);
 
-		var oto = Ui.Dugme("renk_oto", "renk-oto", () => Ui.Baslat(async () => Yaz(await _m.RenkOtomatikAsync(_no))), "renk_oto_ipucu", "\uE945");
-        var sifirla = Ui.Dugme("sifirla", "renk-sifirla", () => _m.RenkAta(_no, new RenkAyari()), icon: "\uE7A7");
+		var oto = Ui.Dugme("renk_oto", "renk-oto", () => Ui.Baslat(async () => Yaz(await _m.RenkOtomatikAsync(_no))), "renk_oto_ipucu", Simge.Oto);
+        var sifirla = Ui.Dugme("sifirla", "renk-sifirla", () => _m.RenkAta(_no, new RenkAyari()), icon: Simge.Geri);
 		var tumune = Ui.Dugme("renk_tumune", "renk-tumune", () =>
 		{
 			if (KoyuMesaj.Goster(this, Dil.T("renk_tumune_onay", _no), "jalteRia", MessageBoxButton.YesNo,
@@ -82,7 +82,7 @@ internal sealed class RenkWindow : Window
 				_m.RenkTumune(_no);
 				Yaz(Dil.T("renk_tumune_tamam"));
 			}
-		}, icon: "\uE716");
+		}, icon: Simge.Kisiler);
 		foreach (var d in (Button[])[oto, sifirla, tumune]) d.Height = 32;
 		// Copying to all guests is only offered when there is more than one guest.
 		tumune.Visibility = m.KonukSayisi > 1 ? Visibility.Visible : Visibility.Collapsed;
@@ -165,7 +165,7 @@ internal sealed class RenkWindow : Window
 		{
 			var hata = _m.LutTumune(R.Lut, R.LutGuc);
 			Yaz(hata ?? Dil.T("lut_tumune_tamam"));
-		}, "lut_tumune_ipucu", "\uE716");
+		}, "lut_tumune_ipucu", Simge.Kisiler);
 		tumu.Visibility = m.KonukSayisi > 1 ? Visibility.Visible : Visibility.Collapsed;
 		Ui.Renk(tumu, "turuncu");
 		tumu.Height = 34;
@@ -175,8 +175,8 @@ internal sealed class RenkWindow : Window
 		surukle.TextTrimming = TextTrimming.None;
 		surukle.Margin = new(0, 0, 0, 8);
 		var ic = new UniformGrid { Columns = 2, Margin = new(0, 0, 0, 6) };
-        var iceAktar = Ui.Dugme("lut_ice", "lut-ice", IceAktar, icon: "\uE896");
-        var kaydet = Ui.Dugme("lut_kaydet", "lut-kaydet", GorunumKaydet, "lut_kaydet_not", "\uE74E");
+        var iceAktar = Ui.Dugme("lut_ice", "lut-ice", IceAktar, icon: Simge.Indir);
+        var kaydet = Ui.Dugme("lut_kaydet", "lut-kaydet", GorunumKaydet, "lut_kaydet_not", Simge.Kaydet);
         iceAktar.Margin = new(0, 0, 3, 0);
 		kaydet.Margin = new(3, 0, 0, 0);
 		ic.Children.Add(iceAktar);
@@ -286,22 +286,22 @@ internal sealed class RenkWindow : Window
 		_m.RenkAta(_no, ayar);
 	}
 
-	private FrameworkElement Kaydirici(string anahtar, string id, double en, double cok, double notr,
+	private FrameworkElement Kaydirici(string anahtar, string id, double enAz, double enCok, double notr,
 		Func<double> al, Action<RenkAyari, double> ver, string bicim = "0.00")
-		=> Kaydirici(anahtar, id, en, cok, notr, al, v => Ver(r => ver(r, v)), bicim);
+		=> Kaydirici(anahtar, id, enAz, enCok, notr, al, v => Ver(r => ver(r, v)), bicim);
 
 	/// <summary>
 	/// Değer kutulu, sıfırlamalı kaydırıcı satırı.
 	/// Kaydırıcıda çift tık ayarı öntanımlı değerine döndürür.
 	/// Kutuya yazılan değer Enter'la ya da alandan çıkınca alınır ve ölçeğe sığar.
 	/// </summary>
-	private Grid Kaydirici(string anahtar, string id, double en, double cok, double notr,
+	private Grid Kaydirici(string anahtar, string id, double enAz, double enCok, double notr,
 		Func<double> al, Action<double> ver, string bicim = "0.00")
 	{
 		var s = Ui.Kimlik(new Slider
 		{
-			Minimum = en, Maximum = cok, IsMoveToPointEnabled = true,
-			SmallChange = (cok - en) / 200, LargeChange = (cok - en) / 20,
+			Minimum = enAz, Maximum = enCok, IsMoveToPointEnabled = true,
+			SmallChange = (enCok - enAz) / 200, LargeChange = (enCok - enAz) / 20,
 			VerticalAlignment = VerticalAlignment.Center
 		}, "renk-" + id);
 		var k = Ui.Kimlik(new TextBox { Width = 54, Height = 24, TextAlignment = TextAlignment.Right,
@@ -331,8 +331,8 @@ internal sealed class RenkWindow : Window
 			// slider range, and it is only sent when it differs from the current one by more than
 			// 0.0005; otherwise, or on bad input, the box shows the stored value again.
 			if (double.TryParse(k.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v)
-				&& Math.Abs(Math.Clamp(v, en, cok) - al()) > 0.0005)
-				ver(Math.Clamp(v, en, cok));
+				&& Math.Abs(Math.Clamp(v, enAz, enCok) - al()) > 0.0005)
+				ver(Math.Clamp(v, enAz, enCok));
 			else k.Text = al().ToString(bicim, CultureInfo.CurrentCulture);
 		}
 		k.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Uygula(); Keyboard.ClearFocus(); } };
@@ -351,7 +351,7 @@ internal sealed class RenkWindow : Window
 			if (!k.IsKeyboardFocused) k.Text = v.ToString(bicim, CultureInfo.CurrentCulture);
 		});
 		var y = Ui.Yazi(anahtar, "Text2", 12);
-		var geri = Ui.SimgeDugme("\uE7A7", $"renk-{id}-sifirla", "sifirla", () => ver(notr));
+		var geri = Ui.SimgeDugme(Simge.Geri, $"renk-{id}-sifirla", "sifirla", () => ver(notr));
 		geri.Width = 26;
 		geri.Height = 24;
 		geri.FontSize = 11;
@@ -366,7 +366,7 @@ internal sealed class RenkWindow : Window
 	/// </summary>
 	private FrameworkElement Tekerlek(string anahtar, string id, Func<RenkAyari, double[]> dizi, double notr)
 	{
-		var wheel = Ui.Kimlik(new RenkTekerlegi(), "renk-" + id + "-teker");
+		var teker = Ui.Kimlik(new RenkTekerlegi(), "renk-" + id + "-teker");
 		// The brightness bar covers neutral ± 1, the same range each channel is clamped to: −1..1
 		// for lift and gamma, 0..2 for gain.
 		var parlak = Ui.Kimlik(new DikeyCubuk { Width = 20, Min = notr - 1, Max = notr + 1,
@@ -375,7 +375,7 @@ internal sealed class RenkWindow : Window
 
 		void TekerVer()
 		{
-			var k = RenkTekerlegi.Kayma(wheel.Nokta, 1);
+			var k = RenkTekerlegi.Kayma(teker.Nokta, 1);
 			Ver(r =>
 			{
 				var d = dizi(r);
@@ -389,18 +389,18 @@ internal sealed class RenkWindow : Window
 			// The wheel and the bar are not moved while either is being dragged, otherwise the
 			// refresh fed back from the engine would fight the pointer. The bar shows the mean of
 			// the three channels.
-			if (!wheel.IsMouseCaptured)
-				wheel.Nokta = RenkTekerlegi.Noktaya(d[0] - notr, d[1] - notr, d[2] - notr, 1);
-			if (!parlak.IsMouseCaptured && !wheel.IsMouseCaptured) parlak.Deger = (d[0] + d[1] + d[2]) / 3;
+			if (!teker.IsMouseCaptured)
+				teker.Nokta = RenkTekerlegi.Noktaya(d[0] - notr, d[1] - notr, d[2] - notr, 1);
+			if (!parlak.IsMouseCaptured && !teker.IsMouseCaptured) parlak.Deger = (d[0] + d[1] + d[2]) / 3;
 			for (var i = 0; i < 3; i++)
 				if (!kutular[i].IsKeyboardFocused)
 					kutular[i].Text = d[i].ToString("0.00", CultureInfo.CurrentCulture);
 		}
-		wheel.Degisti += _ => TekerVer();
+		teker.Degisti += _ => TekerVer();
 		parlak.Degisti += _ => TekerVer();
 		_doldur.Add(Doldur);
 
-		var kutular_satir = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center,
+		var kutuSatiri = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center,
 			Margin = new Thickness(0, 6, 0, 0) };
 		for (var i = 0; i < 3; i++)
 		{
@@ -418,17 +418,17 @@ internal sealed class RenkWindow : Window
 			}
 			t.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Uygula(); Keyboard.ClearFocus(); } };
 			t.LostKeyboardFocus += (_, _) => Uygula();
-			kutular_satir.Children.Add(t);
+			kutuSatiri.Children.Add(t);
 		}
 
-		var geri = Ui.SimgeDugme("\uE7A7", $"renk-{id}-sifirla", "sifirla", () =>
+		var geri = Ui.SimgeDugme(Simge.Geri, $"renk-{id}-sifirla", "sifirla", () =>
 			Ver(r => { var d = dizi(r); for (var i = 0; i < 3; i++) d[i] = notr; }, ac: false));
 		geri.Width = 26;
 		geri.Height = 24;
 		geri.FontSize = 11;
-		var tekerlekSatirı = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-		tekerlekSatirı.Children.Add(wheel);
-		tekerlekSatirı.Children.Add(parlak);
+		var tekerlekSatiri = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+		tekerlekSatiri.Children.Add(teker);
+		tekerlekSatiri.Children.Add(parlak);
 		var altSatir = new DockPanel { Margin = new(6, 0, 6, 4), LastChildFill = true };
 		DockPanel.SetDock(geri, Dock.Right);
 		altSatir.Children.Add(geri);
@@ -437,8 +437,8 @@ internal sealed class RenkWindow : Window
 		altSatir.Children.Add(etiket);
 		var parca = new StackPanel { Margin = new(4, 0, 4, 0) };
 		parca.Children.Add(altSatir);
-		parca.Children.Add(tekerlekSatirı);
-		parca.Children.Add(kutular_satir);
+		parca.Children.Add(tekerlekSatiri);
+		parca.Children.Add(kutuSatiri);
 		return parca;
 	}
 

@@ -123,21 +123,21 @@ internal static class Ui
         };
         Kimlik(yazi, id);
         Bagla(yazi, FrameworkElement.ToolTipProperty, "link_ac_ipucu");
-        var bagiam = new ContextMenu();
-        var koyal = new MenuItem { Header = Dil.T("kopyala") };
+        var baglam = new ContextMenu();
+        var kopyalaOgesi = new MenuItem { Header = Dil.T("kopyala") };
         // The context menu item and the copy button share this action, so both report the same
         // way.
-        Action koyma = () =>
+        Action kopyala = () =>
         {
             try { System.Windows.Clipboard.SetText(adres); bildir(Dil.T("kopyalandi") + ": " + adres); }
             catch (Exception e) { bildir(e.Message); }
         };
-        koyal.Click += (_, _) => koyma();
-        bagiam.Items.Add(koyal);
-        yazi.ContextMenu = bagiam;
+        kopyalaOgesi.Click += (_, _) => kopyala();
+        baglam.Items.Add(kopyalaOgesi);
+        yazi.ContextMenu = baglam;
         // The copy button's id is derived from the link id, which keeps the two automation ids
         // paired.
-        var dugme = SimgeDugme("\uE8C8", id + "-kopyala", "kopyala", koyma);
+        var dugme = SimgeDugme(Simge.Kopyala, id + "-kopyala", "kopyala", kopyala);
         dugme.Width = 28;
         dugme.Height = 26;
         var kutu = Sutunlar((yazi, "*"), (dugme, "auto"));
@@ -157,8 +157,7 @@ internal static class Ui
 
     public static MenuItem MenuOgesi(string anahtar, string id, Action tikla, string? icon = null, bool? secili = null, bool etkin = true)
     {
-        var o = new MenuItem { Header = Dil.T(anahtar), IsEnabled = etkin, IsChecked = secili == true };
-        var mo = Kimlik(o, id);
+        var mo = Kimlik(new MenuItem { Header = Dil.T(anahtar), IsEnabled = etkin, IsChecked = secili == true }, id);
         // The icon is left out of a checked item so that the check mark shows in its place.
         if (icon is not null && secili != true)
             mo.Icon = new TextBlock { Text = icon, FontFamily = (FontFamily)Application.Current.FindResource("Simge"), FontSize = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
@@ -214,9 +213,9 @@ internal static class Ui
     }
 
     /// <summary>dB göstergeli kaydırıcı; değer değişince hemen bildirilir.</summary>
-    public static (Grid g, Slider s) Kaydirici(double en, double enCok, string id, Action<double> degisti)
+    public static (Grid g, Slider s) Kaydirici(double enAz, double enCok, string id, Action<double> degisti)
     {
-        var s = new Slider { Minimum = en, Maximum = enCok, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center };
+        var s = new Slider { Minimum = enAz, Maximum = enCok, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center };
         Kimlik(s, id);
         var oku = Metin("0 dB", "Text2");
         oku.TextAlignment = TextAlignment.Right;
@@ -228,7 +227,7 @@ internal static class Ui
             if (s.Tag as string != "dolduruyor") degisti(e.NewValue);
         };
         // Çift tık sıfıra (aralık içinde kalarak) döndürür.
-        s.MouseDoubleClick += (_, _) => s.Value = Math.Clamp(0, en, enCok);
+        s.MouseDoubleClick += (_, _) => s.Value = Math.Clamp(0, enAz, enCok);
         // The 52-pixel column leaves room for readings such as "-60 dB".
         return (Sutunlar((s, "*"), (oku, "52")), s);
     }

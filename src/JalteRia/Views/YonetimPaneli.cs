@@ -63,14 +63,14 @@ internal sealed class YonetimPaneli : StackPanel
         _kam.SelectionChanged += (_, _) => Aygit(_kam, "kamera");
         _mik.SelectionChanged += (_, _) => Aygit(_mik, "mikrofon");
         _hop.SelectionChanged += (_, _) => Aygit(_hop, "hoparlor");
-        _mikD = Ui.Dugme("y_mik_kapat", $"konuk{n}-y-mik", () => Komut(Acik("mikAcik") ? "mikKapat" : "mikAc"), "y_gizlilik", "\uE720");
-        _kamD = Ui.Dugme("y_kam_kapat", $"konuk{n}-y-kam", () => Komut(Acik("kamAcik") ? "kamKapat" : "kamAc"), "y_gizlilik", "\uE714");
+        _mikD = Ui.Dugme("y_mik_kapat", $"konuk{n}-y-mik", () => Komut(Acik("mikAcik") ? "mikKapat" : "mikAc"), "y_gizlilik", Simge.Mikrofon);
+        _kamD = Ui.Dugme("y_kam_kapat", $"konuk{n}-y-kam", () => Komut(Acik("kamAcik") ? "kamKapat" : "kamAc"), "y_gizlilik", Simge.Kamera);
         _mikD.Margin = new Thickness(0, 0, 3, 8); _kamD.Margin = new Thickness(3, 0, 0, 8);
         var u = new UniformGrid { Columns = 2 }; u.Children.Add(_mikD); u.Children.Add(_kamD);
-        _cevir = Ui.Dugme("y_cevir", $"konuk{n}-y-cevir", () => Komut("cevir"), null, "\uE89E");
-        _odak = Ui.Dugme("y_odak", $"konuk{n}-y-odak", () => Komut("odak"), null, "\uE7C5");
-        _fener = Ui.Dugme("y_fener", $"konuk{n}-y-fener", () => Komut("fener", !Acik("fenerAcik")), null, "\uE754");
-        _yenileD = Ui.Dugme("y_yenile", $"konuk{n}-y-yenile", () => Komut("yenile"), null, "\uE72C");
+        _cevir = Ui.Dugme("y_cevir", $"konuk{n}-y-cevir", () => Komut("cevir"), null, Simge.Cevir);
+        _odak = Ui.Dugme("y_odak", $"konuk{n}-y-odak", () => Komut("odak"), null, Simge.Odak);
+        _fener = Ui.Dugme("y_fener", $"konuk{n}-y-fener", () => Komut("fener", !Acik("fenerAcik")), null, Simge.Fener);
+        _yenileD = Ui.Dugme("y_yenile", $"konuk{n}-y-yenile", () => Komut("yenile"), null, Simge.Yenile);
         _kameraDugme = new WrapPanel { Margin = new Thickness(0, 0, 0, 2) };
         foreach (var d in new[] { _cevir, _odak, _fener, _yenileD })
         { d.Margin = new Thickness(0, 0, 6, 6); _kameraDugme.Children.Add(d); }
