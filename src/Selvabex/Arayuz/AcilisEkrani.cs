@@ -49,10 +49,9 @@ public static class AcilisEkrani
     /// </summary>
     public static void Ac(Rect? yer = null)
     {
-        var d = _d;
         // A second call while the splash exists does nothing; _d is never cleared, so the splash
         // can only be shown once per process.
-        if (d is not null) return;
+        if (_d is not null) return;
 
         _metin = OrtakMetin.T("aciliyor");
         _hedef = 4;
@@ -216,7 +215,7 @@ public static class AcilisEkrani
         if (new WindowInteropHelper(ana).Handle != nint.Zero) _ortulu = Ortu(ana, true);
         else ana.SourceInitialized += (_, _) => { if (!_bitti) _ortulu = Ortu(ana, true); };
         // Acilis 120 sn icinde bitmezse ekran yine de kapatilir.
-        _emniyet = new DispatcherTimer(TimeSpan.FromSeconds(120), DispatcherPriority.Normal, (_, _) => Bitir(), ana.Dispatcher) { };
+        _emniyet = new DispatcherTimer(TimeSpan.FromSeconds(120), DispatcherPriority.Normal, (_, _) => Bitir(), ana.Dispatcher);
         _emniyet.Start();
     }
 
@@ -273,11 +272,10 @@ public static class AcilisEkrani
     private static async Task IsitAsync()
     {
         var kok = new StackPanel();
-        ComboBox kombo; TabControl sekme; ListView liste;
-        kombo = new ComboBox { ItemsSource = new[] { "1", "2" }, SelectedIndex = 0 };
-        sekme = new TabControl();
+        var kombo = new ComboBox { ItemsSource = new[] { "1", "2" }, SelectedIndex = 0 };
+        var sekme = new TabControl();
         sekme.Items.Add(new TabItem { Header = "a", Content = new ScrollViewer { Content = new TextBox { Text = "a" } } });
-        liste = new ListView { ItemsSource = new[] { "1" }, View = new GridView { Columns = { new GridViewColumn { Header = "a", Width = 50 } } } };
+        var liste = new ListView { ItemsSource = new[] { "1" }, View = new GridView { Columns = { new GridViewColumn { Header = "a", Width = 50 } } } };
         foreach (var b in new UIElement[]
         {
             kombo, sekme, liste,
@@ -307,9 +305,8 @@ public static class AcilisEkrani
         ComponentDispatcher.EnterThreadModal -= KipselBasladi;
         ComponentDispatcher.LeaveThreadModal -= KipselBitti;
         OrtuyuKaldir();
-        var p = _ana;
-        if (p is not null && p.IsVisible) try { p.Activate(); } catch { }
         var ana = _ana;
+        if (ana is not null && ana.IsVisible) try { ana.Activate(); } catch { }
         var d = _d;
         if (d is not null && !d.HasShutdownStarted) d.BeginInvoke(() =>
         {

@@ -24,7 +24,7 @@ public static class GuncellemeHakki
         // Subject and body are localised text that may contain spaces, newlines or non-ASCII
         // letters, so both are URI-escaped below before going into the mailto link.
         string konu = OrtakMetin.T("gh_konu", UrunKimligi.Aktif.TamAd);
-        string gövde =
+        string govde =
             $"{UrunKimligi.Aktif.TamAd} {UrunKimligi.Aktif.Surum}\n" +
             $"{OrtakMetin.T("ls_sahip")}: {sahip}\n{OrtakMetin.T("ls_anahtar")}: {LisansKarti.AnahtarGoster(anahtar)}\n";
         try
@@ -32,7 +32,7 @@ public static class GuncellemeHakki
             // UseShellExecute hands the mailto URI to the default mail handler; without it .NET
             // would try to run it as an executable.
             Process.Start(new ProcessStartInfo(
-                $"mailto:{Eposta}?subject={Uri.EscapeDataString(konu)}&body={Uri.EscapeDataString(gövde)}")
+                $"mailto:{Eposta}?subject={Uri.EscapeDataString(konu)}&body={Uri.EscapeDataString(govde)}")
             { UseShellExecute = true });
         }
         catch { }

@@ -13,14 +13,14 @@ namespace Selvabex.Arayuz
     /// </summary>
     public sealed class GuncellemePenceresi
     {
-        /// <summary>
-        /// Owns a single CancellationTokenSource for the window's lifetime, so once Cancel or a
-        /// window close cancels it, a later retry starts with a token that is already cancelled.
-        /// </summary>
         private readonly Window _w;
         private readonly TextBlock _baslik, _aciklama, _yuzde;
         private readonly ProgressBar _cubuk;
         private readonly Button _vazgec, _yeniden;
+        /// <summary>
+        /// Owns a single CancellationTokenSource for the window's lifetime, so once Cancel or a
+        /// window close cancels it, a later retry starts with a token that is already cancelled.
+        /// </summary>
         private readonly CancellationTokenSource _iptal = new();
         private readonly Func<Action<int>, CancellationToken, Task> _indir;
         private readonly Func<Task> _hazirla;

@@ -38,7 +38,7 @@ public sealed class LisansKarti : Border
         // A key that is not exactly 24 characters after cleaning is shown as given (trimmed), not
         // regrouped, so partial or foreign formats stay readable.
         if (san.Length != 24) return (a ?? "").Trim();
-        // A 24-character key becomes 4 + 4×5 characters, e.g. ABCD1EFGH2IJKL3MNOP4QRST5 with 24
+        // A 24-character key becomes 4 + 4×5 characters, e.g. ABCD1EFGH2IJKL3MNOP4QRST with 24
         // symbols gives "ABCD-1EFGH-2IJKL-3MNOP-4QRST".
         return san[..4] + "-" + string.Join("-", Enumerable.Range(0, 4).Select(i => san.Substring(4 + i * 5, 5)));
     }
@@ -113,11 +113,11 @@ public sealed class LisansKarti : Border
                 Grid.SetColumnSpan(cizgi, 2);
                 tablo.Children.Add(cizgi);
 
-                var ac = Cizim.Y(ad, 13, "#8E969E");
-                ac.Margin = new Thickness(0, 8, 18, 8);
-                ac.VerticalAlignment = VerticalAlignment.Center;
-                Grid.SetRow(ac, satir);
-                tablo.Children.Add(ac);
+                var etiket = Cizim.Y(ad, 13, "#8E969E");
+                etiket.Margin = new Thickness(0, 8, 18, 8);
+                etiket.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetRow(etiket, satir);
+                tablo.Children.Add(etiket);
 
                 // Margins and alignment are only applied to framework elements; a plain UIElement
                 // is placed without them.
